@@ -1,0 +1,67 @@
+using System;
+
+namespace mp
+{
+  namespace wiz
+  {
+    /// <summary>
+    /// This operation only prints its messages; coordinates are not changed here.
+    /// </summary>
+    class mpw_round : mpw_function
+    {
+      const string COMCHAR = "";
+      const string COMSTRING = "-round_coos";
+      const string COMNAME = "split at self touching nodes";
+
+      /// <summary>
+      /// COnstructor with possibility to set add status
+      /// </summary>
+      /// <param name="add">Add (1) or delete (0) mpw_function</param>
+      public mpw_round(bool add) : base(add)
+      {
+      }
+
+      /// <summary>
+      /// Constructor for "very final" class
+      /// </summary>
+      public mpw_round()
+      {
+      }
+
+      public override bool IsItsCommand(string s)
+      {
+        if (s.Equals(COMCHAR))
+          return true;
+        if (s.Equals(COMSTRING))
+          return true;
+        return false;
+      }
+
+      public override bool IsLevelDependant()
+      {
+        return false;
+      }
+
+      public override mpw_function Create(string sw, string arg, out int parsed, byte decs)
+      {
+        base.Create(sw, arg, out parsed, decs);
+        mpw_round mr = new mpw_round();
+        // Only the switch itself is consumed; no argument is read.
+        parsed = 1;
+        return mr;
+      }
+
+      public override int Parse(string sw, string arg)
+      {
+        return 0;
+      }
+
+      public override int Exec(mpw_store s, run_result rr)
+      {
+        mpw_msgs.msg("split at self touching nodes: rounding coordinates...");
+        mpw_msgs.msg(" done\n");
+        return 0;
+      }
+    }
+  }
+}

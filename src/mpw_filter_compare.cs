@@ -1,0 +1,249 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using System.Linq;
+
+namespace mp.wiz
+{
+    /// <summary>
+    /// Keeps objects whose left and right operands satisfy the operator; the others are moved to
+    /// the other store, or dropped with -noninclusive.
+    /// </summary>
+    class mpw_filter_compare : mpw_function
+    {
+        const string COMCHAR = "-compare";
+        const string COMSTR = "-compare";
+        const string COMNAME = "compare";
+
+        private const String IGNORECASE = "-ignorecase";
+        private const String LEFT="-left";
+        private const String RIGHT="-right";
+        private const String AS_NUMBER = "-numbers";
+        private const String NONINCLUSIVE="-noninclusive";
+        private string left;
+        private string right;
+        private string soperator;
+        private bool ignorecase=false;
+        private bool asnumber=false;
+        private bool noninclusive = false;
+        private String[] operators = { "=", "<", ">", "<=", ">=" ,"R"};
+        private List<ExtraNameParser.mpw_replace_entry> llist;
+        private List<ExtraNameParser.mpw_replace_entry> rlist;
+        public mpw_filter_compare(bool add):base(add){
+        }
+        
+        public mpw_filter_compare(){
+        }
+        public override bool IsItsCommand(String s){
+            if( s.Equals(COMSTR) )
+                return true;
+            return false;
+        }
+        
+        public override bool IsLevelDependant(){
+            return false;
+        }
+        
+        public override mpw_function Create(String sw, String arg, out int parsed, byte decs){
+            base.Create(sw, arg, out parsed,decs);
+            mpw_filter_compare f=new mpw_filter_compare();
+            // "R" also passes this check and makes the right operand a regex pattern matched
+            // against the left value.
+            if( arg==null || !operators.Any(s => s.Equals(arg)) ){
+                throw new Exception(COMNAME+": requires an operator sign (=, <, >, <=, >=)");
+            }
+            f.soperator=arg;
+            parsed=3;
+            return f;
+        }
+        
+        public override int Parse(String sw, String arg){
+            int parsed = 0;
+            switch (sw)
+            {
+                case IGNORECASE:
+                    parsed = 1;
+                    this.ignorecase = true;
+                    break;
+                case AS_NUMBER:
+                    parsed= 1;
+                    this.asnumber = true;
+                    break;
+                case NONINCLUSIVE:
+                    parsed = 1;
+                    this.noninclusive = true;
+                    break;
+                case LEFT:
+                    this.left = arg;
+                    if (arg == null)
+                        throw new Exception(COMNAME + ": -left: requires a token");
+                    parsed = 3;
+                    break;
+                case RIGHT:
+                    this.right = arg;
+                    if (arg == null)
+                        throw new Exception(COMNAME + ": -right: requires a token");
+                    parsed = 3;
+                    break;
+                // Any switch this function does not know triggers the operand check, so -left and
+                // -right must be given before the next command.
+                default:
+                    if (this.left == null || this.right == null)
+                        throw new Exception(COMNAME + ": requires both left and right operand");
+                        this.llist = ExtraNameParser.Parse(this.left);
+                    if (this.llist == null)
+                        throw new Exception(COMNAME + ": left is not valid token");
+                    this.rlist = ExtraNameParser.Parse(this.right);
+                    if (this.rlist == null)
+                        throw new Exception(COMNAME + ": right is not valid token");
+           
+            break;
+            }
+            return parsed;
+        }
+        
+        public override int Exec(mpw_store s, run_result rr){
+            // Numeric values are formatted with the configured number of decimals, e.g. decimals 2
+            // gives format "F2".
+            String d = "F" + mpw_function.decimals.ToString();
+            foreach( sbyte kind in MpwObject.REAL_KINDS ){
+                // The count is read again each pass and i only moves forward when the object is
+                // kept, because removal shifts the next object down to index i.
+                for( int i=0; i<s.mpw_object_get_kind_number(kind); ){
+                    
+                    MpwObject o=s.mpw_object_get_object(kind,i);
+                    bool isok=false;
+                    
+                    String xx=ExtraNameParser.Apply(o,llist,d);     
+                    String yy=ExtraNameParser.Apply(o, rlist,d);
+
+                    // Two empty operands count as a match; exactly one empty operand is a
+                    // mismatch.
+                    if (String.IsNullOrEmpty(xx) || String.IsNullOrEmpty(yy))
+                    {
+                        if (String.IsNullOrEmpty(xx) && String.IsNullOrEmpty(yy)){ isok = true; }
+                        if (!isok) 
+                        {
+                            if (!noninclusive) 
+                            {
+                                s.mpw_store_add_other(o);
+                            }
+                            s.mpw_store_remove(kind,i);
+                        }
+                        else
+                        {
+                            i++;
+                        }
+                        continue;
+                    }
+          
+
+                    bool exceptionthrown=false;
+                    double xvals=0;
+                    double yvals=0;
+                    // With -numbers, text that does not parse leaves isok false, so the object is
+                    // removed.
+                    if(asnumber){
+                        try{
+                            xvals=Double.Parse(xx);
+                            yvals=Double.Parse(yy);
+                        }catch(Exception ){
+                            exceptionthrown=true;
+                        }
+                    }
+                    // For "R" case is left as is and handled by RegexOptions.IgnoreCase, so the
+                    // pattern is not changed.
+                    if( soperator!="R" && ignorecase ){
+                        xx=xx.ToLower();
+                        yy=yy.ToLower();
+                    }
+                    if(!exceptionthrown){
+                        switch(soperator){
+                            case "=": 
+                                if(!asnumber){
+                                    isok=xx.Equals(yy);
+                                }else{
+                                    isok=xvals==yvals;
+                                }
+                                break;
+                            case "<": 
+                                if(!asnumber){
+                                    // String.Compare is culture-aware; it is tested here only
+                                    // against -1 and 1.
+                                    isok= String.Compare(xx,yy)==-1;
+                                }else{
+                                    isok=xvals<yvals;
+                                }
+                                break;
+                            case ">": 
+                                if(!asnumber){
+                                    isok= String.Compare(xx,yy)==1;
+                                }else{
+                                    isok=xvals>yvals;
+                                }
+                                break;
+                            case "<=": 
+                                int z= String.Compare(xx,yy);
+                                if(!asnumber){
+                                    if( z==-1 || z==0 ){
+                                        isok=true;
+                                    }
+                                }else{
+                                    isok=xvals<=yvals;
+                                }
+                                break;
+                            case ">=": 
+                                z= String.Compare(xx,yy);
+                                if(!asnumber){
+                                    if( z==1 || z==0 ){
+                                        isok=true;
+                                    }
+                                }else{
+                                    isok=xvals>=yvals;
+                                }
+                                break;
+                            case "R":
+                                try{
+                                    
+                                       RegexOptions reo;
+                                       if(ignorecase)
+                                           reo=RegexOptions.IgnoreCase;
+                                       else
+                                           reo=RegexOptions.None;
+                                    isok=Regex.IsMatch(xx,yy,reo);
+                                }catch(Exception){
+                                    exceptionthrown=true;
+                                }
+                                break;
+                        }
+                    }
+                    if(!isok){
+                        if (!noninclusive)
+                        {
+                            s.mpw_store_add_other(o);
+                        }
+                        s.mpw_store_remove(kind,i);
+                    }else{
+                        i++;
+                    }
+                }
+            }
+            return 0;
+        }
+        
+        private static bool IsValidRegex(string pattern)
+        {
+           if (string.IsNullOrEmpty(pattern)) return false;
+            
+           try 
+           {
+              Regex.Match("", pattern);
+           }
+           catch (ArgumentException) 
+           {
+              return false;
+           }
+           return true;
+        }
+    }
+}
