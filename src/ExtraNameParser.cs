@@ -175,7 +175,7 @@ namespace mp.wiz
                         if (lines[i].fstring.Equals("°") ||
                             lines[i].fstring.Equals("@"))
                         {/* special polygon attribute */
-                            if (o is Polynode && o.kind == MpwObject.KIND_POLYGON)
+                            if (o is Polynode && o.kind == MpwObject.POLYGON_INT)
                             {
                                 Polynode p = (Polynode)o;
                                 Vertex v;

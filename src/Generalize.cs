@@ -59,7 +59,7 @@ namespace mp.wiz
         /// Distance from P to segment V1-V2. When the foot point falls outside the segment, the
         /// nearer endpoint is used instead.
         /// </summary>
-        static double section_point_spheric_distance(Vertex V1, Vertex V2, Vertex P)
+        internal static double section_point_spheric_distance(Vertex V1, Vertex V2, Vertex P)
         {
             double ret;
             Vertex R;
@@ -298,7 +298,7 @@ namespace mp.wiz
                 int j;
 
                 j = 0;
-                if (!lazy || o.kind != MpwObject.KIND_POLYGON)
+                if (!lazy || o.kind != MpwObject.POLYGON_INT)
                 {
                     for (; Vl.num_vertices - j > 2; j++)
                     {
@@ -309,7 +309,7 @@ namespace mp.wiz
                                 && check_distances(Vl, j, k, m); k++)
                         {}
                         k--;
-                        if (o.kind == MpwObject.KIND_POLYGON)
+                        if (o.kind == MpwObject.POLYGON_INT)
                         {
                             // Polygons must keep at least three vertices, so the removal span is
                             // shortened until it would leave more than two.
@@ -323,7 +323,7 @@ namespace mp.wiz
                         }
 
                     }
-                    if (o.kind == MpwObject.KIND_POLYGON)
+                    if (o.kind == MpwObject.POLYGON_INT)
                     {
                         // The main pass never tests the first and last vertices of a closed ring
                         // as interior points, so they are tested here against their ring
@@ -352,7 +352,7 @@ namespace mp.wiz
                                 && check_distances(Vl, j, k, m); k++)
                             {}
                             k--;
-                            if (o.kind == MpwObject.KIND_POLYGON)
+                            if (o.kind == MpwObject.POLYGON_INT)
                             {
                                 for (; Vl.num_vertices - (k - j - 1) <= 2; k--)
                                 {}

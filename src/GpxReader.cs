@@ -155,7 +155,7 @@ namespace mp.wiz
                 // before it is added at </trk>.
                 currenttrack = new Polynode(100);
                 currenttrack.SetExtra("Type", "0x" + plinetype.ToString("x"));
-                currenttrack.kind = mpw_store.MPW_POLYLINE;
+                currenttrack.kind = MpwObject.POLYLINE_INT;
                 currenttrack.level = 0;
             }
             else if (element.Equals("wpt") && parent_element.Equals("gpx"))

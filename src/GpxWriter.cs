@@ -19,7 +19,7 @@ namespace mp.wiz
 
             // ele and time are only valid on waypoints here; tracks keep per-contour elevations
             // under "ele0", "ele1", ... instead.
-            if (o.kind == mpw_store.MPW_POI)
+            if (o.kind == MpwObject.POI_INT)
             {
                 if ((val = o.GetExtra("ele")) != null)
                     st.Write("<ele>" + XmlHelper.XmlSpecialChars(val) + "</ele>\n");
@@ -34,7 +34,7 @@ namespace mp.wiz
                 st.Write("<desc><![CDATA[" + XmlHelper.XmlSpecialChars(val) + "]]></desc>\n");
             if ((val = o.GetExtra("link")) != null)
                 st.Write("<link href=\"" + XmlHelper.XmlSpecialChars(val) + "\"/>\n");
-            if (o.kind == mpw_store.MPW_POI)
+            if (o.kind == MpwObject.POI_INT)
             {
                 if ((val = o.GetExtra("sym")) != null)
                     st.Write("<sym>" + XmlHelper.XmlSpecialChars(val) + "</sym>\n");
@@ -76,7 +76,7 @@ namespace mp.wiz
 
             // Kind 2 is the first track kind; without polygons the upper bound stays at 2, so only
             // that kind is visited.
-            for (sbyte kind = 2; kind <= (gpx_writepolygons ? mpw_store.MPW_POLYGON : 2); kind = MpwObject.NextKind(kind))
+            for (sbyte kind = 2; kind <= (gpx_writepolygons ? MpwObject.POLYGON_INT : 2); kind = MpwObject.NextKind(kind))
             {
                 for (j = 0; j < mpw_storeInMemory.mpw_object_get_kind_number(kind); j++)
                 {
@@ -113,7 +113,7 @@ namespace mp.wiz
                         }
                         // GPX has no closed ring, so a polygon repeats its first vertex to close
                         // the track segment.
-                        if (pp.kind == mpw_store.MPW_POLYGON)
+                        if (pp.kind == MpwObject.POLYGON_INT)
                         {
                             ithvertex = 0;
                             st.Write("<trkpt lat=\"" + vl[ithvertex].y.ToString(format) + "\" lon=\"" + vl[ithvertex].x.ToString(format) + "\"" + (elevs == null ? "/" : "") + ">\n");

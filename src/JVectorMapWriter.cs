@@ -26,7 +26,7 @@ namespace mp.wiz
             bounds = new Bounds(true);
             // The first pass takes only the bounds of the written objects, so the projection fits
             // exactly the paths being output.
-            foreach (sbyte kind in new sbyte[] { mpw_store.MPW_POLYLINE, mpw_store.MPW_POLYGON })
+            foreach (sbyte kind in new sbyte[] { MpwObject.POLYLINE_INT, MpwObject.POLYGON_INT })
             {
                 int n = mpw_storeInMemory.mpw_object_get_kind_number(kind);
                 if (n != 0)
@@ -48,7 +48,7 @@ namespace mp.wiz
 
                 stw.WriteLine("{\"paths\":{");
 
-                foreach (sbyte kind in new sbyte[] { mpw_store.MPW_POLYLINE, mpw_store.MPW_POLYGON })
+                foreach (sbyte kind in new sbyte[] { MpwObject.POLYLINE_INT, MpwObject.POLYGON_INT })
                 {
                     int n = mpw_storeInMemory.mpw_object_get_kind_number(kind);
                     if (n != 0)

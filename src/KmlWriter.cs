@@ -46,7 +46,7 @@ namespace mp.wiz
                 sw.Write(XmlHelper.XmlSpecialChars(folder));
                 sw.WriteLine("</name>");
             }
-            for (sbyte i = mpw_store.MPW_POI; i <= mpw_store.MPW_POLYGON; i = MpwObject.NextKind(i))
+            for (sbyte i = MpwObject.POI_INT; i <= MpwObject.POLYGON_INT; i = MpwObject.NextKind(i))
             {
                 for (int j = 0; j < mpw_storeInMemory.mpw_object_get_kind_number(i); j++)
                 {
@@ -73,7 +73,7 @@ namespace mp.wiz
                         writeOpenCloseFolder(currentfolder, dat_extra, sw, '/', minlodextra, maxlodextra, o, bounds);
                         currentfolder = dat_extra;
                     }
-                    if (o.kind == mpw_store.MPW_POI)
+                    if (o.kind == MpwObject.POI_INT)
                     {
                         poi = (Point)o;
                     }
@@ -126,13 +126,13 @@ namespace mp.wiz
                     }
                     switch (o.kind)
                     {
-                        case mpw_store.MPW_POI:
+                        case MpwObject.POI_INT:
                             sw.Write("<Point>");
                             sw.Write("<coordinates>"
                                 + ParseHelper.DoubleToString(poi.contour[0].vertex[0].x, decimals) + "," + ParseHelper.DoubleToString(poi.contour[0].vertex[0].y, decimals) + altitudestring + "</coordinates>");
                             sw.WriteLine("</Point>");
                             break;
-                        case mpw_store.MPW_POLYLINE:
+                        case MpwObject.POLYLINE_INT:
                             // Several contours need a MultiGeometry wrapper, since a Placemark
                             // holds one geometry.
                             if (pp.num_contours > 1)
@@ -156,7 +156,7 @@ namespace mp.wiz
                                 sw.WriteLine("</MultiGeometry>");
                             }
                             break;
-                        case mpw_store.MPW_POLYGON:
+                        case MpwObject.POLYGON_INT:
                             sw.Write("<Polygon>");
                             for (int k = 0; k < pp.num_contours; k++)
                             {

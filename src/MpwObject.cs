@@ -26,6 +26,7 @@ namespace mp.wiz
 		public const sbyte RASTER_INT = 8;
 		public const sbyte OTHER_INT = 16;
 		public const sbyte HEADER_INT = 32;
+		public const sbyte KIND_POLYNODE = POLYLINE_INT | POLYGON_INT;
 		public const string POI_STR = "POI";
 		public const string POLYLINE_STR = "POLYLINE";
 		public const string POLYGON_STR = "POLYGON";

@@ -523,7 +523,7 @@ namespace mp.wiz {
                 }
 
                 tr.kind = MpwObject.ParseRealKind(spl[0]);
-                if (tr.kind == MpwObject.KIND_INVALID)
+                if (tr.kind == MpwObject.ERROR_INT)
                     throw new Exception("OsmReader: invalid kind: '" + line + "'");
 
 
@@ -685,7 +685,7 @@ namespace mp.wiz {
 
                  bool done = false;
                  foreach (var rec in types) {
-                     if (rec.kind != MpwObject.KIND_POI) continue;
+                     if (rec.kind != MpwObject.POI_INT) continue;
                      if (IsMatch(n.tags, rec.tags, rec.tagvalue_regex)) {
                          
                          Point p = new Point();
@@ -740,11 +740,11 @@ namespace mp.wiz {
                  if (w.tags == null || w.tags.Count == 0) continue;
 
                  foreach (var rec in types) {
-                     if (rec.kind != MpwObject.KIND_POLYLINE) continue;
+                     if (rec.kind != MpwObject.POLYLINE_INT) continue;
                      if (IsMatch(w.tags, rec.tags, rec.tagvalue_regex)) {
                          
                          Polynode poly = new Polynode();
-                         poly.kind = MpwObject.KIND_POLYLINE;
+                         poly.kind = MpwObject.POLYLINE_INT;
                          poly.level = 0;
 
                          foreach (var pair2 in w.tags) {
@@ -786,7 +786,7 @@ namespace mp.wiz {
                  List<member> joined_outer = TryJoin(r.members);
 
                  Polynode poly = new Polynode(joined_outer.Count);
-                 poly.kind = MpwObject.KIND_POLYGON;
+                 poly.kind = MpwObject.POLYGON_INT;
                  poly.level = 0;
 		 if (createid) poly.ConcatExtra("id", "r:"+r.id.ToString(), ", ");
 
@@ -834,7 +834,7 @@ namespace mp.wiz {
                          // create a new poly with same geometry for 'inner's which are tagged per se
                          if (!role_outer && ways[m.iref].tags != null && ways[m.iref].tags.Count > 0) {
                              Polynode poly2 = new Polynode();
-                             poly2.kind = MpwObject.KIND_POLYGON;
+                             poly2.kind = MpwObject.POLYGON_INT;
                              poly2.level = 0;
 			     if (createid) poly2.ConcatExtra("id", "w:"+m.iref, ", ");
 
@@ -851,7 +851,7 @@ namespace mp.wiz {
                              }
 
                              foreach (var rec in types) {
-                                 if (rec.kind != MpwObject.KIND_POLYGON) continue;
+                                 if (rec.kind != MpwObject.POLYGON_INT) continue;
                                  if (IsMatch(ways[m.iref].tags, rec.tags, rec.tagvalue_regex)) {
                                              poly2.SetExtra(extraname, rec.extravalue);
                                              break;
@@ -893,7 +893,7 @@ namespace mp.wiz {
                  }
 
                  foreach (var rec in types) {
-                     if (rec.kind != MpwObject.KIND_POLYGON) continue;
+                     if (rec.kind != MpwObject.POLYGON_INT) continue;
                      // Only the first matching polygon rule sets the type; moreobjects has no
                      // effect on multipolygons.
                      if (IsMatch(way_tags, rec.tags, rec.tagvalue_regex)) {
@@ -925,7 +925,7 @@ namespace mp.wiz {
                  if (w.tags == null || w.tags.Count == 0) continue;
 
                  foreach (var rec in types) {
-                     if (rec.kind != MpwObject.KIND_POLYGON) continue;
+                     if (rec.kind != MpwObject.POLYGON_INT) continue;
                      // skip open ways
                      if (w.refs[0] != w.refs[w.refs.Count - 1]) continue;
 
@@ -933,7 +933,7 @@ namespace mp.wiz {
                          
                          Polynode poly = new Polynode();
                          poly.level = 0;
-                         poly.kind = MpwObject.KIND_POLYGON;
+                         poly.kind = MpwObject.POLYGON_INT;
 			 if (createid) poly.ConcatExtra("id", "w:"+pair.Key.ToString(), ", ");
 
                          foreach (var pair2 in w.tags) {
@@ -978,7 +978,7 @@ namespace mp.wiz {
                 poly.level = 0;
 		if (createid) poly.ConcatExtra("id", "w:"+pair.Key.ToString(), ", ");
 
-                poly.kind = w.refs[0] == w.refs[w.refs.Count - 1] ? MpwObject.KIND_POLYGON : MpwObject.KIND_POLYLINE;
+                poly.kind = w.refs[0] == w.refs[w.refs.Count - 1] ? MpwObject.POLYGON_INT : MpwObject.POLYLINE_INT;
                 if (w.tags != null && w.tags.Count > 0) {
                     foreach(var pair2 in w.tags) {
                         poly.SetExtra(pair2.Key, pair2.Value);
@@ -986,13 +986,13 @@ namespace mp.wiz {
                 }
 
                 VertexList vl = new VertexList(w.refs.Count);
-                if (poly.kind == MpwObject.KIND_POLYGON) {
+                if (poly.kind == MpwObject.POLYGON_INT) {
                     vl.hole = false;
                 }
 
                 vl.level = 0;
 
-                for (int i = 0; i < (poly.kind == MpwObject.KIND_POLYGON? w.refs.Count - 1 : w.refs.Count); i++) {
+                for (int i = 0; i < (poly.kind == MpwObject.POLYGON_INT? w.refs.Count - 1 : w.refs.Count); i++) {
                     vl.AddVertex(nodes[w.refs[i]].lon, nodes[w.refs[i]].lat);
                 }
 

@@ -412,10 +412,10 @@ namespace mp.wiz
 				firstcontour = -1;
 			for(int i=0; i < Pcontour.Count ; i++){
 				for(int j=0; j < Pcontour[i].num_vertices - 1 ; j++){
-					dist = Math.Min(dist, mpw_math.mpw_section_point_distance(Pcontour[i].vertex[j], Pcontour[i].vertex[j+1], v));
+					dist = Math.Min(dist, Generalize.section_point_spheric_distance(Pcontour[i].vertex[j], Pcontour[i].vertex[j+1], v));
 				}
 				if( Pkind == POLYGON_INT ) {
-					dist = Math.Min(dist, mpw_math.mpw_section_point_distance(Pcontour[i].vertex[0], Pcontour[i].vertex[Pcontour[i].num_vertices-1], v));
+					dist = Math.Min(dist, Generalize.section_point_spheric_distance(Pcontour[i].vertex[0], Pcontour[i].vertex[Pcontour[i].num_vertices-1], v));
 				}
 			}
 			if( Pkind == POLYGON_INT && firstcontour != -1 ) dist = -1*dist;

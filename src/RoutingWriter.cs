@@ -24,7 +24,7 @@ namespace mp.wiz {
         public static void mpw_write_routetable(MpwObject o, StreamWriter st, int decimals, string[] extranames, string[] s_extranames, string[] b_extranames, Boolean coos, string edgeid, string typename) {
 
             if (o == null) return;
-            if (o.kind != MpwObject.K_POLY_LINE) return;
+            if (o.kind != MpwObject.POLYLINE_INT) return;
 
             string fmt = "F"+decimals;
             string leng = "F2";

@@ -26,9 +26,9 @@ namespace mp.wiz {
         public static readonly Dictionary<sbyte,Int32> kindmap = new Dictionary<sbyte,Int32>();
         
         static Shape() {
-            kindmap.Add(MpwObject.K_POINT,Point);
-            kindmap.Add(MpwObject.K_POLY_LINE,PolyLine);
-            kindmap.Add(MpwObject.K_POLYGON,Polygon);
+            kindmap.Add(MpwObject.POI_INT,Point);
+            kindmap.Add(MpwObject.POLYLINE_INT,PolyLine);
+            kindmap.Add(MpwObject.POLYGON_INT,Polygon);
         }
 
         /// <summary>

@@ -154,7 +154,7 @@ namespace mp.wiz {
                     parts[parts.Length-1] = numPoints-part_start;
                     Polynode pn = new Polynode(numParts);
                     pn.level = 0;
-                    pn.kind = (type==Shape.PolyLine)?MpwObject.K_POLY_LINE:MpwObject.K_POLYGON;
+                    pn.kind = (type==Shape.PolyLine)?MpwObject.POLYLINE_INT:MpwObject.POLYGON_INT;
                     for( int i=0; i<numParts; ++i ) {
                         VertexList v = new VertexList(parts[i]);
                         v.level = 0;
@@ -251,13 +251,13 @@ namespace mp.wiz {
             MpwObject fake = new MpwObject();
             // With K_ANY the file name is used as given; otherwise the kind name is appended, e.g.
             // "roads" becomes "roads_" plus the kind name plus ".shp".
-            FileStream fsr = new FileStream(file+((kind==MpwObject.K_ANY)?"":"_"+MpwObject.kindname(kind))+".shp",FileMode.Open);
+            FileStream fsr = new FileStream(file+((kind==MpwObject.ALL_INT)?"":"_"+MpwObject.kindname(kind))+".shp",FileMode.Open);
             FileStream fdb = null;
             List<Shape.fieldtype> fields = null;
             // The attribute file is optional: if it is missing or its header is rejected, shapes
             // are read without attributes.
             try { 
-                fdb = new FileStream(file+((kind==MpwObject.K_ANY)?"":"_"+MpwObject.kindname(kind))+".dbf",FileMode.Open);          
+                fdb = new FileStream(file+((kind==MpwObject.ALL_INT)?"":"_"+MpwObject.kindname(kind))+".dbf",FileMode.Open);          
                 fields = ReadDbfHeader(fdb);                        
             } catch(Exception) {
                 if( fdb != null ) fdb.Close();
@@ -307,7 +307,7 @@ namespace mp.wiz {
                 foreach( Int32 kind in MpwObject.REAL_KINDS ) 
                     reader+=ReadKind(file, s, kind);
             else
-                reader=ReadKind(file, s, MpwObject.K_ANY);
+                reader=ReadKind(file, s, MpwObject.ALL_INT);
             return reader;
         }
 

@@ -125,7 +125,7 @@ namespace mp.wiz
             WriteIntegerLittle(file, type);
             switch (type)
             {
-                case Shape.SHP_POINT:
+                case Shape.Point:
                     {
                         Point p = (Point)o;
                         // The coordinates come from the first vertex of the first contour, not
@@ -135,8 +135,8 @@ namespace mp.wiz
 
                     }
                     break;
-                case Shape.SHP_POLYLINE:
-                case Shape.SHP_POLYGON:
+                case Shape.PolyLine:
+                case Shape.Polygon:
                     {
                         Polynode p = (Polynode)o;
                         Bounds b = p.bounds;
@@ -151,7 +151,7 @@ namespace mp.wiz
                             // Polygon rings get one extra closing point each, so the point count
                             // and part offsets must count it. For two rings of 4 vertices this
                             // gives 10 points with parts at 0 and 5.
-                            num_vertices += (type == Shape.SHP_POLYGON ? 1 : 0)
+                            num_vertices += (type == Shape.Polygon ? 1 : 0)
                                 + p.contour[j].num_vertices;
                         }
                         WriteIntegerLittle(file, num_vertices);
@@ -159,7 +159,7 @@ namespace mp.wiz
                         for (int j = 0; j < p.num_contours; ++j)
                         {
                             WriteIntegerLittle(file, partstart);
-                            partstart += p.contour[j].num_vertices + (type == Shape.SHP_POLYGON ? 1 : 0);
+                            partstart += p.contour[j].num_vertices + (type == Shape.Polygon ? 1 : 0);
                         }
                         for (int j = 0; j < p.num_contours; ++j)
                         {
@@ -168,7 +168,7 @@ namespace mp.wiz
                                 WriteDoubleLittle(file, p.contour[j].vertex[k].x);
                                 WriteDoubleLittle(file, p.contour[j].vertex[k].y);
                             }
-                            if (type == Shape.SHP_POLYGON)
+                            if (type == Shape.Polygon)
                             {
                                 WriteDoubleLittle(file, p.contour[j].vertex[0].x);
                                 WriteDoubleLittle(file, p.contour[j].vertex[0].y);

@@ -198,14 +198,14 @@ namespace mp.wiz
 			    // The kind name is the input and the argument is the pattern, so "POLY" selects
 			    // both polylines and polygons, and "." selects every kind.
 			    if(Regex.IsMatch("POI", arg))
-			        mff.kind |= MpwObject.KIND_POI;
+			        mff.kind |= MpwObject.POI_INT;
 			    if(Regex.IsMatch("POLYLINE", arg))
-			        mff.kind |= MpwObject.KIND_POLYLINE;
+			        mff.kind |= MpwObject.POLYLINE_INT;
 			    if(Regex.IsMatch("POLYGON", arg))
-			        mff.kind |= MpwObject.KIND_POLYGON;
+			        mff.kind |= MpwObject.POLYGON_INT;
                 
 			    if(Regex.IsMatch("HEADER", arg))
-			        mff.kind |= MpwObject.KIND_HEADER;
+			        mff.kind |= MpwObject.HEADER_INT;
 
 				mff.t = filter_t.kind;
 
@@ -449,7 +449,7 @@ namespace mp.wiz
 		{
 			double result = 0;
 
-			if(o.kind != MpwObject.KIND_POLYGON)
+			if(o.kind != MpwObject.POLYGON_INT)
 				return 0;
 
 			switch(area_type)
@@ -519,7 +519,7 @@ namespace mp.wiz
 		{
 			double result = 0;
 
-			if(o.kind != MpwObject.KIND_POLYLINE)
+			if(o.kind != MpwObject.POLYLINE_INT)
 				return 0;
 
 			// Holes have no meaning for lines, so both hole modes fall back to the first contour's
@@ -568,7 +568,7 @@ namespace mp.wiz
 		
 		private bool mpw_filter_header_match()
 		{
-			return (kind & MpwObject.KIND_HEADER) != 0;
+			return (kind & MpwObject.HEADER_INT) != 0;
 		}
 
         /// <summary>
@@ -589,7 +589,7 @@ namespace mp.wiz
             {
             	double values, set_bound;
             
-            	if(o.kind == MpwObject.KIND_POLYLINE && q_lines)
+            	if(o.kind == MpwObject.POLYLINE_INT && q_lines)
             	{
             		values = get_length(o) / 1000;
             		
@@ -599,7 +599,7 @@ namespace mp.wiz
             			result = false;
 			        return (result == true && negate == false) || (result == false && negate == true);
             	}
-            	else if(o.kind == MpwObject.KIND_POLYGON && q_lines == false)
+            	else if(o.kind == MpwObject.POLYGON_INT && q_lines == false)
             	{
             		values = get_area(o) / 1000000;
             
@@ -719,7 +719,7 @@ namespace mp.wiz
                     if (toremove_list[i].num_contours > 0)
                         i++; // advance to next node only if actual node had some contours to check
                     else
-                        s.mpw_store_remove(q_lines ? (sbyte)MpwObject.KIND_POLYLINE : (sbyte)MpwObject.KIND_POLYGON, i);
+                        s.mpw_store_remove(q_lines ? (sbyte)MpwObject.POLYLINE_INT : (sbyte)MpwObject.POLYGON_INT, i);
                 }
             }
 
@@ -856,7 +856,7 @@ namespace mp.wiz
 
 							s.mpw_store_remove(real_kind, i);
 
-							if (real_kind == MpwObject.KIND_POLYLINE)
+							if (real_kind == MpwObject.POLYLINE_INT)
 								polyline_changes = true;
 						}
 						else
@@ -885,7 +885,7 @@ namespace mp.wiz
 
 							s.mpw_store_remove(real_kind, i);
 
-							if (real_kind == MpwObject.KIND_POLYLINE)
+							if (real_kind == MpwObject.POLYLINE_INT)
 								polyline_changes = true;
 						}
 						else

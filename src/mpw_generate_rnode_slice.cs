@@ -243,9 +243,9 @@ namespace mp.wiz
             Dictionary<ulong, List<route_item>> match = new Dictionary<ulong, List<route_item>>();
             HashSet<Polynode> outers = new HashSet<Polynode>();
 
-            for (int i = 0; i < s.mpw_object_get_kind_number(MpwObject.KIND_POLYLINE); i++)
+            for (int i = 0; i < s.mpw_object_get_kind_number(MpwObject.POLYLINE_INT); i++)
             {
-                Polynode v = (Polynode)s.mpw_object_get_object(MpwObject.KIND_POLYLINE, i);
+                Polynode v = (Polynode)s.mpw_object_get_object(MpwObject.POLYLINE_INT, i);
 
                 // Edges are always taken from contour[0], so a polyline with several contours
                 // cannot be handled.
@@ -514,7 +514,7 @@ namespace mp.wiz
                 dbgs.mpw_store_add(rp2);
 
                 Polynode pl = new Polynode();
-                pl.kind = MpwObject.KIND_POLYLINE;
+                pl.kind = MpwObject.POLYLINE_INT;
                 pl.level = 0;
                 pl.SetExtra("object_id", xedgeid);
                 VertexList cnt = new VertexList(2);

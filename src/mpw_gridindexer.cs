@@ -121,9 +121,9 @@ namespace mp.wiz
             }
 
             Bounds b = new Bounds(true);
-            b.Extend(s.bounds(MpwObject.KIND_POINT));
-            b.Extend(s.bounds(MpwObject.KIND_POLYLINE));
-            b.Extend(s.bounds(MpwObject.KIND_POLYGON));
+            b.Extend(s.bounds(MpwObject.POI_INT));
+            b.Extend(s.bounds(MpwObject.POLYLINE_INT));
+            b.Extend(s.bounds(MpwObject.POLYGON_INT));
 
             // Cell numbers are relative to the origin and can be negative. Example: origin lon 10,
             // step 0.5, min x 11.2 gives floor(2.4) = 2. A maximum lying exactly on a grid line
@@ -188,7 +188,7 @@ namespace mp.wiz
                         else
                         {
                             Polynode r = new Polynode(1);
-                            r.kind = MpwObject.KIND_POLYGON;
+                            r.kind = MpwObject.POLYGON_INT;
 
                             // The corners go min, top-left, max, bottom-right, so the ring runs
                             // clockwise in lon/lat.

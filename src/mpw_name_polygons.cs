@@ -125,22 +125,22 @@ namespace mp.wiz
 				// Modes 1 and 2 both name polylines by polygons; they differ only in whether all
 				// vertices or any vertex must lie inside.
 				case 1:
-					smallkind = MpwObject.POLYLINE; bigkind = MpwObject.POLYGON;
+					smallkind = MpwObject.POLYLINE_INT; bigkind = MpwObject.POLYGON_INT;
 					arsize = s.num_polylines; atsize = s.num_polygons;
 					arname = "polylines"; atname = "polygons";
 					break;
 				case 2:
-					smallkind = MpwObject.POLYLINE; bigkind = MpwObject.POLYGON;
+					smallkind = MpwObject.POLYLINE_INT; bigkind = MpwObject.POLYGON_INT;
 					arsize = s.num_polylines; atsize = s.num_polygons;
 					arname = "polylines"; atname = "polygons";
 					break;
 				case 0:
-					smallkind = MpwObject.POLYGON; bigkind = MpwObject.POI;
+					smallkind = MpwObject.POLYGON_INT; bigkind = MpwObject.POI_INT;
 					arsize = s.num_polygons; atsize = s.num_pois;
 					arname = "polygons"; atname = "pois";
 					break;
 				case 3:
-					smallkind = MpwObject.POI; bigkind = MpwObject.POLYGON;
+					smallkind = MpwObject.POI_INT; bigkind = MpwObject.POLYGON_INT;
 					arsize = s.num_pois; atsize = s.num_polygons;
 					arname = "pois"; atname = "polygons";
 					break;

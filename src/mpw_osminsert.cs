@@ -117,9 +117,9 @@ namespace mp.wiz
 			if (!ParseHelper.test_long(s.Substring(2),out id)) return long.MinValue;
 
 			switch(o.kind) {
-				case MpwObject.POI: kind = 0; break;
-				case MpwObject.POLYLINE: kind = 1; break;
-				case MpwObject.POLYGON: kind = 2; break;
+				case MpwObject.POI_INT: kind = 0; break;
+				case MpwObject.POLYLINE_INT: kind = 1; break;
+				case MpwObject.POLYGON_INT: kind = 2; break;
 			}
 
 			// id*10 overflows without a check for ids above long.MaxValue/10.
@@ -161,11 +161,11 @@ namespace mp.wiz
 				MySqlDataReader dr = cmd.ExecuteReader();
 				while (dr.Read()) {
 					int pid = dr.GetInt32(0);
-					sbyte kid = MpwObject.POI;
+					sbyte kid = MpwObject.POI_INT;
 					switch (dr.GetByte(1)) {
-						case 1: kid = MpwObject.POI;break;
-						case 2: kid = MpwObject.POLYLINE;break;
-						case 3: kid = MpwObject.POLYGON;break;
+						case 1: kid = MpwObject.POI_INT;break;
+						case 2: kid = MpwObject.POLYLINE_INT;break;
+						case 3: kid = MpwObject.POLYGON_INT;break;
 					}
 					if (!extraids.ContainsKey(kid)) extraids.Add(kid,new Dictionary<string,int>());
 					extraids[kid].Add(dr.GetString(2),pid);
@@ -370,7 +370,7 @@ namespace mp.wiz
 			// Only objects just deleted are inserted again; skipped ones stay as they were.
 			foreach (MpwObject o in todelete) {
 				switch(o.kind) {
-					case MpwObject.POI:
+					case MpwObject.POI_INT:
 						int tmp1 = 0;long osmid = makeosmid(o,ref tmp1);
 						long type = 0; // MP type set to zero is acceptable
 						string typeval = o.GetExtra("Type");
@@ -404,8 +404,8 @@ namespace mp.wiz
 						insertExtras(objectid,o,conn);
 						insertedobj++;
 						break;
-					case MpwObject.POLYLINE:
-					case MpwObject.POLYGON:
+					case MpwObject.POLYLINE_INT:
+					case MpwObject.POLYGON_INT:
 						tmp1 = 0;osmid = makeosmid(o,ref tmp1);
 						type = 0; // MP type set to zero is acceptable
 						typeval = o.GetExtra("Type");
@@ -414,7 +414,7 @@ namespace mp.wiz
 						int minlon = (int)Math.Round(o.bounds.min.x*1000000);
 						int maxlat = (int)Math.Round(o.bounds.max.y*1000000);
 						int maxlon = (int)Math.Round(o.bounds.max.x*1000000);
-						int mpkindnum = (o.kind == MpwObject.POLYLINE) ? 2 : 3;
+						int mpkindnum = (o.kind == MpwObject.POLYLINE_INT) ? 2 : 3;
 						qs = new StringBuilder("insert into objects (kind_id,mp_type,min_pos_lat,min_pos_lon,max_pos_lat,max_pos_lon,mbr,country_id,turn,osmid) values (");
 						qs.Append(mpkindnum);qs.Append(',');
 						qs.Append(type);qs.Append(',');

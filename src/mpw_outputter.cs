@@ -55,7 +55,7 @@ namespace mp.wiz
         String osm_typemapfile = null;
         bool osm_writerole = false;
         bool osm_ignorecase = true;
-        ushort osm_multipolygon_tagging = OSMWriter.OSM_GEOTYPES_REPEAT_TO_MEMBERS;
+        ushort osm_multipolygon_tagging = OSMWriter.MultipolgonTagRelation;
         int osm_version = 5;
         String osm_tagmap_file = null;
         String osm_tagmap_exludetags = null;
@@ -365,7 +365,7 @@ namespace mp.wiz
                     // With "yes", the inner and outer bits are added to the current mask. With
                     // "no", the mask is left as it is; nothing is cleared.
                     if (arg.Equals("yes"))
-                        osm_multipolygon_tagging |= (ushort)(OSMWriter.OSM_GEOTYPES_INNER | OSMWriter.OSM_GEOTYPES_OUTER);
+                        osm_multipolygon_tagging |= (ushort)(OSMWriter.MultipolgonTagInner | OSMWriter.MultipolgonTagOuter);
                     ret = 3;
                     break;
 
@@ -383,11 +383,11 @@ namespace mp.wiz
                         ushort tv;
                         switch (tp[0])
                         {
-                            case 'I': tv = OSMWriter.OSM_GEOTYPES_INNER;
+                            case 'I': tv = OSMWriter.MultipolgonTagInner;
                                 break;
-                            case 'O': tv = OSMWriter.OSM_GEOTYPES_OUTER;
+                            case 'O': tv = OSMWriter.MultipolgonTagOuter;
                                 break;
-                            case 'R': tv = OSMWriter.OSM_GEOTYPES_REPEAT_TO_MEMBERS;
+                            case 'R': tv = OSMWriter.MultipolgonTagRelation;
                                 break;
                             default:
                                 throw (new Exception("outputter: -osm_multipolygon_tagging requires a parameter, eg. 'R+O+I-' ( default is R+O-I- )"));
@@ -667,7 +667,7 @@ namespace mp.wiz
                         RoutingWriter.mpw_write_routetable(s.polylines[i], sw, decimals, routeextras, speed_routeextras, bits_routeextras, coos, edgeid, write_type_too);
 
                     for (i = 0; i < s.num_others; i++)
-                        if (s.others[i].kind == MpwObject.KIND_POLYLINE)
+                        if (s.others[i].kind == MpwObject.POLYLINE_INT)
                             RoutingWriter.mpw_write_routetable(s.others[i], sw, decimals, routeextras, speed_routeextras, bits_routeextras, coos, edgeid, write_type_too);
 
                     RoutingWriter.mpw_write_routetable_restricts(sw, s.restricts);
@@ -712,7 +712,7 @@ namespace mp.wiz
                         Bounds b = new Bounds(true);
                         if (op)
                         {
-                            sbyte[] cc1 = { MpwObject.KIND_POI, MpwObject.KIND_POLYLINE, MpwObject.KIND_POLYGON };
+                            sbyte[] cc1 = { MpwObject.POI_INT, MpwObject.POLYLINE_INT, MpwObject.POLYGON_INT };
                             foreach (sbyte kd in cc1)
                             {
                                 for (i = 0; i < s.mpw_object_get_kind_number(kd); i++)
@@ -739,7 +739,7 @@ namespace mp.wiz
 
                     if (op)
                     {
-                        sbyte[] cc = { MpwObject.KIND_POI, MpwObject.KIND_POLYLINE, MpwObject.KIND_POLYGON };
+                        sbyte[] cc = { MpwObject.POI_INT, MpwObject.POLYLINE_INT, MpwObject.POLYGON_INT };
                         foreach (sbyte kd in cc)
                         {
                             for (i = 0; i < s.mpw_object_get_kind_number(kd); i++)

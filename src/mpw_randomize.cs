@@ -90,7 +90,7 @@ namespace mp.wiz
                             double ny = l.vertex[cv].y + ery;
                             // A POI's position is set through the Point itself, so its stored
                             // position follows the moved vertex.
-                            if (o.kind == MpwObject.KIND_POI)
+                            if (o.kind == MpwObject.POI_INT)
                                 ((Point)o).SetPosition(nx, ny);
                             else
                                 l.SetVertex(cv, nx, ny);

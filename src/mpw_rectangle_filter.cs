@@ -216,27 +216,27 @@ namespace mp.wiz
                     Point p = s.pois[i];
                     if (mpw_pip.is_in_polygon_x(p.position, pxs, pys) == 1)
                     {
-                        s.mpw_store_remove(MpwObject.KIND_POI, i);
+                        s.mpw_store_remove(MpwObject.POI_INT, i);
                         ns.mpw_store_add(p);
                     }
                     else
                         i++;
                 }
 
-                sbyte[] kds = { MpwObject.KIND_POLYLINE, MpwObject.KIND_POLYGON };
+                sbyte[] kds = { MpwObject.POLYLINE_INT, MpwObject.POLYGON_INT };
                 foreach (sbyte kd in kds)
                 {
-                    for (i = 0; i < ((kd == MpwObject.KIND_POLYLINE) ? s.num_polylines : s.num_polygons); )
+                    for (i = 0; i < ((kd == MpwObject.POLYLINE_INT) ? s.num_polylines : s.num_polygons); )
                     {
                         bool ok = false;
 
-                        Polynode p = (kd == MpwObject.KIND_POLYLINE) ? s.polylines[i] : s.polygons[i];
+                        Polynode p = (kd == MpwObject.POLYLINE_INT) ? s.polylines[i] : s.polygons[i];
 
                         if (!bound_check)
                         {
                             Polynode np, rp = p;
 
-                            if (kd == MpwObject.KIND_POLYLINE)
+                            if (kd == MpwObject.POLYLINE_INT)
                             {
                                 Polynode npl = new Polynode();
                                 // A polyline is kept when cutting any one of its contours by the
@@ -284,7 +284,7 @@ namespace mp.wiz
             }
 
             // handle inclusive and routing data removal
-            for (ki = MpwObject.KIND_POI; ki <= MpwObject.KIND_POLYGON; ki *= 2)
+            for (ki = MpwObject.POI_INT; ki <= MpwObject.POLYGON_INT; ki *= 2)
             {
                 while (s.mpw_object_get_kind_number(ki) > 0)
                 {
@@ -293,7 +293,7 @@ namespace mp.wiz
                         s.mpw_store_remove(ki, 0);
                         // Deleting polylines breaks routing links, so the result reports the
                         // routing and external data as destroyed.
-                        if (ki == MpwObject.KIND_POLYLINE)
+                        if (ki == MpwObject.POLYLINE_INT)
                             ret = true;
                     }
                     else

@@ -342,7 +342,7 @@ namespace mp.wiz
                     int num_slized=0;
                     sbyte i;
                     // Visits points, polylines and polygons by doubling the kind index.
-                    for (i=(sbyte)Pg.TLIND_POINTS;i<=(sbyte)Pg.TLIND_POLYGONS;i*=2)
+                    for (i=(sbyte)MpwObject.POI_INT;i<=(sbyte)MpwObject.POLYGON_INT;i*=2)
                     {
                         for (int j=0;j<ws.mpw_object_get_kind_number(i);j++)
                         {
@@ -375,7 +375,7 @@ namespace mp.wiz
                                     ws.mpw_object_set_object(i,j,null);
                                 }
                                 else
-                                    if (i!=(sbyte)Pg.TLIND_POINTS && !tb.Disjunct(luc.bounds)) // if current object intersects with the cutter, cut it (don't process wpt since that can't be cut that way)
+                                    if (i!=(sbyte)MpwObject.POI_INT && !tb.Disjunct(luc.bounds)) // if current object intersects with the cutter, cut it (don't process wpt since that can't be cut that way)
                                     {
                                         MpwObject obj=mpw_cut_object.cut_object(cutter,luc,false,arr_x,arr_y,false,false,minlength,mpw_function.decimals,use_mapedit_holes,false /* no cut info */ ,0,0,0,0,false,null);
                                         if (obj!=null)

@@ -101,13 +101,13 @@ namespace mp.wiz
         {
             switch (o.kind)
             {
-                case MpwObject.KIND_POINT:
+                case MpwObject.POI_INT:
                     Ppois.Add((Point)o);
                     break;
-                case MpwObject.KIND_LINE:
+                case MpwObject.POLYLINE_INT:
                     Ppolylines.Add((Polynode)o);
                     break;
-                case MpwObject.KIND_POLYGON:
+                case MpwObject.POLYGON_INT:
                     Ppolygons.Add((Polynode)o);
                     break;
                 default:
@@ -129,7 +129,7 @@ namespace mp.wiz
             MpwObject ret = null;
             switch (kind)
             {
-                case MpwObject.KIND_POINT:
+                case MpwObject.POI_INT:
                     if (Ppois.Count <= i)
                     {
                         return null;
@@ -137,7 +137,7 @@ namespace mp.wiz
                     ret = Ppois[i];
                     Ppois.RemoveAt(i);
                     break;
-                case MpwObject.KIND_LINE:
+                case MpwObject.POLYLINE_INT:
                     if (Ppolylines.Count <= i)
                     {
                         return null;
@@ -145,7 +145,7 @@ namespace mp.wiz
                     ret = Ppolylines[i];
                     Ppolylines.RemoveAt(i);
                     break;
-                case MpwObject.KIND_POLYGON:
+                case MpwObject.POLYGON_INT:
                     if (Ppolygons.Count <= i)
                     {
                         return null;
@@ -204,15 +204,15 @@ namespace mp.wiz
 
         public void mpw_store_free_kind(int k)
         {
-            if (k == MpwObject.KIND_POINT)
+            if (k == MpwObject.POI_INT)
             {
                 Ppois.Clear();
             }
-            else if (k == MpwObject.KIND_LINE)
+            else if (k == MpwObject.POLYLINE_INT)
             {
                 Ppolylines.Clear();
             }
-            else if (k == MpwObject.KIND_POLYGON)
+            else if (k == MpwObject.POLYGON_INT)
             {
                 Ppolygons.Clear();
             }
@@ -426,16 +426,16 @@ namespace mp.wiz
 
             switch (kind)
             {
-                case MpwObject.KIND_POINT:
+                case MpwObject.POI_INT:
                     n = pois.Count;
                     break;
-                case MpwObject.KIND_LINE:
+                case MpwObject.POLYLINE_INT:
                     n = polylines.Count;
                     break;
-                case MpwObject.KIND_POLYGON:
+                case MpwObject.POLYGON_INT:
                     n = polygons.Count;
                     break;
-                case MpwObject.KIND_OTHER:
+                case MpwObject.OTHER_INT:
                     n = others.Count;
                     break;
                 case MpwObject.KIND_POLYNODE:
@@ -452,16 +452,16 @@ namespace mp.wiz
 
             switch (kind)
             {
-                case MpwObject.KIND_POINT:
+                case MpwObject.POI_INT:
                     ret = pois[index];
                     break;
-                case MpwObject.KIND_LINE:
+                case MpwObject.POLYLINE_INT:
                     ret = polylines[index];
                     break;
-                case MpwObject.KIND_POLYGON:
+                case MpwObject.POLYGON_INT:
                     ret = polygons[index];
                     break;
-                case MpwObject.KIND_OTHER:
+                case MpwObject.OTHER_INT:
                     ret = others[index];
                     break;
                 case MpwObject.KIND_POLYNODE:
@@ -478,13 +478,13 @@ namespace mp.wiz
 
             switch (kind)
             {
-                case MpwObject.KIND_POINT:
+                case MpwObject.POI_INT:
                     pois[index] = (Point)o;
                     break;
-                case MpwObject.KIND_LINE:
+                case MpwObject.POLYLINE_INT:
                     polylines[index] = (Polynode)o;
                     break;
-                case MpwObject.KIND_POLYGON:
+                case MpwObject.POLYGON_INT:
                     polygons[index] = (Polynode)o;
                     break;
                 case MpwObject.KIND_POLYNODE:
@@ -500,16 +500,16 @@ namespace mp.wiz
 
             switch (kind)
             {
-                case MpwObject.KIND_POINT:
+                case MpwObject.POI_INT:
                     ret = pois[index];
                     break;
-                case MpwObject.KIND_LINE:
+                case MpwObject.POLYLINE_INT:
                     ret = polylines[index];
                     break;
-                case MpwObject.KIND_POLYGON:
+                case MpwObject.POLYGON_INT:
                     ret = polygons[index];
                     break;
-                case MpwObject.KIND_OTHER:
+                case MpwObject.OTHER_INT:
                     ret = others[index];
                     break;
                 case MpwObject.KIND_POLYNODE:

@@ -72,15 +72,15 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
             }
             else if( "POI".Equals( skind ) )
             {
-                return MpwObject.K_POI;
+                return MpwObject.POI_INT;
             }
             else if( "POLYLINE".Equals( skind ) )
             {
-                return MpwObject.K_POLYLINE;
+                return MpwObject.POLYLINE_INT;
             }
             else if( "POLYGON".Equals( skind ) )
             {
-                return MpwObject.K_POLYGON;
+                return MpwObject.POLYGON_INT;
             }
             else
             {
@@ -203,7 +203,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                     tagmap tmap;
                     tmap.key = v.key;
                     tmap.val = v.value;
-                    if( o.kind == MpwObject.K_POI )
+                    if( o.kind == MpwObject.POI_INT )
                         poi_typemapallow.Add( tmap ); // mark the type as allowed
                     else
                         way_typemapallow.Add( tmap );
@@ -371,9 +371,9 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                 Bounds bounds = new Bounds( true );
                 if( operation )
                 {
-                    bounds.Extend( store.bounds( MpwObject.K_POI ) );
-                    bounds.Extend( store.bounds( MpwObject.K_POLYLINE ) );
-                    bounds.Extend( store.bounds( MpwObject.K_POLYGON ) );
+                    bounds.Extend( store.bounds( MpwObject.POI_INT ) );
+                    bounds.Extend( store.bounds( MpwObject.POLYLINE_INT ) );
+                    bounds.Extend( store.bounds( MpwObject.POLYGON_INT ) );
                 }
                 else
                 {
@@ -384,9 +384,9 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
             // write points
             if( operation )
             {
-            for( int i = 0; i < store.mpw_object_get_kind_number( MpwObject.K_POI ); i++ )
+            for( int i = 0; i < store.mpw_object_get_kind_number( MpwObject.POI_INT ); i++ )
             {
-                Point p = (Point) store.mpw_object_get_object( MpwObject.K_POI, i );
+                Point p = (Point) store.mpw_object_get_object( MpwObject.POI_INT, i );
                 write_poi( p, pointctr-- );
             }
             }
@@ -394,7 +394,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
             {
                 foreach( MpwObject o in store.others )
                 {
-                    if( o.kind == MpwObject.K_POI )
+                    if( o.kind == MpwObject.POI_INT )
                     {
                         write_poi( (Point) o, pointctr-- );
                     }
@@ -403,7 +403,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
             // write the polylines and polygons
             // compute the total number of points
             int total = 0;
-            for( sbyte k = MpwObject.K_POLYLINE; k <= MpwObject.K_POLYGON; k *= 2 ) 
+            for( sbyte k = MpwObject.POLYLINE_INT; k <= MpwObject.POLYGON_INT; k *= 2 ) 
             {
                 if( operation )
                 {
@@ -422,7 +422,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                 for( int i = store.others.Count, elem = 0; i-- > 0; elem++ )
                 {
                     MpwObject o = store.others[elem];
-                    if( o.kind != MpwObject.K_POI )
+                    if( o.kind != MpwObject.POI_INT )
                     {
                         for( int j = 0; j < o.num_contours; j++ )
                             total += o.contour[j].num_vertices;
@@ -441,7 +441,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
             node[] ns = new node[total];
             int count = 0;
             int insertion_id = -1;
-            for( sbyte k = MpwObject.K_POLYLINE; k <= MpwObject.K_POLYGON; k *= 2 )
+            for( sbyte k = MpwObject.POLYLINE_INT; k <= MpwObject.POLYGON_INT; k *= 2 )
             {
                 if( operation )
                 {
@@ -469,7 +469,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
             for( int i = 0; i < store.num_others; i++ )
             {
                 MpwObject o = store.others[i];
-                if( o.kind != MpwObject.K_POI )
+                if( o.kind != MpwObject.POI_INT )
                 {
                     for( int j = 0; j < o.num_contours; j++ )
                     {
@@ -530,7 +530,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
             write_way( wayctr );
             // The first way is opened before the loop because the loop only opens new ways when
             // objid or contour changes.
-            if( ns[0].o.kind == MpwObject.K_POLYGON )
+            if( ns[0].o.kind == MpwObject.POLYGON_INT )
             {
                 wayid_hole wh;
                 wh.wayid = wayctr;
@@ -550,10 +550,10 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                     // A polygon with a single contour, and every polyline, is closed as a plain
                     // way; only polygons that collected more than one contour become a
                     // multipolygon relation.
-                    if( ways.Count == 1 || curp.o.kind == MpwObject.K_POLYLINE ) {
+                    if( ways.Count == 1 || curp.o.kind == MpwObject.POLYLINE_INT ) {
                         // multid holds the node id of the contour's first vertex, so writing it
                         // again closes the ring, as OSM requires for areas.
-                        if( curp.o.kind == MpwObject.K_POLYGON )
+                        if( curp.o.kind == MpwObject.POLYGON_INT )
                             write_nd( multid );
                         write_type_param( curp.o );
                         write_params( curp.o );
@@ -587,12 +587,12 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                     }
                     // The way set is emptied only after a polygon so the next polygon's relation
                     // lists only its own contours.
-                    if( curp.o.kind == MpwObject.K_POLYGON )
+                    if( curp.o.kind == MpwObject.POLYGON_INT )
                         ways.Clear();
                     if( p.objid == 0 )
                         break;
                     write_way( wayctr );
-                    if( p.o.kind == MpwObject.K_POLYGON )
+                    if( p.o.kind == MpwObject.POLYGON_INT )
                     {
                         wayid_hole wh;
                         wh.wayid = wayctr;
@@ -604,11 +604,11 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                 }
                 else if( curp.element != p.element )
                 {
-                    if( curp.o.kind == MpwObject.K_POLYLINE ) {
+                    if( curp.o.kind == MpwObject.POLYLINE_INT ) {
                         write_type_param( curp.o );
                         write_params( curp.o );
                     }
-                    if( curp.o.kind == MpwObject.K_POLYGON )
+                    if( curp.o.kind == MpwObject.POLYGON_INT )
                     {
                         write_nd( multid );
                         bool hole = curp.o.contour[curp.element].hole;
@@ -621,7 +621,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                     }
                     write_way_end();
                     write_way( wayctr );
-                    if( p.o.kind == MpwObject.K_POLYGON )
+                    if( p.o.kind == MpwObject.POLYGON_INT )
                     {
                         wayid_hole wh;
                         wh.wayid = wayctr;
@@ -649,7 +649,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                 {
                     foreach( MpwObject o in store.others ) // also the "POLYLINIA" and "POLYGONY" (the unknown types)
                     {
-                        if( o.kind == MpwObject.K_POI || o.kind == MpwObject.K_POLYLINE || o.kind == MpwObject.K_POLYGON )
+                        if( o.kind == MpwObject.POI_INT || o.kind == MpwObject.POLYLINE_INT || o.kind == MpwObject.POLYGON_INT )
                         {
                         foreach( KeyValuePair< string, string > kv in o )
                         {
@@ -662,7 +662,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                             tmap.val = kv.Value;
                             if( allowedkeys == null || Regex.IsMatch( kv.Key, allowedkeys ) )
                             {
-                                if( o.kind == MpwObject.K_POI )
+                                if( o.kind == MpwObject.POI_INT )
                                     tocheck_poi.Add( tmap );
                                 else
                                     tocheck_poly.Add( tmap );
@@ -671,7 +671,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                                 { // it's a zoom-appear key
                                     if( (zooma = o.GetExtra( tagmap_zoomvalue )) != null )
                                     { // and the object contained the zoom-appear value
-                                        Dictionary< tagmap, string > dict = ( o.kind == MpwObject.K_POI ) ? zoomappear_poi : zoomappear_poly;
+                                        Dictionary< tagmap, string > dict = ( o.kind == MpwObject.POI_INT ) ? zoomappear_poi : zoomappear_poly;
                                         // Only the first zoom-appear value seen for a key and
                                         // value pair is kept; later objects with another value do
                                         // not replace it.
@@ -700,7 +700,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                                 tmap.val = kv.Value;
                                 if( allowedkeys == null || Regex.IsMatch( kv.Key, allowedkeys ) )
                                 {
-                                    if( o.kind == MpwObject.K_POI )
+                                    if( o.kind == MpwObject.POI_INT )
                                         tocheck_poi.Add( tmap );
                                     else
                                         tocheck_poly.Add( tmap );
@@ -709,7 +709,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                                     {
                                         if( (zooma = o.GetExtra( tagmap_zoomvalue )) != null )
                                         {
-                                            Dictionary< tagmap, string > dict = ( o.kind == MpwObject.K_POI ) ? zoomappear_poi : zoomappear_poly;
+                                            Dictionary< tagmap, string > dict = ( o.kind == MpwObject.POI_INT ) ? zoomappear_poi : zoomappear_poly;
                                             if( !dict.ContainsKey( tmap ) ) // ... a POI can contain polyline/polygon types and vice-versa
                                                 dict.Add( tmap, zooma );
                                         }

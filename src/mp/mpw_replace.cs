@@ -230,7 +230,7 @@ namespace mp
               // of that name, and give "y,x" in the configured decimals.
               if ((a.lines[i].fstring.Equals("°") || a.lines[i].fstring.Equals("@")) && o is Point) {
                 param = ((Point)o).position.y.ToString(sdecimals) + "," + ((Point)o).position.x.ToString(sdecimals);
-              } else if ((a.lines[i].fstring.Equals("°") || a.lines[i].fstring.Equals("@")) && o is Polynode && o.kind == MpwSpecConstants.POLYGON) {
+              } else if ((a.lines[i].fstring.Equals("°") || a.lines[i].fstring.Equals("@")) && o is Polynode && o.kind == MpwObject.POLYGON_INT) {
                 Vertex v;
                 if (a.lines[i].fstring.Equals("°")) {
                   // For polygons "°" gives the centroid and "@" the center; for points both give

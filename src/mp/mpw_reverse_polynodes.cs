@@ -64,14 +64,14 @@ namespace mp
       public override int Exec(mpw_store s, run_result rr)
       {
         mpw_msgs.msg("reverse polynodes: reversing polynodes... ");
-        sbyte kind = MpwSpecConstants.POLYLINE;
+        sbyte kind = MpwObject.POLYLINE_INT;
         int cnt = s.mpw_object_get_kind_number(kind);
         for (int i = 0; i < cnt; i++) {
           // The casts assume that every object of these two kinds is a Polynode.
           Polynode pn = (Polynode)s.mpw_object_get_object(kind, i);
           reverse (pn);
         }
-        kind = MpwSpecConstants.POLYGON;
+        kind = MpwObject.POLYGON_INT;
         cnt = s.mpw_object_get_kind_number(kind);
         for (int i = 0; i < cnt; i++) {
           Polynode pn = (Polynode)s.mpw_object_get_object(kind, i);
