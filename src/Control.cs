@@ -125,7 +125,7 @@ namespace mp.wiz
 			itself = this;
 
 			//new mpw_cut_object(true);
-			//new mpw_generalize_object(true);
+			new mpw_generalize_object(true);
 			//new mpw_filter_object(true);
 			//new mpw_join_object(true);
 			//new mpw_rectangle_filter(true);
@@ -134,7 +134,7 @@ namespace mp.wiz
 			//new mpw_convertto_polygon(true);
 			//new mpw_convertto_polyline(true);
 			//new mpw_set_level(true);
-			//new mpw_merge(true);
+			new mpw_merge(true);
 			//new mpw_wipe_extra(true);
 			//new mpw_duplicate(true);
 			//new mpw_str_concat(true);
@@ -143,13 +143,13 @@ namespace mp.wiz
 			//new mpw_mark_unconnected(true);
 			//new mpw_mark_orphans(true);
 			new mpw_boundary_mark(true);
-			//new mpw_name_polygons(true);
+			new mpw_name_polygons(true);
 			//new mpw_replace(true);
 			//new mpw_outputter(true);
 			//new mpw_filter_extra(true);
 			//new mpw_str_replace(true);
 			//new mpw_mark_pl_with_poi(true);
-			//new mpw_randomize(true);
+			new mpw_randomize(true);
 			//new mpw_unsplit(true);
 			//new mpw_closenode(true);
 			//new mpw_virtual_cut(true);
@@ -157,7 +157,7 @@ namespace mp.wiz
 			//new mpw_charcoding(true);
 			//new mpw_slice(true);
 			new mpw_add_bound_extra(true);
-			//new mpw_set_by_coinciding(true);
+			new mpw_set_by_coinciding(true);
 			//new mpw_load(true);
 
 			//new mpw_unite_polygon(true);
@@ -166,7 +166,7 @@ namespace mp.wiz
 			//new mpw_reencode(true);
 			//new mpw_transform(true);
 			//new mpw_sort(true);
-			//new mpw_gridindexer(true);
+			new mpw_gridindexer(true);
 			//new mpw_statistics(true);
 			//new mpw_regex_replace(true);
 			new mpw_calculate(true);
@@ -177,9 +177,9 @@ namespace mp.wiz
 			//new mpw_osminsert(true);
 
 			//new mpw_generate_rnode_slice(true);
-			//new mpw_set_winding(true);
+			new mpw_set_winding(true);
 			//new mpw_split_self_touch(true);
-			//new mpw_reverse_polynodes(true);
+			new mpw_reverse_polynodes(true);
 			//new mpw_create_id(true);
 			//new mpw_split2files(true);
 		}

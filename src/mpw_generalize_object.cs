@@ -473,10 +473,7 @@ namespace mp.wiz
             list = null;
 
             mpw_msgs.msg("done\n");
-            rr = new run_result
-            {
-                routing_destroyed = true
-            };
+            rr.routing_destroyed = true;
             return 0;
         }
     }

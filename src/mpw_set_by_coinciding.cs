@@ -406,7 +406,7 @@ namespace mp.wiz
                         {
                             HashSet<Polynode> hd;
                             if (!hs.TryGetValue(f,out hd))
-                                hs.Add(f,sources);
+                                hs.Add(f,new HashSet<Polynode>(sources));
                             else
                                 hd.UnionWith(sources);
                         }
