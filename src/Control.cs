@@ -174,7 +174,7 @@ namespace mp.wiz
 			//new mpw_findclose(true);
 			//new mpw_detect_holes_dumb(true);
 			//new mpw_create_header(true);
-			//new mpw_osminsert(true);
+			new mpw_osminsert(true);
 
 			//new mpw_generate_rnode_slice(true);
 			//new mpw_set_winding(true);
