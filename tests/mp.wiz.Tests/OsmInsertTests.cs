@@ -72,7 +72,7 @@ namespace mp.wiz.Tests
                 + "[POI]\nType=0x2f06\nLabel=No id\nData0=(47.5,19.5)\n[END]\n";
             using (var m = new MpWiz())
             {
-                m.Run(map, "-osminsert", ConnStr(), "-idextra", "osm", "-turn", "3", "-country", "201", "-maxextrasize", "4");
+                m.Run(map, "-v", "-osminsert", ConnStr(), "-idextra", "osm", "-turn", "3", "-country", "201", "-maxextrasize", "4");
                 Assert.True(m.Code == 0, m.Err);
                 Assert.Contains("number of objects inserted: 3", m.Err);
             }
@@ -109,7 +109,7 @@ namespace mp.wiz.Tests
                 string oldid = Sql("select object_id from objects where country_id=202 and osmid=15");
 
                 m.Run(Header + Line("w:1", "new", "(1,1),(1,5)") + Line("w:2", "new", "(2,1),(2,5)") + Line("w:3", "new", "(3,1),(3,5)"),
-                    "-osminsert", ConnStr(), "-turn", "2", "-country", "202");
+                    "-v", "-osminsert", ConnStr(), "-turn", "2", "-country", "202");
                 Assert.True(m.Code == 0, m.Err);
                 Assert.Contains("number of ignorable osm entities: 2", m.Err);
                 // the replaced object leaves no props or nodes behind
@@ -126,7 +126,7 @@ namespace mp.wiz.Tests
             // port 1 on this machine has no server: a connection attempt would fail with exit 1
             using (var m = new MpWiz())
             {
-                m.Run(Header, "-osminsert", "server=127.0.0.1;port=1;uid=x;pwd=x;database=x");
+                m.Run(Header, "-v", "-osminsert", "server=127.0.0.1;port=1;uid=x;pwd=x;database=x");
                 Assert.True(m.Code == 2, m.Err);
                 Assert.Contains("nothing to insert", m.Err);
             }
