@@ -124,13 +124,13 @@ namespace mp.wiz
 			// Set first so registered functions can reach the instance while being constructed.
 			itself = this;
 
-			//new mpw_cut_object(true);
+			new mpw_cut_object(true);
 			//new mpw_generalize_object(true);
 			//new mpw_filter_object(true);
 			//new mpw_join_object(true);
-			//new mpw_rectangle_filter(true);
+			new mpw_rectangle_filter(true);
 			//new mpw_generate_rnode(true);
-			//new mpw_split_object(true);
+			new mpw_split_object(true);
 			//new mpw_convertto_polygon(true);
 			//new mpw_convertto_polyline(true);
 			//new mpw_set_level(true);
@@ -155,7 +155,7 @@ namespace mp.wiz
 			//new mpw_virtual_cut(true);
 			//new SetOptions(true);
 			//new mpw_charcoding(true);
-			//new mpw_slice(true);
+			new mpw_slice(true);
 			new mpw_add_bound_extra(true);
 			//new mpw_set_by_coinciding(true);
 			//new mpw_load(true);
@@ -178,7 +178,7 @@ namespace mp.wiz
 
 			//new mpw_generate_rnode_slice(true);
 			//new mpw_set_winding(true);
-			//new mpw_split_self_touch(true);
+			new mpw_split_self_touch(true);
 			//new mpw_reverse_polynodes(true);
 			//new mpw_create_id(true);
 			//new mpw_split2files(true);
