@@ -127,15 +127,15 @@ namespace mp.wiz
 			//new mpw_cut_object(true);
 			new mpw_generalize_object(true);
 			//new mpw_filter_object(true);
-			//new mpw_join_object(true);
+			new mpw_join_object(true);
 			//new mpw_rectangle_filter(true);
 			//new mpw_generate_rnode(true);
 			//new mpw_split_object(true);
-			//new mpw_convertto_polygon(true);
-			//new mpw_convertto_polyline(true);
+			new mpw_convertto_polygon(true);
+			new mpw_convertto_polyline(true);
 			//new mpw_set_level(true);
 			new mpw_merge(true);
-			//new mpw_wipe_extra(true);
+			new mpw_wipe_extra(true);
 			//new mpw_duplicate(true);
 			//new mpw_str_concat(true);
 			//new mpw_mark_intersecting(true);
@@ -150,7 +150,7 @@ namespace mp.wiz
 			//new mpw_str_replace(true);
 			//new mpw_mark_pl_with_poi(true);
 			new mpw_randomize(true);
-			//new mpw_unsplit(true);
+			new mpw_unsplit(true);
 			//new mpw_closenode(true);
 			//new mpw_virtual_cut(true);
 			//new SetOptions(true);

@@ -1,0 +1,126 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace mp.wiz.Tests
+{
+	/// <summary>
+	/// The commands of issues 11 and 12, run as users run them.
+	/// </summary>
+	public class CommandTests
+	{
+		const string HDR = "[IMG ID]\nID=1\n[END-IMG ID]\n";
+
+		static string Line(string extras, string data, string level = "0")
+		{
+			return "[POLYLINE]\n" + extras + "Data" + level + "=" + data + "\n[END]\n";
+		}
+
+		static string Polygon(string extras, params string[] data)
+		{
+			return "[POLYGON]\n" + extras + string.Concat(data.Select(d => "Data0=" + d + "\n")) + "[END]\n";
+		}
+
+		static int Count(string text, string what)
+		{
+			return Regex.Matches(text, Regex.Escape(what)).Count;
+		}
+
+		// ---- issue 11 ----
+
+		[Fact]
+		public void Join_JoinsTwoEndsAndLeavesThreeWayPoint()
+		{
+			const string ow = "Type=0x1\nRouteParam=3,2,1,0\n";
+			string map = HDR
+				+ Line(ow, "(1,1),(1,2)") + Line(ow, "(1,2),(1,3)")
+				+ Line("Type=0x2\n", "(5,5),(6,6)") + Line("Type=0x2\n", "(6,6),(7,7)") + Line("Type=0x2\n", "(6,6),(5,7)");
+			using (var m = new MpWiz())
+			{
+				string o = m.Run(map, "-join");
+				Assert.Equal(0, m.Code);
+				Assert.Contains("Data0=(1.000000,1.000000),(1.000000,2.000000),(1.000000,3.000000)\n", o.Replace("\r", ""));
+				Assert.Equal(4, Count(o, "[POLYLINE]"));
+			}
+		}
+
+		[Theory]
+		[InlineData("Type=0x1\nRouteParam=3,2,1,0\n", "Type=0x1\nRouteParam=3,2,1,0\n", null, 2)]
+		[InlineData("Type=0x1\nDirIndicator=1\n", "Type=0x1\nDirIndicator=1\n", "-w", 2)]
+		[InlineData("Type=0x1\nLabel=A\n", "Type=0x1\nLabel=B\n", null, 2)]
+		[InlineData("Type=0x1\nRouteParam=3,2,0,0\n", "Type=0x1\nRouteParam=3,2,0,0\n", null, 1)]
+		public void Join_ReversesOnlyTwoWayLinesOfEqualExtras(string a, string b, string sw, int lines)
+		{
+			// Both lines start at (1,2): joining needs one of them reversed.
+			string map = HDR + Line(a, "(1,2),(1,1)") + Line(b, "(1,2),(1,3)");
+			using (var m = new MpWiz())
+			{
+				string o = sw == null ? m.Run(map, "-j") : m.Run(map, "-j", sw);
+				Assert.Equal(0, m.Code);
+				Assert.Equal(lines, Count(o, "[POLYLINE]"));
+				if (lines == 1)
+					Assert.Contains("Data0=(1.000000,1.000000),(1.000000,2.000000),(1.000000,3.000000)", o);
+			}
+		}
+
+		[Fact]
+		public void ConvertToPolygon_DropsClosingVertexAndShortContours()
+		{
+			string map = HDR + Line("Type=0x1\n", "(1,1),(1,2),(2,2),(1,1)") + Line("Type=0x2\n", "(3,3),(4,4)");
+			using (var m = new MpWiz())
+			{
+				string o = m.Run(map, "-convertto_polygon");
+				Assert.Equal(0, m.Code);
+				Assert.Equal(0, Count(o, "[POLYLINE]"));
+				Assert.Equal(1, Count(o, "[POLYGON]"));
+				Assert.Contains("Data0=(1.000000,1.000000),(1.000000,2.000000),(2.000000,2.000000)\n", o.Replace("\r", ""));
+			}
+		}
+
+		[Fact]
+		public void ConvertToPolyline_AfterConvertToPolygonGivesTheLineBack()
+		{
+			const string data = "(1.000000,1.000000),(1.000000,2.000000),(2.000000,2.000000),(1.000000,1.000000)";
+			using (var m = new MpWiz())
+			{
+				string o = m.Run(HDR + Line("Type=0x1\n", data), "-convertto_polygon", "-convertto_polyline");
+				Assert.Equal(0, m.Code);
+				Assert.Equal(0, Count(o, "[POLYGON]"));
+				Assert.Contains("[POLYLINE]\nType=0x1\nData0=" + data + "\n[END]", o.Replace("\r", ""));
+			}
+		}
+
+		[Fact]
+		public void WipeExtra_RemovesTheNamedExtrasOnly()
+		{
+			string map = HDR + "[POI]\nType=0x2c00\nLabel=Inn\nCity=Pecs\nData0=(1,1)\n[END]\n"
+				+ Line("Type=0x1\nLabel=Road\n", "(1,1),(1,2)");
+			using (var m = new MpWiz())
+			{
+				string o = m.Run(map, "-wipe_extra", "Label,City");
+				Assert.Equal(0, m.Code);
+				Assert.DoesNotContain("Label=", o);
+				Assert.DoesNotContain("City=", o);
+				Assert.Equal(2, Count(o, "Type="));
+			}
+		}
+
+		[Fact]
+		public void Unsplit_GathersObjectsOfSameKindLevelAndExtras()
+		{
+			// The objects already share kind, level and extras, as -split leaves them.
+			string map = HDR + Line("Type=0x1\nLabel=A\n", "(1,1),(1,2)") + Line("Type=0x1\nLabel=B\n", "(2,1),(2,2)")
+				+ Line("Type=0x1\nLabel=A\n", "(3,1),(3,2)") + Line("Type=0x1\nLabel=A\n", "(4,1),(4,2)", "1")
+				+ Polygon("Type=0x4\n", "(0,0),(0,5),(5,5)") + Polygon("Type=0x4\n", "(1,1),(1,2),(2,2)");
+			using (var m = new MpWiz())
+			{
+				string o = m.Run(map, "-unsplit").Replace("\r", "");
+				Assert.Equal(0, m.Code);
+				Assert.Equal(3, Count(o, "[POLYLINE]"));
+				Assert.Contains("Label=A\nData0=(1.000000,1.000000),(1.000000,2.000000)\nData0=(3.000000,1.000000),(3.000000,2.000000)\n[END]", o);
+				Assert.Equal(1, Count(o, "[POLYGON]"));
+				Assert.Equal(2, Count(o.Substring(o.IndexOf("[POLYGON]")), "Data0="));
+			}
+		}
+	}
+}
