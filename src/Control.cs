@@ -152,19 +152,19 @@ namespace mp.wiz
 			new mpw_randomize(true);
 			new mpw_unsplit(true);
 			//new mpw_closenode(true);
-			//new mpw_virtual_cut(true);
-			//new SetOptions(true);
+			new mpw_virtual_cut(true);
+			new SetOptions(true);
 			//new mpw_charcoding(true);
 			//new mpw_slice(true);
 			new mpw_add_bound_extra(true);
 			new mpw_set_by_coinciding(true);
 			//new mpw_load(true);
 
-			//new mpw_unite_polygon(true);
+			new mpw_unite_polygon(true);
 			//new mpw_setbit(true);
 
 			//new mpw_reencode(true);
-			//new mpw_transform(true);
+			new mpw_transform(true);
 			//new mpw_sort(true);
 			new mpw_gridindexer(true);
 			//new mpw_statistics(true);
@@ -172,7 +172,7 @@ namespace mp.wiz
 			new mpw_calculate(true);
 			//new mpw_distinct(true);
 			//new mpw_findclose(true);
-			//new mpw_detect_holes_dumb(true);
+			new mpw_detect_holes_dumb(true);
 			//new mpw_create_header(true);
 			//new mpw_osminsert(true);
 

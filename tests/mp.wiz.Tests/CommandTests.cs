@@ -122,5 +122,98 @@ namespace mp.wiz.Tests
 				Assert.Equal(2, Count(o.Substring(o.IndexOf("[POLYGON]")), "Data0="));
 			}
 		}
+
+		// ---- issue 12 ----
+
+		const string CUTTERS = HDR + "[POLYGON]\nType=0x4\nLabel=A\nData0=(5,5),(5,6),(6,6)\n[END]\n"
+			+ "[POLYGON]\nType=0x4\nLabel=B\nData0=(0,0),(0,2),(2,2),(2,0)\n[END]\n";
+
+		[Fact]
+		public void VirtualCut_InsertsBoundaryCrossingsOfTheNamedPolygon()
+		{
+			string map = HDR + Line("Type=0x1\n", "(1,-1),(1,3)") + Polygon("Type=0x4\n", "(1,1),(1,3),(3,3),(3,1)");
+			using (var m = new MpWiz())
+			{
+				m.Write("cut.mp", CUTTERS);
+				string o = m.Run(map, "-virtual_cut", m.File("cut.mp"), "-C", "Label=B");
+				Assert.Equal(0, m.Code);
+				Assert.Contains("Data0=(1.000000,-1.000000),(1.000000,0.000000),(1.000000,2.000000),(1.000000,3.000000)", o);
+				// the closing edge (3,1)-(1,1) is crossed too
+				Assert.Contains("Data0=(1.000000,1.000000),(1.000000,2.000000),(1.000000,3.000000),(3.000000,3.000000),(3.000000,1.000000),(2.000000,1.000000)", o);
+			}
+		}
+
+		[Fact]
+		public void SetOptions_ChangesTheCharsetFromItsPlaceOn()
+		{
+			// Read as windows-1250 (the default), then written as UTF-8 after -set_options.
+			string map = HDR + "[POI]\nType=0x2c00\nLabel=Caf\u00e9\nData0=(1,1)\n[END]\n";
+			using (var m = new MpWiz())
+			{
+				string o = m.Run(map, "-set_options", "-gc_memlimit", "100", "-gc_oplimit", "2", "-input_charset", "utf-8");
+				Assert.Equal(0, m.Code);
+				Assert.Contains("Label=Caf\u0102\u00a9", o);
+				Assert.Contains("Label=Caf\u00e9", m.Run(map, "-set_options", "-gc_oplimit", "2"));
+			}
+		}
+
+		[Fact]
+		public void UnitePolygon_MergesOverlappingContours()
+		{
+			string map = HDR + Polygon("Type=0x4\n", "(0,0),(0,2),(2,2),(2,0)", "(1,1),(1,3),(3,3),(3,1)");
+			using (var m = new MpWiz())
+			{
+				string o = m.Run(map, "-unite_polygon");
+				Assert.Equal(0, m.Code);
+				string data = o.Replace("\r", "").Split('\n').Single(l => l.StartsWith("Data0="));
+				Assert.Equal(8, Count(data, "("));
+				foreach (string v in new[] { "(0.000000,0.000000)", "(1.000000,2.000000)", "(1.000000,3.000000)", "(3.000000,3.000000)", "(2.000000,1.000000)" })
+					Assert.Contains(v, data);
+			}
+		}
+
+		[Fact]
+		public void Transform_MovesAndScalesEveryVertex()
+		{
+			string map = HDR + "[POI]\nType=0x2c00\nData0=(47,19)\n[END]\n" + Line("Type=0x1\n", "(1,2),(3,4)");
+			using (var m = new MpWiz())
+			{
+				string o = m.Run(map, "-transform", "1,-2,2,0.5");
+				Assert.Equal(0, m.Code);
+				Assert.Contains("Data0=(95.000000,7.500000)", o);
+				Assert.Contains("Data0=(3.000000,-1.000000),(7.000000,0.000000)", o);
+			}
+		}
+
+		[Fact]
+		public void DetectHolesDumb_MarksTheInnerContourAsHoleForSetWinding()
+		{
+			// Both rings wind the same way; only the outer one is turned once the inner is a hole.
+			string map = HDR + Polygon("Type=0x4\n", "(0,0),(0,4),(4,4),(4,0)", "(1,1),(1,2),(2,2),(2,1)");
+			using (var m = new MpWiz())
+			{
+				string o = m.Run(map, "-detect_holes_dumb", "-set_winding");
+				Assert.Equal(0, m.Code);
+				Assert.Contains("Data0=(4.000000,0.000000),(4.000000,4.000000),(0.000000,4.000000),(0.000000,0.000000)", o);
+				Assert.Contains("Data0=(1.000000,1.000000),(1.000000,2.000000),(2.000000,2.000000),(2.000000,1.000000)", o);
+			}
+		}
+
+		[Theory]
+		[InlineData("wipe extra:", "-wipe_extra")]
+		[InlineData("virtual cut: no polygon", "-virtual_cut", "cut.mp", "-C", "Label=Z")]
+		[InlineData("set options:", "-set_options", "-gc_oplimit", "0")]
+		[InlineData("transform:", "-transform", "1,2,3")]
+		[InlineData("detect holes dumb:", "-detect_holes_dumb", "-R", "1")]
+		public void WrongArgumentIsAnError(string message, params string[] args)
+		{
+			using (var m = new MpWiz())
+			{
+				m.Write("cut.mp", CUTTERS);
+				m.Run(HDR + Line("Type=0x1\n", "(1,1),(1,2)"), args);
+				Assert.Equal(1, m.Code);
+				Assert.Contains(message, m.Err);
+			}
+		}
 	}
 }
