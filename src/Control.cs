@@ -129,7 +129,7 @@ namespace mp.wiz
 			//new mpw_filter_object(true);
 			//new mpw_join_object(true);
 			//new mpw_rectangle_filter(true);
-			//new mpw_generate_rnode(true);
+			new mpw_generate_rnode(true);
 			//new mpw_split_object(true);
 			//new mpw_convertto_polygon(true);
 			//new mpw_convertto_polyline(true);
@@ -138,20 +138,20 @@ namespace mp.wiz
 			//new mpw_wipe_extra(true);
 			//new mpw_duplicate(true);
 			//new mpw_str_concat(true);
-			//new mpw_mark_intersecting(true);
-			//new mpw_mark_multiple_nodes(true);
-			//new mpw_mark_unconnected(true);
-			//new mpw_mark_orphans(true);
+			new mpw_mark_intersecting(true);
+			new mpw_mark_multiple_nodes(true);
+			new mpw_mark_unconnected(true);
+			new mpw_mark_orphans(true);
 			new mpw_boundary_mark(true);
 			//new mpw_name_polygons(true);
 			//new mpw_replace(true);
 			//new mpw_outputter(true);
 			//new mpw_filter_extra(true);
 			//new mpw_str_replace(true);
-			//new mpw_mark_pl_with_poi(true);
+			new mpw_mark_pl_with_poi(true);
 			//new mpw_randomize(true);
 			//new mpw_unsplit(true);
-			//new mpw_closenode(true);
+			new mpw_closenode(true);
 			//new mpw_virtual_cut(true);
 			//new SetOptions(true);
 			//new mpw_charcoding(true);
@@ -176,7 +176,7 @@ namespace mp.wiz
 			//new mpw_create_header(true);
 			//new mpw_osminsert(true);
 
-			//new mpw_generate_rnode_slice(true);
+			new mpw_generate_rnode_slice(true);
 			//new mpw_set_winding(true);
 			//new mpw_split_self_touch(true);
 			//new mpw_reverse_polynodes(true);

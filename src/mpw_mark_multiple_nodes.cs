@@ -69,8 +69,8 @@ namespace mp.wiz
 						// run of three or more equal nodes from adding extra markers.
 						if (v.vertex [j].x == v.vertex [j + 1].x &&
 						    v.vertex [j].y == v.vertex [j + 1].y &&
-						    v.vertex [j].x != xt &&
-						    v.vertex [j].y != yt) {
+						    !(v.vertex [j].x == xt &&
+						      v.vertex [j].y == yt)) {
 							xt = v.vertex [j].x;
 							yt = v.vertex [j].y;
 							s.pois.Add (new Point (xt, yt, poitype, l));
