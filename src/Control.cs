@@ -126,7 +126,7 @@ namespace mp.wiz
 
 			//new mpw_cut_object(true);
 			//new mpw_generalize_object(true);
-			//new mpw_filter_object(true);
+			new mpw_filter_object(true);
 			//new mpw_join_object(true);
 			//new mpw_rectangle_filter(true);
 			//new mpw_generate_rnode(true);
@@ -165,12 +165,13 @@ namespace mp.wiz
 
 			//new mpw_reencode(true);
 			//new mpw_transform(true);
-			//new mpw_sort(true);
+			new mpw_sort(true);
 			//new mpw_gridindexer(true);
-			//new mpw_statistics(true);
+			new mpw_statistics(true);
 			//new mpw_regex_replace(true);
 			new mpw_calculate(true);
-			//new mpw_distinct(true);
+			new mpw_filter_compare(true);
+			new mpw_distinct(true);
 			//new mpw_findclose(true);
 			//new mpw_detect_holes_dumb(true);
 			//new mpw_create_header(true);
@@ -181,7 +182,7 @@ namespace mp.wiz
 			//new mpw_split_self_touch(true);
 			//new mpw_reverse_polynodes(true);
 			//new mpw_create_id(true);
-			//new mpw_split2files(true);
+			new mpw_split2files(true);
 		}
 
 		List<mpw_function> operations = new List<mpw_function>();
