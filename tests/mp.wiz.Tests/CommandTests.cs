@@ -120,6 +120,12 @@ namespace mp.wiz.Tests
 				Assert.Contains("Label=A\nData0=(1.000000,1.000000),(1.000000,2.000000)\nData0=(3.000000,1.000000),(3.000000,2.000000)\n[END]", o);
 				Assert.Equal(1, Count(o, "[POLYGON]"));
 				Assert.Equal(2, Count(o.Substring(o.IndexOf("[POLYGON]")), "Data0="));
+
+				// what -split separated comes back as the one object
+				string two = HDR + "[POLYLINE]\nType=0x1\nData0=(1,1),(1,2)\nData0=(3,1),(3,2)\n[END]\n";
+				string back = m.Run(two, "-split", "-unsplit").Replace("\r", "");
+				Assert.Equal(1, Count(back, "[POLYLINE]"));
+				Assert.Contains("Data0=(1.000000,1.000000),(1.000000,2.000000)\nData0=(3.000000,1.000000),(3.000000,2.000000)\n[END]", back);
 			}
 		}
 
