@@ -145,7 +145,7 @@ namespace mp.wiz
 			new mpw_boundary_mark(true);
 			//new mpw_name_polygons(true);
 			//new mpw_replace(true);
-			//new mpw_outputter(true);
+			new mpw_outputter(true);
 			//new mpw_filter_extra(true);
 			//new mpw_str_replace(true);
 			//new mpw_mark_pl_with_poi(true);

@@ -39,7 +39,7 @@ namespace mp.wiz
                 if ((val = o.GetExtra("sym")) != null)
                     st.Write("<sym>" + XmlHelper.XmlSpecialChars(val) + "</sym>\n");
             }
-            if ((val = o.GetExtra("type")) != null)
+            if ((val = o.GetExtra("gpx_type")) != null)
                 st.Write("<type>" + XmlHelper.XmlSpecialChars(val) + "</type>\n");
 
         }
