@@ -25,6 +25,8 @@ namespace mp.wiz.Tests
 "Data0=(47.020000,19.020000),(47.020000,19.050000),(47.050000,19.050000),(47.050000,19.020000)\n[END]\n" +
 "[Restrict]\nNod=200\nTraffPoints=100,200,300\nTraffRoads=7,8\n[END-Restrict]\n";
 
+        const string Big = "[POLYGON]\nType=0x4b\nData0=(46,18),(46,20),(48,20),(48,18)\n[END]\n";
+
         static void Run(MpWiz m, params string[] args)
         {
             m.Run(Map, new[] { "-nooutput" }.Concat(args).ToArray());
@@ -65,16 +67,22 @@ namespace mp.wiz.Tests
             }
         }
 
+        // -rectangle_filter -i moves what lies outside into the store set
         [Theory]
-        [InlineData(0, "-R")]
-        [InlineData(2, "-R", "-O")]
-        [InlineData(0, "-O", "-R")]
-        public void StoreSetSwitchesChooseTheSets(int pois, params string[] sw)
+        [InlineData("Shop,Side,Park", "-R")]
+        [InlineData("Bank & Co,Main street,Shop,Side,Park", "-R", "-O")]
+        [InlineData("Shop,Side,Park", "-O", "-R")]
+        [InlineData("Bank & Co,Main street,Shop,Side,Park", "-p", "Label", "-R", "-O")]
+        [InlineData("47,19,47.52,19.1", "-p", "<mapbounds>", "-R")]
+        public void StoreSetSwitchesChooseTheSets(string expected, params string[] sw)
         {
             using (var m = new MpWiz())
             {
-                Run(m, new[] { "-0", "p.mp" }.Concat(sw).ToArray());
-                Assert.Equal(pois, m.Read("p.mp").Split('\n').Count(l => l == "[POI]"));
+                Run(m, new[] { "-4", "47.49,18.99,47.505,19.005", "-i", "-0", "p.mp" }.Concat(sw).ToArray());
+                string p = m.Read("p.mp");
+                if (p.Contains("[END]"))
+                    p = string.Join(",", p.Split('\n').Where(l => l.StartsWith("Label=")).Select(l => l.Substring(6)));
+                Assert.Equal(expected, p);
             }
         }
 
@@ -284,6 +292,13 @@ namespace mp.wiz.Tests
                 Assert.Contains("<osm-tag key=\"amenity\" value=\"bank\"/>", tags);
                 Assert.Contains("<osm-tag key=\"Label\" value=\"Park\"/>", tags);
                 Assert.DoesNotContain("key=\"Type\"", tags);
+
+                // the cut by a polygon around all marks the park's inner ring as a hole
+                m.Write("big.mp", Big);
+                Run(m, "-c", "big.mp", "-0", "h.osm", "-osm", "-osm_writerole", "yes", "-osm_multipolygon_tagging", "I+R-");
+                o = Xml(m, "h.osm").Root;
+                Assert.Equal(new[] { "outer", "inner" }, o.Element("relation").Elements("member").Select(e => e.Attribute("role").Value));
+                Assert.Equal(new[] { 0, 2 }, o.Elements("way").Skip(2).Select(w => w.Elements("tag").Count()));
             }
         }
 
@@ -336,15 +351,16 @@ namespace mp.wiz.Tests
         {
             using (var m = new MpWiz())
             {
-                Run(m, "-0", "k.kml", "-kml", "-kml_name", "Label");
+                m.Write("big.mp", Big);
+                Run(m, "-c", "big.mp", "-0", "k.kml", "-kml", "-kml_name", "Label");
                 XNamespace n = "http://www.opengis.net/kml/2.2";
                 var pm = Xml(m, "k.kml").Root.Element(n + "Document").Elements(n + "Placemark").ToList();
                 Assert.Equal(5, pm.Count);
                 Assert.Equal("Bank & Co", (string)pm[0].Element(n + "name"));
                 Assert.Equal("19.000000,47.500000", pm[0].Descendants(n + "coordinates").Single().Value);
                 Assert.Equal("19.000000,47.500000 19.010000,47.500000 19.010000,47.510000", pm[2].Descendants(n + "coordinates").Single().Value.Trim());
-                Assert.Equal(2, pm[4].Descendants(n + "LinearRing").Count());
-                Assert.Equal("19.020000,47.020000 19.050000,47.020000 19.050000,47.050000 19.020000,47.050000", pm[4].Descendants(n + "coordinates").Last().Value.Trim());
+                Assert.Single(pm[4].Descendants(n + "outerBoundaryIs"));
+                Assert.Equal("19.020000,47.020000 19.020000,47.050000 19.050000,47.050000 19.050000,47.020000", pm[4].Element(n + "Polygon").Element(n + "innerBoundaryIs").Value.Trim());
             }
         }
 
