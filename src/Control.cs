@@ -158,7 +158,7 @@ namespace mp.wiz
 			//new mpw_slice(true);
 			new mpw_add_bound_extra(true);
 			new mpw_set_by_coinciding(true);
-			//new mpw_load(true);
+			new mpw_load(true);
 
 			//new mpw_unite_polygon(true);
 			//new mpw_setbit(true);
@@ -171,7 +171,7 @@ namespace mp.wiz
 			//new mpw_regex_replace(true);
 			new mpw_calculate(true);
 			//new mpw_distinct(true);
-			//new mpw_findclose(true);
+			new mpw_findclose(true);
 			//new mpw_detect_holes_dumb(true);
 			//new mpw_create_header(true);
 			//new mpw_osminsert(true);

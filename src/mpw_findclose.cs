@@ -92,7 +92,7 @@ namespace mp.wiz
                 // prints twice.
                 bool found = false;
 				foreach(Point p in pt_list)
-					if(p.Distance(pos, true) <= dist)
+					if(p.Distance(pos, true) <= dist * 1000)
 					{
 						Console.WriteLine(i);
 						found = true;
@@ -101,7 +101,7 @@ namespace mp.wiz
 
 				if(!found)
 					foreach(Polynode n in p_list)
-						if(n.Distance(pos, true) <= dist)
+						if(n.Distance(pos, true) <= dist * 1000)
 						{
 							Console.WriteLine(i);
 							break;
