@@ -177,6 +177,8 @@ namespace mp.wiz
 			}
 			part.st_external = at_start && contour.st_external;
 			part.nd_external = at_end && contour.nd_external;
+			// a list copied without its vertices has no bounds yet
+			part.CalculateBounds();
 			result.AddContour(part);
 		}
 	}
