@@ -133,54 +133,55 @@ namespace mp.wiz
 			//new mpw_split_object(true);
 			//new mpw_convertto_polygon(true);
 			//new mpw_convertto_polyline(true);
-			//new mpw_set_level(true);
+			new mpw_set_level(true);
 			//new mpw_merge(true);
 			//new mpw_wipe_extra(true);
-			//new mpw_duplicate(true);
-			//new mpw_str_concat(true);
+			new mpw_duplicate(true);
+			new mpw_str_concat(true);
 			//new mpw_mark_intersecting(true);
 			//new mpw_mark_multiple_nodes(true);
 			//new mpw_mark_unconnected(true);
 			//new mpw_mark_orphans(true);
 			new mpw_boundary_mark(true);
 			//new mpw_name_polygons(true);
-			//new mpw_replace(true);
+			new mpw_replace(true);
 			//new mpw_outputter(true);
-			//new mpw_filter_extra(true);
-			//new mpw_str_replace(true);
+			new mpw_filter_extra(true);
+			new mpw_str_replace(true);
 			//new mpw_mark_pl_with_poi(true);
 			//new mpw_randomize(true);
 			//new mpw_unsplit(true);
 			//new mpw_closenode(true);
 			//new mpw_virtual_cut(true);
 			//new SetOptions(true);
-			//new mpw_charcoding(true);
+			new mpw_charcoding(true);
 			//new mpw_slice(true);
 			new mpw_add_bound_extra(true);
 			//new mpw_set_by_coinciding(true);
 			//new mpw_load(true);
 
 			//new mpw_unite_polygon(true);
-			//new mpw_setbit(true);
+			new mpw_setbit(true);
+			new mpw_round(true);
 
-			//new mpw_reencode(true);
+			new mpw_reencode(true);
 			//new mpw_transform(true);
 			//new mpw_sort(true);
 			//new mpw_gridindexer(true);
 			//new mpw_statistics(true);
-			//new mpw_regex_replace(true);
+			new mpw_regex_replace(true);
 			new mpw_calculate(true);
 			//new mpw_distinct(true);
 			//new mpw_findclose(true);
 			//new mpw_detect_holes_dumb(true);
-			//new mpw_create_header(true);
+			new mpw_create_header(true);
 			//new mpw_osminsert(true);
 
 			//new mpw_generate_rnode_slice(true);
 			//new mpw_set_winding(true);
 			//new mpw_split_self_touch(true);
 			//new mpw_reverse_polynodes(true);
-			//new mpw_create_id(true);
+			new mpw_create_id(true);
 			//new mpw_split2files(true);
 		}
 
@@ -345,6 +346,10 @@ namespace mp.wiz
 						i++;
 					}
 				}
+			}
+			if ((in_ot != null) && (level == 0))
+			{
+				in_ot.Parse("neverexistedswitch", null);
 			}
 
 			if (level != 0)

@@ -5,13 +5,13 @@ namespace mp
   namespace wiz
   {
     /// <summary>
-    /// This operation only prints its messages; coordinates are not changed here.
+    /// Rounds the coordinates of every point, polyline and polygon to the program's decimals.
     /// </summary>
     class mpw_round : mpw_function
     {
       const string COMCHAR = "";
       const string COMSTRING = "-round_coos";
-      const string COMNAME = "split at self touching nodes";
+      const string COMNAME = "round coordinates";
 
       /// <summary>
       /// COnstructor with possibility to set add status
@@ -58,7 +58,13 @@ namespace mp
 
       public override int Exec(mpw_store s, run_result rr)
       {
-        mpw_msgs.msg("split at self touching nodes: rounding coordinates...");
+        mpw_msgs.msg(COMNAME + ": rounding coordinates...");
+        for (int i = 0; i < s.num_pois; i++)
+          s.pois[i].SetPosition(mpw_math.MROUND(s.pois[i].position.x, decimals), mpw_math.MROUND(s.pois[i].position.y, decimals));
+        for (int i = 0; i < s.num_polylines; i++)
+          s.polylines[i].RoundNodes(decimals);
+        for (int i = 0; i < s.num_polygons; i++)
+          s.polygons[i].RoundNodes(decimals);
         mpw_msgs.msg(" done\n");
         return 0;
       }
