@@ -160,6 +160,11 @@ namespace mp.wiz.Tests
 				Assert.Equal(0, m.Code);
 				Assert.Contains("Label=Caf\u0102\u00a9", o);
 				Assert.Contains("Label=Caf\u00e9", m.Run(map, "-set_options", "-gc_oplimit", "2"));
+
+				// a later -load reads in the new charset
+				m.Write("u.mp", "[POI]\nLabel=Caf\u00e9\nData0=(2,2)\n[END]\n");
+				o = m.Run(null, "-h", "-set_options", "-input_charset", "utf-8", "-load", m.File("u.mp"), "-e", "L=<Label=3,1>");
+				Assert.Contains("L=\u00e9\n", o);
 			}
 		}
 
