@@ -347,6 +347,28 @@ namespace mp.wiz
 
             mpw_store_split_by_levels(Ppolygons, stores);
             Ppolygons.Clear();
+
+            // routing data goes with the level it belongs to, and comes back with the join
+            List<mpw_restrict> kept = new List<mpw_restrict>();
+            foreach (mpw_restrict r in restricts)
+            {
+                mpw_store ls;
+                if (stores.TryGetValue((sbyte)r.level, out ls))
+                {
+                    ls.restricts.Add(r);
+                }
+                else
+                {
+                    kept.Add(r);
+                }
+            }
+            restricts = kept;
+            foreach (mpw_store ls in stores.Values)
+            {
+                ls.routing_exists = routing_exists;
+                ls.externalinfo_exists = externalinfo_exists;
+                ls.dontdropskey_exists = dontdropskey_exists;
+            }
         }
 
         void mpw_store_join_store<T>(FastRemoveList<T> list, FastRemoveList<T> other) where T:MpwObject
@@ -368,6 +390,11 @@ namespace mp.wiz
             mpw_store_join_store<Polynode>(Ppolylines, other.Ppolylines);
             mpw_store_join_store<Polynode>(Ppolygons, other.Ppolygons);
             mpw_store_join_store<MpwObject>(Pothers, other.Pothers);
+
+            restricts.AddRange(other.restricts);
+            routing_exists |= other.routing_exists;
+            externalinfo_exists |= other.externalinfo_exists;
+            dontdropskey_exists |= other.dontdropskey_exists;
         }
 
         public void mpw_store_remove_objects()
