@@ -26,12 +26,10 @@ namespace mp.wiz
                 if ((val = o.GetExtra("time")) != null)
                     st.Write("<time>" + XmlHelper.XmlSpecialChars(val) + "</time>\n");
             }
-            // The value is escaped and also wrapped in CDATA, so readers see entity text such as
-            // &amp; literally rather than decoded.
             if ((val = o.GetExtra("name")) != null)
-                st.Write("<name><![CDATA[" + XmlHelper.XmlSpecialChars(val) + "]]></name>\n");
+                st.Write("<name><![CDATA[" + val + "]]></name>\n");
             if ((val = o.GetExtra("desc")) != null)
-                st.Write("<desc><![CDATA[" + XmlHelper.XmlSpecialChars(val) + "]]></desc>\n");
+                st.Write("<desc><![CDATA[" + val + "]]></desc>\n");
             if ((val = o.GetExtra("link")) != null)
                 st.Write("<link href=\"" + XmlHelper.XmlSpecialChars(val) + "\"/>\n");
             if (o.kind == MpwObject.POI_INT)

@@ -77,9 +77,9 @@ namespace mp.wiz
 							for (int j = i; j < s.num_polylines; j++) {
 								for (int n = 0; n < s.polylines[j].num_contours; n++) {
 									for (int o = 1; o < s.polylines[j].contour[n].num_vertices; o++) {
-										// Skips comparing a segment with itself, which would
-										// report its whole length as a crossing.
-										if (i != j || k != n || m != o) {
+										// Within one line only the later segments are taken, so each
+										// pair is tested once and a segment never with itself.
+										if (i != j || n > k || (n == k && o > m)) {
 											{
 												xi1 = s.polylines[i].contour[k].vertex[m - 1].x;
 												yi1 = s.polylines[i].contour[k].vertex[m - 1].y;
@@ -102,13 +102,11 @@ namespace mp.wiz
 													                   cp, decimals, ref row);
 													if (num > 0) {
 														for (z = 0; z < num; z++) {
-															// A crossing is kept only when its x and y both
-															// differ from both ends of segment i, so points at
-															// shared nodes of touching lines are not marked.
-															if (s.polylines [i].contour [k].vertex [m - 1].x != cp [z].x &&
-															   s.polylines [i].contour [k].vertex [m - 1].y != cp [z].y &&
-															   s.polylines [i].contour [k].vertex [m].x != cp [z].x &&
-															   s.polylines [i].contour [k].vertex [m].y != cp [z].y) {
+															// A crossing is kept only when it is neither end of
+															// segment i, so points at shared nodes of touching
+															// lines are not marked.
+															if (s.polylines [i].contour [k].vertex [m - 1] != cp [z] &&
+															   s.polylines [i].contour [k].vertex [m] != cp [z]) {
 																num2added++;
 																s.mpw_store_add (new Point (cp [z].x, cp [z].y, t, l));
 															}

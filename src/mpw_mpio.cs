@@ -529,17 +529,17 @@ namespace mp.wiz
 			{
 				foreach (Point p in s.pois)
 				{
-					mpw_write_object(p, w, true, num_format);
+					mpw_write_object(p, w, s.routing_exists, num_format);
 					n++;
 				}
 				foreach (Polynode p in s.polylines)
 				{
-					mpw_write_object(p, w, true, num_format);
+					mpw_write_object(p, w, s.routing_exists, num_format);
 					n++;
 				}
 				foreach (Polynode p in s.polygons)
 				{
-					mpw_write_object(p, w, true, num_format);
+					mpw_write_object(p, w, s.routing_exists, num_format);
 					n++;
 				}
 				foreach (mpw_restrict r in s.restricts)
@@ -552,7 +552,7 @@ namespace mp.wiz
 			{
 				foreach (MpwObject o in s.others)
 				{
-					mpw_write_object(o, w, true, num_format);
+					mpw_write_object(o, w, s.routing_exists, num_format);
 					n++;
 				}
 			}

@@ -102,6 +102,7 @@ namespace mp.wiz
             {
                 o.RemoveContour(o.num_contours - 1);
             }
+            o.CalculateBounds();
             return num_contours;
         }
         private FastRemoveList<Polynode> distribute_contours(Polynode p)

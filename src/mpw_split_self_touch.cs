@@ -74,7 +74,8 @@ namespace mp.wiz
                     for(int k = vl.num_vertices - 1; k >= 0; --k)
                     {
                         var v = vl.vertex[k];
-                        if (touch.ContainsKey(v))
+                        // Two equal neighbouring vertices are no self-touch.
+                        if (touch.ContainsKey(v) && touch[v] != k + 1)
                         {
                             int split = (k + touch[v]) /2;
                             var newvl = vl.Split(split);
@@ -85,7 +86,7 @@ namespace mp.wiz
                         }
                         else
                         {
-                            touch.Add(v, k);
+                            touch[v] = k;
                         }
                     }
                 }

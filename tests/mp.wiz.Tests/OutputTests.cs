@@ -169,7 +169,8 @@ namespace mp.wiz.Tests
                 Assert.Equal("47.500000 19.000000", w[0].Attribute("lat").Value + " " + w[0].Attribute("lon").Value);
                 // GpxReader keeps <type> as the extra gpx_type: the writer gives it back
                 Assert.Equal("atm", (string)w[0].Element(n + "type"));
-                Assert.Equal("Shop &lt;1&gt;", (string)w[1].Element(n + "name"));
+                // name is in CDATA and stays as it is
+                Assert.Equal("Shop <1>", (string)w[1].Element(n + "name"));
                 Assert.Equal("Flag", (string)w[1].Element(n + "sym"));
                 Assert.Equal(2, g.Elements(n + "trk").Count());
 
