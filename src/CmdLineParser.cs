@@ -13,9 +13,8 @@ namespace mp.wiz
         static string removeComments(string s)
         {
             StringBuilder sb = new StringBuilder();
-            // Only Environment.NewLine ends a line. On Windows, input with bare "\n" counts as a
-            // single line.
-            var ls = s.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
+            // Both "\r\n" and a bare "\n" end a line, whatever the platform's newline.
+            var ls = s.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
             foreach (var x in ls)
             {
                 if (!x.StartsWith("#"))

@@ -210,15 +210,15 @@ namespace mp.wiz
 				op.Exec(onload_s, onload_r);
 			}
 
+			bool kept = onload_s.num_others + onload_s.num_pois + onload_s.num_polylines + onload_s.num_polygons > 0;
 			s.mpw_store_join_store(onload_s);
 
 			onload_s = null;
 
 			mpw_msgs.set_verbose(msl);
 
-			// Counts the whole target store, not just this object, so once s holds anything this
-			// returns true.
-			return s.num_others + s.num_pois + s.num_polylines + s.num_polygons > 0;
+			// True when the operations kept something of this object.
+			return kept;
 		}
 
 		HashSet<string> commandfiles = new HashSet<string>();

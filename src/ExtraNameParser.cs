@@ -95,7 +95,7 @@ namespace mp.wiz
                 }
                 else if (st == S_PARAMETER)
                 {
-                    long start = 0, length = 0;
+                    int start = 0, length = 0;
                     bool err = true;
 
                     if (v[i] == '>')
@@ -108,8 +108,8 @@ namespace mp.wiz
                         {
                             string[] colonparts = parts[1].Split(',');
                             if (colonparts.Length == 2 &&
-                                ParseHelper.test_long(colonparts[0], out start) &&
-                                ParseHelper.test_long(colonparts[1], out length)&& start>=0&&length>0)
+                                ParseHelper.test_int(colonparts[0], out start) &&
+                                ParseHelper.test_int(colonparts[1], out length)&& start>=0&&length>0)
                             {
                                 err = false;
                                 sb = new StringBuilder(parts[0]);

@@ -51,7 +51,7 @@ namespace mp.wiz
 		{
 			Monitor.Enter(this);
 			actthreads--;
-			Monitor.Pulse(this);
+			Monitor.PulseAll(this);
 			Monitor.Exit(this);
 		}
 

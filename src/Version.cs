@@ -35,9 +35,8 @@ namespace mp.wiz
 			int secondsSince1970 = System.BitConverter.ToInt32(b, i + cLinkerTimestampOffset);
 			DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0);
 			dt = dt.AddSeconds(secondsSince1970);
-			// Adds only whole hours of the local offset, so half-hour zones are shown off by 30
-			// minutes.
-			dt = dt.AddHours(TimeZone.CurrentTimeZone.GetUtcOffset(dt).Hours);
+			// Adds the whole local offset, half hours included.
+			dt = dt.Add(TimeZone.CurrentTimeZone.GetUtcOffset(dt));
 			return dt;
 		}
 

@@ -85,6 +85,7 @@ namespace mp.wiz
             double dd = 0.0;
             double bef = 0.0;
             bool isneg = false;
+            bool digit = false;
             // skip leading spaces
             for (; pos1 <= pos2 && inp[pos1] == ' '; ++pos1) { }
             // skip trailing spaces
@@ -108,6 +109,7 @@ namespace mp.wiz
                 if (c >= '0' && c <= '9')
                 {
                     dd = dd * 10 + (c - 48);
+                    digit = true;
                 }
                 else if (c == '.')
                 {
@@ -129,6 +131,7 @@ namespace mp.wiz
                     if (c >= '0' && c <= '9')
                     {
                         bef = (bef + (c - 48)) / 10.0;
+                        digit = true;
                     }
                     else
                     {
@@ -137,7 +140,7 @@ namespace mp.wiz
                 }
             }
             outp = (dd + bef) * (isneg ? -1 : 1);
-            return true;
+            return digit;
         }
 
         public static string DoubleToString(double val, int precision)
