@@ -135,11 +135,12 @@ namespace mp.wiz
             }
 
             // Known elements must sit at their expected depth and parent; e.g. <name> under
-            // <trkpt> throws instead of being ignored.
+            // <trkseg> throws. <name> and the like under <trkpt> or the root are read and ignored.
             valid = ("gpx".Equals(element) && d == 1 && "document root".Equals(parent_element))
                 || ("trk".Equals(element) && d == 2 && "gpx".Equals(parent_element))
                 || (("name".Equals(element) || "desc".Equals(element) || "url".Equals(element) || "link".Equals(element) || "type".Equals(element))
-                    && d == 3 && ("wpt".Equals(parent_element) || "trk".Equals(parent_element)))
+                    && ((d == 3 && ("wpt".Equals(parent_element) || "trk".Equals(parent_element))) || (d == 5 && "trkpt".Equals(parent_element))))
+                || (("name".Equals(element) || "desc".Equals(element) || "url".Equals(element)) && d == 2 && "gpx".Equals(parent_element))
                 || ("trkseg".Equals(element) && d == 3 && "trk".Equals(parent_element))
                 || ("trkpt".Equals(element) && d == 4 && "trkseg".Equals(parent_element))
                 || ((TRKPT_ELE_EXTRA_NAME.Equals(element) || "time".Equals(element)) && d == 5 && "trkpt".Equals(parent_element))

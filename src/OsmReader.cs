@@ -449,6 +449,10 @@ namespace mp.wiz {
 					if (id > max_way_id)
 						max_way_id = id;
 				}
+				// The tags of a way without nodes are dropped, so the next object does not
+				// receive them.
+				if (current_tags.Count > 0)
+					current_tags = new Dictionary<string, string>();
 			} else if ("nd".Equals(element)) {
 				current_refs.Add(ref_id);
 			} else if ("member".Equals(element)) {
@@ -510,7 +514,8 @@ namespace mp.wiz {
                 // A leading space marks a record whose tag values are regular expressions rather
                 // than exact strings. Line format: kind, extra value, then key/value pairs, all
                 // tab-separated. For example "<kind>\t<extra>\thighway\tprimary" gives 4 fields.
-                // An odd count or fewer than 4 fields is rejected.
+                // An odd count or fewer than 4 fields is rejected; an empty line is skipped.
+                if (line.Length == 0) continue;
                 if (line[0] == ' ') {
                     tr.tagvalue_regex = true;
                     line = line.Substring(1);
@@ -907,8 +912,8 @@ namespace mp.wiz {
                  store.mpw_store_add(poly);
              }
 
-            // Removing the synthetic joined ways keeps them out of the later passes, since their
-            // source ways are handled there on their own terms.
+            // Removing the synthetic joined ways keeps them out of the later passes; their source
+            // ways were marked used when they were joined.
             foreach (long i in joined_way_ids) {
                  ways.Remove(i);
              }
@@ -1057,6 +1062,10 @@ namespace mp.wiz {
                                 max_way_id++;
                                 this.ways.Add(max_way_id, w);
                                 joined_way_ids.Add(max_way_id);
+
+                                // The joined parts are used up like the members of an unjoined
+                                // ring, so the later passes do not export them again.
+                                (outer ? used_as_gon : used_as_inner).UnionWith(new long[] { mi.iref, mj.iref });
 
                                 // The new member's type stays null; only iref and role_outer are
                                 // read afterwards.

@@ -269,13 +269,14 @@ namespace mp.wiz {
             this.length = (this.length<<1)-100;
             if( this.length <= 0 ) {
                 fsr.Close();
+                if( fdb != null ) fdb.Close();
                 return 0;
             }
             Int32 reader = 0;
             while(fsr.Length > fsr.Position) {
-                // The content length is in 16-bit words and counted from the length field, so the
-                // 8 bytes of the record header are taken off; e.g. 10 words gives 12.
-                Int32 reclen = ReadRecordHeader(fsr)*2 - 8;
+                // The content length is in 16-bit words and leaves out the 8 bytes of the record
+                // header; e.g. 10 words gives 20, and a null shape's 2 words give 4.
+                Int32 reclen = ReadRecordHeader(fsr)*2;
                 if( reclen > 0 ) {
                     MpwObject o = ReadObject(fsr);
                     if( o != null ) {

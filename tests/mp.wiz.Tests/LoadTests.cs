@@ -115,6 +115,36 @@ namespace mp.wiz.Tests
         }
 
         [Fact]
+        public void GpxNameDescAndTypeInTrackPointsOrAtTheRootAreSkipped()
+        {
+            using (var m = new MpWiz())
+            {
+                string plain = Body(m.Run(null, "-load", m.Write("a.gpx", Gpx), "-type", "gpx"));
+                // GPX 1.0 has name and desc at the root; a track point may carry name, desc, type and link
+                string rich = Gpx.Replace("<metadata>", "<name>Day</name><desc>out</desc><metadata>")
+                    .Replace("<ele>100</ele>", "<ele>100</ele><name>P1</name><desc>first</desc><link href=\"http://x\"/><type>x</type>");
+                Assert.Equal(plain, Body(m.Run(null, "-load", m.Write("b.gpx", rich), "-type", "gpx")));
+                Assert.Equal(0, m.Code);
+            }
+        }
+
+        [Fact]
+        public void ShapefileNullShapeRecordKeepsTheRestInStep()
+        {
+            using (var m = new MpWiz())
+            {
+                m.Run("[IMG ID]\n[END-IMG ID]\n[POI]\nType=0x2f06\nLabel=One\nData0=(47.5,19.05)\n[END]\n" +
+                      "[POI]\nType=0x2f07\nLabel=Two\nData0=(47.6,19.1)\n[END]\n", "-nooutput", "-0", m.File("s"), "-shp");
+                // the first point record (8 + 20 bytes) becomes a null shape: number 1, content length 2 words, type 0
+                byte[] shp = File.ReadAllBytes(m.File("s_point.shp"));
+                File.WriteAllBytes(m.File("s_point.shp"), shp.Take(100).Concat(new byte[] { 0, 0, 0, 1, 0, 0, 0, 2, 0, 0, 0, 0 }).Concat(shp.Skip(128)).ToArray());
+                string o = Body(m.Run(null, "-load", m.File("s_point"), "-type", "shp"));
+                Assert.Equal(0, m.Code);
+                Assert.Equal("[POI]\nTYPE=0x2f07\nLABEL=Two\nData0=(47.600000,19.100000)\n[END]", o);
+            }
+        }
+
+        [Fact]
         public void ShapefilesWrittenByTheShpWriterReadBack()
         {
             using (var m = new MpWiz())
@@ -139,8 +169,9 @@ namespace mp.wiz.Tests
         {
             using (var m = new MpWiz())
             {
+                // a blank line in the type file is skipped
                 string o = Body(m.Run(null, "-load", m.Write("t.osm", Osm), "-type", "osm",
-                    "-osm_typefile", m.Write("types.txt", Types), "-osm_typeextraname", "Kind", "-osm_createid"));
+                    "-osm_typefile", m.Write("types.txt", Types + "\n"), "-osm_typeextraname", "Kind", "-osm_createid"));
                 Assert.Equal(0, m.Code);
                 Assert.Contains("[POI]\namenity=cafe\nname=Kave\nKind=0x2a00\nid=n:8\nData0=(47.200000,19.200000)\n[END]", o);
                 Assert.Contains("[POLYLINE]\nhighway=primary\ntype=route\nref=E75\nKind=0x02\nid=w:10\n" +
@@ -150,6 +181,8 @@ namespace mp.wiz.Tests
                     "Data0=(47.000000,19.000000),(47.000000,19.100000),(47.100000,19.100000),(47.100000,19.000000)\n" +
                     "Data0=(47.020000,19.020000),(47.020000,19.040000),(47.040000,19.040000)\n[END]", o);
                 Assert.DoesNotContain("id=w:12", o);
+                // the joined way 11 is used up by the ring (way 10 is a line of its own)
+                Assert.DoesNotContain("id=w:11", o);
                 // a closed way is a polygon without its repeated last node
                 Assert.Contains("[POLYGON]\nid=w:13\nlanduse=forest\nKind=0x50\n" +
                     "Data0=(47.200000,19.200000),(47.300000,19.300000),(47.040000,19.040000)\n[END]", o);
