@@ -41,11 +41,11 @@ namespace mp.wiz {
                 // When the id attribute is named but absent, the edge id is written as an empty
                 // string.
                 string _e = pn.GetExtra(edgeid);
-                _edgeid = _e != null ? _e : "";
+                _edgeid = _e != null ? XmlHelper.XmlSpecialChars(_e) : "";
             } else _edgeid = "";
 
             string type = null;
-            if( typename != null ) type = pn.GetExtra(typename);
+            if( typename != null ) type = XmlHelper.XmlSpecialChars(pn.GetExtra(typename));
 
             for( int c=0; c<pn.num_contours; c++)
                 for( int i=1; i<pn.contour[c].num_rnodes; ++i ) {
@@ -60,7 +60,7 @@ namespace mp.wiz {
                     if( edgeid == null )
                         st.Write("<edge id=\""+pn.roadid+"\" ");
                     else
-                        st.Write("<edge id=\""+_edgeid+"\" ", _edgeid);
+                        st.Write("<edge id=\""+_edgeid+"\" ");
 
                     st.Write("from=\""+from.nodeid+"\" ");
                     st.Write("fromord=\""+from.nodeord+"\" ");

@@ -874,7 +874,7 @@ class mpw_generate_rnode : mpw_function
         r = null;
         s.routing_exists = true;
         mpw_msgs.msg(" done\n"
-            + "          # of generated nodes: " + (n - 1).ToString() + ",\n"
+            + "          # of generated nodes: " + (swithzero ? n : n - 1).ToString() + ",\n"
             + "          # of added resrictions: " + res_num.ToString() + "\n"
             + "          # of marked short sections: " + marked_short_sections.ToString() + "\n"
             + "          # of deleted turn restriction lines: " + layer_line.ToString() + "\n"
@@ -1025,7 +1025,7 @@ class mpw_generate_rnode : mpw_function
                 re = m - 1;
             m = (rs + re) / 2;
         }
-        if (r[m].x == v.x && r[m].y == v.y)
+        if (r.Count > 0 && r[m].x == v.x && r[m].y == v.y)
         {
             // may have many contours stacked up on each other, find the first one in segment.
             while ((m > 0) && (r[m - 1].x == v.x) && (r[m - 1].y == v.y))
@@ -1089,8 +1089,8 @@ class mpw_generate_rnode : mpw_function
     }
 
     /// <summary>
-    /// Gives node_id to every later item at the same point that belongs to a different line or
-    /// contour; items of the same contour keep -1.
+    /// Gives node_id to every later item at the same point, also to those of the same contour, so
+    /// that a contour passing the point twice (such as a closed ring) keeps one node there.
     /// </summary>
     int route_mark_coinciding(List<route_item> r,    /* таблица ссылок */
                                int i,   /* индекс проверяеиой точки */
@@ -1099,12 +1099,9 @@ class mpw_generate_rnode : mpw_function
         for (int k = i + 1; k < r.Count; k++)
         {
             if ((r[i].x != r[k].x) || (r[i].y != r[k].y)) break;
-            if (((object)r[i].owner != (object)r[k].owner) || (r[i].contour_n != r[k].contour_n))
-            {
-                route_item it = r[k];
-                it.node_id = node_id;
-                r[k] = it;
-            }
+            route_item it = r[k];
+            it.node_id = node_id;
+            r[k] = it;
         }
         return 0;
     }

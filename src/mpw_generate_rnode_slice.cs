@@ -25,17 +25,18 @@ namespace mp.wiz
             public bool endpoint;
             public int node_n;
             public Polynode owner;
+            public int owner_n;
             public uint node_id;
 
             /// <summary>
             /// Groups items by owning polyline and orders them by vertex index inside it, so that
-            /// consecutive items of one owner form the edges. Owners are told apart by hash code
-            /// only. Two polylines with equal hash codes can therefore interleave.
+            /// consecutive items of one owner form the edges. Owners are told apart by owner_n,
+            /// their index among the polylines of the store.
             /// </summary>
             public static int compare_by_object(route_item p1, route_item p2)
             {
-                if (p1.owner.GetHashCode() < p2.owner.GetHashCode()) { return -1; }
-                if (p1.owner.GetHashCode() > p2.owner.GetHashCode()) { return 1; }
+                if (p1.owner_n < p2.owner_n) { return -1; }
+                if (p1.owner_n > p2.owner_n) { return 1; }
                 if (p1.node_n < p2.node_n) { return -1; }
                 if (p1.node_n > p2.node_n) { return 1; }
                 return 0;
@@ -182,11 +183,12 @@ namespace mp.wiz
         /// Packs a position into one dictionary key, so that vertices of different polylines at the
         /// same coordinates land in the same bucket. Example: x=1.5, y=2.25 gives 1.5e14 + 2.25e7 =
         /// 150000022500000. The key is truncated, so positions differing only below the 1e-7 step
-        /// of y can collide.
+        /// of y can collide. It is truncated to a signed value first, so that negative coordinates
+        /// keep distinct keys.
         /// </summary>
         ulong position2key(double x, double y)
         {
-            return (ulong)(y * 10000000 + x * 100000000000000);
+            return (ulong)(long)(y * 10000000 + x * 100000000000000);
         }
 
         public override int Exec(mpw_store s, run_result rr)
@@ -224,6 +226,7 @@ namespace mp.wiz
                         if (xedgeid != null && xedgeid == res[0])
                         {
                             ri.owner = p;
+                            ri.owner_n = s.polylines.IndexOf(p);
                             break;
                         }
                     }
@@ -276,6 +279,7 @@ namespace mp.wiz
                             }
                             route_item ri = new route_item();
                             ri.owner = v;
+                            ri.owner_n = i;
                             ri.node_n = k;
                             ri.x = c.x;
                             ri.y = c.y;
@@ -400,7 +404,7 @@ namespace mp.wiz
                         if (pid != null)
                         {
                             sw.Write("<edgecoos id=\"");
-                            sw.Write(pid);
+                            sw.Write(XmlHelper.XmlSpecialChars(pid));
                             sw.Write("\">");
 
                             VertexList cnt = p.contour[0];
@@ -433,7 +437,11 @@ namespace mp.wiz
             {
                 if (!where.less(ri.owner.bounds) && where.isIn(ri.x, ri.y))
                 {
+                    // A polyline without the edge-id extra cannot be found again by the next
+                    // slice, so its border nodes are not handed over.
                     string ox = ri.owner.GetExtra(edgeid);
+                    if (ox == null)
+                    { continue; }
                     List<route_item> lri = null;
 
                     if (ors.ContainsKey(ox))
@@ -536,7 +544,7 @@ namespace mp.wiz
         void write_edge(StreamWriter sw, route_item r1, route_item r2, bool oneway, double l, string type, bool close, string id, MpwObject o)
         {
             sw.Write("<edge id=\"");
-            sw.Write(id);
+            sw.Write(XmlHelper.XmlSpecialChars(id));
             sw.Write("\" from=\"");
             sw.Write(r1.node_id);
             sw.Write("\" fromord=\"");
@@ -565,7 +573,7 @@ namespace mp.wiz
             if (type != null)
             {
                 sw.Write(" type=\"");
-                sw.Write(type);
+                sw.Write(XmlHelper.XmlSpecialChars(type));
                 sw.Write("\" ");
             }
 
