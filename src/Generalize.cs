@@ -100,18 +100,17 @@ namespace mp.wiz
         }
         /// <summary>
         /// NOGENERALIZE is a flat list of x,y pairs. It must be sorted by x, then by y, for the
-        /// binary search to work. A null list means every vertex is removable.
+        /// binary search to work. A null or empty list means every vertex is removable.
         /// </summary>
         static bool node_removable(List<double> NOGENERALIZE, VertexList VL, int i)
         {
-            if (NOGENERALIZE == null)
+            if (NOGENERALIZE == null || NOGENERALIZE.Count == 0)
             {
                 return true;
             }
             int b, t, m;
             b = 0;
-            // t is the index of the last pair, not of the last value. With an empty list, t is -1,
-            // and the final check reads index -2.
+            // t is the index of the last pair, not of the last value.
             t = (NOGENERALIZE.Count / 2) - 1;
             m = t / 2;
             double cx = VL.vertex[i].x;
@@ -206,10 +205,12 @@ namespace mp.wiz
             {
                 return 0;
             }
-            for (l = k_orig - 2; l >= k; l--)
+            // l runs one beyond k, where the test counts as failed, so the last run is removed too,
+            // unless the ring would keep fewer than three vertices besides its closing copy.
+            for (l = k_orig - 2; l >= k - 1; l--)
             {
 
-                if (bx2 == 200 || only_notjagged(VL, l + 1, bx1, by1, bx2, by2))
+                if (l >= k && (bx2 == 200 || only_notjagged(VL, l + 1, bx1, by1, bx2, by2)))
                 {
 
                     if (check_distances(VL, l, k_orig, m))
@@ -217,6 +218,10 @@ namespace mp.wiz
 
                         continue;
                     }
+                }
+                if (l < k && VL.num_vertices - (k_orig - k - 1) < 4)
+                {
+                    break;
                 }
                 // The test failed at l, so the last good endpoint is l+1.
                 l++;
@@ -241,10 +246,11 @@ namespace mp.wiz
             {
                 return 0;
             }
-            for (l = k_orig + 2; l <= k; l++)
+            // As backward, l runs one beyond k, so the last run is removed too.
+            for (l = k_orig + 2; l <= k + 1; l++)
             {
 
-                if (bx2 == 200 || only_notjagged(VL, l - 1, bx1, by1, bx2, by2))
+                if (l <= k && (bx2 == 200 || only_notjagged(VL, l - 1, bx1, by1, bx2, by2)))
                 {
 
                     if (check_distances(VL, k_orig, l, m))
@@ -252,6 +258,10 @@ namespace mp.wiz
 
                         continue;
                     }
+                }
+                if (l > k && VL.num_vertices - (k - k_orig - 1) < 4)
+                {
+                    break;
                 }
                 l--;
                 if (l - 1 > k_orig)

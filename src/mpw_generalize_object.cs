@@ -412,6 +412,8 @@ namespace mp.wiz
                             low = m;
                             nc = nc2;
 
+                            // Without a bisection step the maxmeter copy is the result.
+                            tmp_p1 = tmp_p2;
                             tmp_p2 = null;
                             // Bisection over the tolerance: low keeps a result above maxnode, high
                             // one at or below it. It stops on an exact hit or when the gap falls
