@@ -173,8 +173,8 @@ namespace mp.wiz
                     {
                         if (!p.contour[holes[i][j]].hole)
                         {
-                            // withoutholes stores positions within holes[i], not contour indices.
-                            withoutholes.Add(j);
+                            // withoutholes stores contour indices, as holes[i] does.
+                            withoutholes.Add(holes[i][j]);
                         }
                     }
                     nh = withoutholes.Count;
@@ -192,26 +192,24 @@ namespace mp.wiz
                         return newpolys;
                     }
                     // Among several containing outer contours, the one that is itself contained by
-                    // the fewest others, meaning the innermost, is chosen.
+                    // the most others, meaning the innermost, is chosen.
                     if (nh > 1)
                     {
                         bestpoly = withoutholes[0];
                         for (j = 1; j < nh; j++)
                         {
-                            if (holes[bestpoly].Count > holes[withoutholes[j]].Count)
+                            if (holes[bestpoly].Count < holes[withoutholes[j]].Count)
                             {
                                 bestpoly = withoutholes[j];
                             }
                         }
-                        // bestpoly is a contour index, yet it is stored where positions are kept
-                        // and then used as a position below.
                         withoutholes[0] = bestpoly; // to merge below only that
                     }
 
                     // bestpoly contains the best containing polygon for our hole
                     j = 0;
                     // The search finds the group whose first element is the chosen outer contour.
-                    while (polys[j][0] != holes[i][withoutholes[0]])
+                    while (polys[j][0] != withoutholes[0])
                         j++;
                     polys[j].Add(i);
                 }

@@ -69,8 +69,8 @@ namespace mp.wiz
                     Dictionary<Vertex, int> touch = new Dictionary<Vertex, int>();
                     // Scans backwards and remembers each vertex's index. When a vertex repeats,
                     // the line is split halfway between its two occurrences. The map is then reset
-                    // to hold only the split point and the current vertex, so touches that were
-                    // already handled are not found again.
+                    // to hold only the vertices from the split point down to the current one, which
+                    // stay in the line, so touches in the part cut off are not found again.
                     for(int k = vl.num_vertices - 1; k >= 0; --k)
                     {
                         var v = vl.vertex[k];
@@ -81,8 +81,10 @@ namespace mp.wiz
                             var newvl = vl.Split(split);
                             newvls.AddLast(newvl);
                             touch = new Dictionary<Vertex, int>();
-                            touch.Add(vl.vertex[split], split);
-                            touch.Add(v, k);
+                            for (int q = split; q >= k; --q)
+                            {
+                                touch[vl.vertex[q]] = q;
+                            }
                         }
                         else
                         {
