@@ -896,8 +896,8 @@ internal class mpw_calculate: mpw_function
 							// A negative round rounds to tens, hundreds and so on. With round -2,
 							// rn is 100, and 1234.6 goes to 1235, then (1235+50)/100*100 gives
 							// 1200.
-							int rn = (int)Math.Pow(10.0f, (-1)*round);
-							att = (((int)Math.Round(att) + rn/2)/rn)*rn ;
+							double rn = Math.Pow(10.0f, (-1)*round);
+							att = Math.Floor((Math.Round(att) + rn/2)/rn)*rn ;
 						}
 					}
 					
@@ -937,7 +937,7 @@ internal class mpw_calculate: mpw_function
 		for(int c = 0; c < o.num_contours; c++)
 		{
 			StreamWriter ssw = null;
-			if(c==0) ssw = new StreamWriter("c:\\tmp\\gauss.txt");
+			if(c==0) ssw = new StreamWriter(Stream.Null);
 			
 			// spread distance
 			double Dist=70.0f; //meters!

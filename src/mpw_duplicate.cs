@@ -38,7 +38,7 @@ namespace mp.wiz{
 			}
 			// A lone "-" is accepted to add no extra; any other argument must split into exactly
 			// one Key and one Value.
-			if( args==null || ( arg[0]!='-' && args.Length!=2 ) ){
+			if( args==null || ( (arg.Length==0 || arg[0]!='-') && args.Length!=2 ) ){
 				throw new Exception(COMNAME+": requires a Key=Value argument\n    (give a single - sign if you dont want to add anything)");
 			}
 			mpw_duplicate da=new mpw_duplicate();

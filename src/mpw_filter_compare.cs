@@ -168,16 +168,15 @@ namespace mp.wiz
                                 break;
                             case "<": 
                                 if(!asnumber){
-                                    // String.Compare is culture-aware; it is tested here only
-                                    // against -1 and 1.
-                                    isok= String.Compare(xx,yy)==-1;
+                                    // String.Compare is culture-aware.
+                                    isok= String.Compare(xx,yy)<0;
                                 }else{
                                     isok=xvals<yvals;
                                 }
                                 break;
                             case ">": 
                                 if(!asnumber){
-                                    isok= String.Compare(xx,yy)==1;
+                                    isok= String.Compare(xx,yy)>0;
                                 }else{
                                     isok=xvals>yvals;
                                 }
@@ -185,7 +184,7 @@ namespace mp.wiz
                             case "<=": 
                                 int z= String.Compare(xx,yy);
                                 if(!asnumber){
-                                    if( z==-1 || z==0 ){
+                                    if( z<=0 ){
                                         isok=true;
                                     }
                                 }else{
@@ -195,7 +194,7 @@ namespace mp.wiz
                             case ">=": 
                                 z= String.Compare(xx,yy);
                                 if(!asnumber){
-                                    if( z==1 || z==0 ){
+                                    if( z>=0 ){
                                         isok=true;
                                     }
                                 }else{
@@ -212,7 +211,7 @@ namespace mp.wiz
                                            reo=RegexOptions.None;
                                     isok=Regex.IsMatch(xx,yy,reo);
                                 }catch(Exception){
-                                    exceptionthrown=true;
+                                    throw new Exception(COMNAME + ": R: the right operand is not a valid regular expression: " + yy);
                                 }
                                 break;
                         }

@@ -162,9 +162,7 @@ namespace mp.wiz
 			// 7 selects POI, polyline and polygon together (1 | 2 | 4), but not the header (32).
 			mff.kind = 7;
 			
-			// This sets min_area on the prototype instance, not on mff. The new instance keeps
-			// min_area at 0, so a max-area filter still drops objects below zero only.
-			mff.max_area = min_area = -1;
+			mff.max_area = mff.min_area = -1;
 			
 			mff.keysvalues = new List<KeyValuePair<String, String>>();
 			

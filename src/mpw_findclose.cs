@@ -15,7 +15,7 @@ namespace mp.wiz
         private const String COMNAME = "find close objects";
         
         private String dir;
-        private Vertex pos;
+        private Vertex pos = new Vertex(false);
         private double dist = 20; //km
 
 		public mpw_findclose(bool add)
@@ -57,11 +57,11 @@ namespace mp.wiz
                     if (arg == null) throw new Exception(COMNAME + ": -pos requires a lat,lon tuple as parameter");
                     String[] tmp = arg.Split(',');
                     double lat, lon;
-                    // A malformed tuple is silently ignored and leaves pos unset, yet the argument
-                    // still counts as consumed. The value is read as lat,lon, but Vertex takes lon
-                    // first.
+                    // The value is read as lat,lon, but Vertex takes lon first.
                     if (tmp.Length == 2 && ParseHelper.test_double(tmp[0], out lat) && ParseHelper.test_double(tmp[1], out lon))
                         pos = new Vertex(lon, lat);
+                    else
+                        throw new Exception(COMNAME + ": -pos requires a lat,lon tuple as parameter");
                     result = PARSE_ARG_CONSUMED | PARSE_OK;
                     
                     break;
@@ -70,6 +70,9 @@ namespace mp.wiz
                     // through.
                     if (arg == null || !ParseHelper.test_double(arg, out dist) || !(dist > 0)) throw new Exception(COMNAME + ": -dist requires a positive number as parameter");
                     result = PARSE_ARG_CONSUMED | PARSE_OK;
+                    break;
+                default:
+                    if (!pos.IsValid()) throw new Exception(COMNAME + ": requires the -pos lat,lon option");
                     break;
             }            
 			
@@ -84,7 +87,7 @@ namespace mp.wiz
                 LinkedList<Point> pt_list = new LinkedList<Point>();
                 GpxReader gr = new GpxReader(p_list, pt_list, 0, 0);
 
-                FileStream f = new FileStream(i, FileMode.Open);
+                FileStream f = new FileStream(i, FileMode.Open, FileAccess.Read);
                 gr.read(f);
                 f.Close();
 

@@ -165,7 +165,7 @@ namespace mp.wiz
 						     {
 							     string []vts=ts.Split(new char[] {','});
 							     uint n;
-							     if (vts.Length != 2 || vts[0].Length == 0 || !ParseHelper.test_uint(vts[1], out n)) 
+							     if (vts.Length != 2 || vts[0].Length == 0 || !ParseHelper.test_uint(vts[1], out n) || n == 0) 
 								     throw new System.Exception ("mark polyline with poi: error in different_types: requires an argument in the form: type1,freq1[;type2,freq2[...]]");
 							     // Uses tp, which Create sets only in polyline mode, the only mode
 							     // that reaches this switch.

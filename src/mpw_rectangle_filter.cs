@@ -57,17 +57,17 @@ namespace mp.wiz
             mpw_rectangle_filter r = new mpw_rectangle_filter();
 
             // With a polygon, no rectangles are parsed here; Exec reads the polygon when it runs.
-            if (arg != null && arg[0] == '!')
+            if (arg.Length > 0 && arg[0] == '!')
             {
                 r.polygon_filename = arg.Substring(1);
                 parsed = 3;
                 return r;
             }
 
-            if (arg != null && arg[0] == '@')
+            if (arg.Length > 0 && arg[0] == '@')
             {
                 arg = arg.Substring(1);
-                FileStream fs = File.Open(arg, FileMode.Open);
+                FileStream fs = File.Open(arg, FileMode.Open, FileAccess.Read);
                 if (fs == null)
                 {
                     parsed = 4;
@@ -75,6 +75,7 @@ namespace mp.wiz
                 }
                 StreamReader ccin = new StreamReader(fs);
                 arg = ccin.ReadToEnd();
+                ccin.Close();
             }
 
             bool ok = false;
@@ -106,9 +107,9 @@ namespace mp.wiz
             else
                 if (arg.Length == 0)
             {
-                rs = new Bounds[1];
+                r.rs = new Bounds[1];
                 Bounds b = new Bounds(true);
-                rs[0] = b;
+                r.rs[0] = b;
             }
             else
                 ok = true;
@@ -143,7 +144,7 @@ namespace mp.wiz
 
                 case "-bound_check_intersection":
                     ret = 1;
-                    bound_check_intersection = true;
+                    bound_check = bound_check_intersection = true;
                     break;
 
                 case "-C":

@@ -522,7 +522,7 @@ namespace mp.wiz
             }
             
             // set_by_neighboring_too implementation, all neighbors that have at least one node with corresponding twin object's extra, set that extra to all neighbors, need to be done by recurency (use standard unions)
-            if (setneighbors && neighbors.Count>0)
+            if (setneighbors)
             {
                 // unify all nodes sets by repeated unionisation, merged sets are cleared to null
                 for (int j=0;j<neighbors.Count-1;j++)

@@ -183,9 +183,7 @@ namespace mp.wiz
                     if (!double.TryParse(o2st, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double2))
                         double2 = emptys_to_start ? double.MinValue : double.MaxValue;
 
-                    // NaN fails both < and ==, so it compares as greater than everything and can
-                    // make the ordering inconsistent.
-                    ret = (double1 < double2) ? -1 : ((double1 == double2) ? 0 : 1);
+                    ret = double1.CompareTo(double2);
                     break;
             }
             return ret;

@@ -85,9 +85,7 @@ namespace mp.wiz
             }
             else
             {
-                // IndexOf(string) uses a culture-sensitive comparison, while Contains and Replace
-                // compare ordinally.
-                int fi = value.IndexOf(find);
+                int fi = value.IndexOf(find, StringComparison.Ordinal);
                 if (fi != -1)
                 {
                     matches = 1;

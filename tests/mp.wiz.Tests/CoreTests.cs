@@ -198,6 +198,19 @@ namespace mp.wiz.Tests
         }
 
         [Fact]
+        public void CalculateGaussSmoothsElevationsAndWritesNoFile()
+        {
+            using (var m = new MpWiz())
+            {
+                string o = m.Run("[POLYLINE]\nele0=100,110,140\nData0=(47.5,19),(47.5001,19.0001),(47.5002,19.0002)\n[END]\n",
+                                 "-h", "-calculate", "1", "-operation", "gauss");
+                Assert.Equal(0, m.Code);
+                Assert.Contains("ele0=113.14886047076,115.728789504457,120.860628414002", o);
+                Assert.Empty(Directory.GetFiles(m.Dir));
+            }
+        }
+
+        [Fact]
         public void BoundaryNodeMark()
         {
             using (var m = new MpWiz())

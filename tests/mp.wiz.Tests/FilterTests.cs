@@ -237,6 +237,7 @@ namespace mp.wiz.Tests
         [InlineData("requires an operator sign", "-compare", "==", "-left", "<Label>", "-right", "x")]
         [InlineData("compare: left is not valid token", "-compare", "=", "-left", "<Label", "-right", "x", "-sort", "Label")]
         [InlineData("requires both left and right operand", "-compare", "=", "-left", "<Label>", "-sort", "Label")]
+        [InlineData("not a valid regular expression: (", "-compare", "R", "-left", "<Label>", "-right", "(")]
         [InlineData("-emptys reqiures 'to_start' or 'to_end'", "-sort", "Pop", "-emptys", "middle")]
         [InlineData("statistics: requires a regex", "-statistics", "st.txt", "-extras")]
         [InlineData("distinct: requires a parameter", "-distinct")]

@@ -195,6 +195,20 @@ namespace mp.wiz.Tests
         }
 
         [Theory]
+        [InlineData("-pos requires a lat,lon tuple", "-pos", "48.005;19.2")]
+        [InlineData("requires the -pos lat,lon option", "-dist", "1")]
+        public void FindCloseWithoutAValidPosIsRefused(string error, params string[] opts)
+        {
+            using (var m = new MpWiz())
+            {
+                Directory.CreateDirectory(m.File("d"));
+                m.Run(null, new[] { "-noinput", "-nooutput", "-find_close", m.File("d") }.Concat(opts).ToArray());
+                Assert.Equal(1, m.Code);
+                Assert.Contains(error, m.Err);
+            }
+        }
+
+        [Theory]
         [InlineData("mp", "Could not find file")]
         [InlineData("gpx", "Could not find file")]
         [InlineData("shp", "Could not find file")]
