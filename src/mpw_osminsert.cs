@@ -310,7 +310,8 @@ namespace mp.wiz
 			cmd.Connection = conn;
 			ExecuteNonQuery(cmd);
 			
-			//and now delete them
+			//and now delete them; the deletes and the inserts that replace them are one transaction
+			MySqlTransaction tr = conn.BeginTransaction();
 			sw = new Stopwatch();
 			sw.Start();
 			first = 0;
@@ -437,8 +438,8 @@ namespace mp.wiz
 						int nodenum=0;
 						Polynode p = (Polynode)o;
 						// element numbers the contours from 0 and order numbers the vertices
-						// within each; a contour with no vertices would leave a query with an
-						// empty VALUES list.
+						// within each; a contour with no vertices sends no query, as its empty
+						// VALUES list would be a syntax error.
 						foreach (VertexList l in p.contour) {
 							int order=0;
 							qs = new StringBuilder("insert into nodes (object_id,element,`order`,pos_lat,pos_lon) values ");
@@ -449,9 +450,11 @@ namespace mp.wiz
 								qs.Append(minlat);qs.Append(',');qs.Append(minlon);qs.Append("),");
 								order++;
 							}
-							qs.Remove(qs.Length-1,1);
-							cmd = new MySqlCommand(qs.ToString(),conn);
-							ExecuteNonQuery(cmd);
+							if (l.num_vertices > 0) {
+								qs.Remove(qs.Length-1,1);
+								cmd = new MySqlCommand(qs.ToString(),conn);
+								ExecuteNonQuery(cmd);
+							}
 							nodenum++;
 						}
 						break;
@@ -460,6 +463,7 @@ namespace mp.wiz
 			sw.Stop();
 			mpw_msgs.msg("  number of objects inserted: "+insertedobj.ToString()+" in "+sw.ElapsedMilliseconds+" msecs\n");
 			
+			tr.Commit();
 			conn.Close();
 			mpw_msgs.msg("  ... done\n");
 			return 0;

@@ -121,6 +121,41 @@ namespace mp.wiz.Tests
         }
 
         [Fact]
+        public void EmptyTrackSegmentStoresTheOthers()
+        {
+            Reset(203);
+            // a GPX track with an empty segment (its name used as the id) keeps the empty contour as element 1
+            string gpx = "<?xml version=\"1.0\"?><gpx version=\"1.1\" xmlns=\"http://www.topografix.com/GPX/1/1\"><trk><name>w:6</name>"
+                + "<trkseg><trkpt lat=\"47.1\" lon=\"19.1\"/><trkpt lat=\"47.2\" lon=\"19.2\"/></trkseg><trkseg></trkseg>"
+                + "<trkseg><trkpt lat=\"47.3\" lon=\"19.3\"/><trkpt lat=\"47.4\" lon=\"19.4\"/></trkseg></trk></gpx>";
+            using (var m = new MpWiz())
+            {
+                m.Run(null, "-load", m.Write("t.gpx", gpx), "-type", "gpx", "-nooutput", "-osminsert", ConnStr(), "-idextra", "name", "-country", "203");
+                Assert.True(m.Code == 2, m.Err);
+            }
+            Assert.Equal("0\t0\n0\t1\n2\t0\n2\t1", Sql("select n.element,n.`order` from nodes n join objects o on o.object_id=n.object_id"
+                + " where o.country_id=203 order by n.element,n.`order`"));
+        }
+
+        [Fact]
+        public void FailedInsertKeepsTheReplacedObjects()
+        {
+            Reset(204);
+            string Line(string id, string type, string label) =>
+                "[POLYLINE]\nType=" + type + "\nLabel=" + label + "\nid=" + id + "\nData0=(1,1),(1,2)\n[END]\n";
+            using (var m = new MpWiz())
+            {
+                m.Run(Header + Line("w:1", "0x1", "old"), "-osminsert", ConnStr(), "-turn", "1", "-country", "204");
+                Assert.True(m.Code == 0, m.Err);
+                // the type does not fit mp_type: the insert of w:2 fails after w:1 was deleted
+                m.Run(Header + Line("w:2", "0x100000000", "new") + Line("w:1", "0x1", "new"), "-osminsert", ConnStr(), "-turn", "2", "-country", "204");
+                Assert.Equal(1, m.Code);
+            }
+            Assert.Equal("15\t1\told\t2", Sql("select o.osmid,o.turn,p.`value`,(select count(*) from nodes n where n.object_id=o.object_id)"
+                + " from objects o join props p on p.object_id=o.object_id where o.country_id=204"));
+        }
+
+        [Fact]
         public void EmptyMapOpensNoConnection()
         {
             // port 1 on this machine has no server: a connection attempt would fail with exit 1
