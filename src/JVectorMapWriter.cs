@@ -20,6 +20,7 @@ namespace mp.wiz
             Bounds bounds;
             int i, j;
             MpwObject pp;
+            System.Web.Script.Serialization.JavaScriptSerializer json = new System.Web.Script.Serialization.JavaScriptSerializer();
 
             // compute topleft and bottomright points of our data
             // this is supposed to cover whole file, for jvectormap insets can be used
@@ -64,9 +65,8 @@ namespace mp.wiz
                             string name = pp.GetExtra(name_extra);
                             string code = pp.GetExtra(key_extra);
 
-                            // The code and name go in unescaped, so quotes or backslashes in the
-                            // extras would break the JSON.
-                            stw.Write("\"{0}\":{{\"name\":\"{1}\",\"path\":\"", code, name);
+                            // The code and name go in as JSON strings, a missing extra as "".
+                            stw.Write("{0}:{{\"name\":{1},\"path\":\"", json.Serialize(code ?? ""), json.Serialize(name ?? ""));
 
                             // All contours of one object share one path, each starting with its
                             // own M move.

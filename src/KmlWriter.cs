@@ -33,7 +33,7 @@ namespace mp.wiz
             {
                 // The style file is copied verbatim, so it must already be valid KML inside the
                 // Document.
-                StreamReader sti = new StreamReader(new FileStream(stylefile, FileMode.Open));
+                StreamReader sti = new StreamReader(new FileStream(stylefile, FileMode.Open, FileAccess.Read));
                 string styles = sti.ReadToEnd();
                 sti.Close();
                 sw.WriteLine();
@@ -157,23 +157,43 @@ namespace mp.wiz
                             }
                             break;
                         case MpwObject.POLYGON_INT:
-                            sw.Write("<Polygon>");
+                            // KML allows only one outerBoundaryIs in a Polygon, so with several
+                            // non-hole contours each becomes a Polygon of a MultiGeometry, with
+                            // the holes that lie in it.
+                            int outers = 0;
                             for (int k = 0; k < pp.num_contours; k++)
                             {
-                                VertexList vl = pp.contour[k];
-                                // Holes become inner rings and others outer rings; KML allows only
-                                // one outerBoundaryIs, so several non-hole contours produce a
-                                // polygon with multiple outer rings.
-                                sw.WriteLine(vl.hole ? "<innerBoundaryIs>" : "<outerBoundaryIs>");
-                                sw.Write("<LinearRing><coordinates>");
-                                for (int l = 0; l < vl.num_vertices; l++)
-                                {
-                                    sw.Write(ParseHelper.DoubleToString(vl[l].x, decimals) + "," + ParseHelper.DoubleToString(vl[l].y, decimals) + altitudestring + " ");
-                                }
-                                sw.WriteLine("</coordinates></LinearRing>");
-                                sw.WriteLine(vl.hole ? "</innerBoundaryIs>" : "</outerBoundaryIs>");
+                                if (!pp.contour[k].hole) outers++;
                             }
-                            sw.WriteLine("</Polygon>");
+                            if (outers > 1)
+                            {
+                                sw.WriteLine("<MultiGeometry>");
+                            }
+                            for (int m = 0; m < pp.num_contours; m++)
+                            {
+                                if (outers > 1 && pp.contour[m].hole) continue;
+                                sw.Write("<Polygon>");
+                                for (int k = 0; k < pp.num_contours; k++)
+                                {
+                                    VertexList vl = pp.contour[k];
+                                    if (outers > 1 && k != m && !(vl.hole && pp.contour[m].DumbContains(vl))) continue;
+                                    // Holes become inner rings and others outer rings.
+                                    sw.WriteLine(vl.hole ? "<innerBoundaryIs>" : "<outerBoundaryIs>");
+                                    sw.Write("<LinearRing><coordinates>");
+                                    for (int l = 0; l < vl.num_vertices; l++)
+                                    {
+                                        sw.Write(ParseHelper.DoubleToString(vl[l].x, decimals) + "," + ParseHelper.DoubleToString(vl[l].y, decimals) + altitudestring + " ");
+                                    }
+                                    sw.WriteLine("</coordinates></LinearRing>");
+                                    sw.WriteLine(vl.hole ? "</innerBoundaryIs>" : "</outerBoundaryIs>");
+                                }
+                                sw.WriteLine("</Polygon>");
+                                if (outers <= 1) break;
+                            }
+                            if (outers > 1)
+                            {
+                                sw.WriteLine("</MultiGeometry>");
+                            }
                             break;
                     }
 

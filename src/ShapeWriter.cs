@@ -323,7 +323,7 @@ namespace mp.wiz
                         field.len = Math.Max(field.len, val.Length);
                         field.type = 'N';
                     }
-                    else
+                    else if (!val.Equals(""))
                     {
                         // Character width is measured in bytes of the output encoding, so
                         // multibyte text gets enough room.

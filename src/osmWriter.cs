@@ -367,7 +367,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
             if( version == 6 )
             {
                 // In version 6 the box covers the kinds actually exported: the three main kinds
-                // with operation, otherwise only the others collection.
+                // with operation, and the others collection with repository.
                 Bounds bounds = new Bounds( true );
                 if( operation )
                 {
@@ -375,11 +375,11 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                     bounds.Extend( store.bounds( MpwObject.POLYLINE_INT ) );
                     bounds.Extend( store.bounds( MpwObject.POLYGON_INT ) );
                 }
-                else
+                if( repository )
                 {
                     bounds.Extend( store.bounds_others() );
                 }
-                sw.WriteLine( "<bound box=\"" + bounds.min.y.ToString( "F6" ) + "," + bounds.min.x.ToString( "F6" ) + "," + bounds.max.y.ToString( "F6" ) + "," + bounds.max.x.ToString( "F6" ) + ",\" origin=\"http://origin.example\"/>" );
+                sw.WriteLine( "<bound box=\"" + bounds.min.y.ToString( "F6" ) + "," + bounds.min.x.ToString( "F6" ) + "," + bounds.max.y.ToString( "F6" ) + "," + bounds.max.x.ToString( "F6" ) + "\" origin=\"http://origin.example\"/>" );
             }
             // write points
             if( operation )
@@ -429,14 +429,10 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                     }
                 }
             }
-            // With no polyline or polygon vertices the file is closed here and the tag mapping
-            // summary below is never written.
-            if( total == 0 )
+            // With no polyline or polygon vertices no ways are written; the tag mapping summary
+            // below still is.
+            if( total != 0 )
             {
-                write_end();
-                sw.Close();
-                return 0;
-            }
             // copy the polyline and polygon's points to an array, store the kind and contour number of the object = the way id without the offset
             node[] ns = new node[total];
             int count = 0;
@@ -635,6 +631,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                 // the one just started above.
                 write_nd( p.id );
                 curp = p;
+            }
             }
             write_end();
             sw.Close();

@@ -244,6 +244,17 @@ namespace mp.wiz.Tests
         }
 
         [Fact]
+        public void ShapefileEmptyValueKeepsTheNumericType()
+        {
+            using (var m = new MpWiz())
+            {
+                m.Run(Map.Replace("Label=Shop\n", "Label=Shop\nSpeed=\n"), "-nooutput", "-0", "e", "-shp", "-shp_writeempty_att");
+                Assert.Equal(2, m.Code);
+                Assert.Contains(" SPEED:N:1 ", Dbf(File.ReadAllBytes(m.File("e_point.dbf"))));
+            }
+        }
+
+        [Fact]
         public void Osm()
         {
             using (var m = new MpWiz())
@@ -279,7 +290,7 @@ namespace mp.wiz.Tests
                     "-osm_version", "0.6", "-osm_tagmap_file", "tags.xml", "-osm_positiveids", "-osm_allowedkeys", "^Label$");
                 XElement o = Xml(m, "o.osm").Root;
                 Assert.Equal("0.6", (string)o.Attribute("version"));
-                Assert.Equal("47.000000,19.000000,47.520000,19.100000,", (string)o.Element("bound").Attribute("box"));
+                Assert.Equal("47.000000,19.000000,47.520000,19.100000", (string)o.Element("bound").Attribute("box"));
                 Assert.All(o.Elements().Where(e => e.Attribute("id") != null), e => Assert.Equal("1", (string)e.Attribute("version")));
                 XElement bank = o.Elements("node").First();
                 Assert.Equal("1 amenity=bank Label=Bank & Co", bank.Attribute("id").Value + " " + string.Join(" ", bank.Elements("tag").Select(t => t.Attribute("k").Value + "=" + t.Attribute("v").Value)));
@@ -300,6 +311,18 @@ namespace mp.wiz.Tests
                 o = Xml(m, "h.osm").Root;
                 Assert.Equal(new[] { "outer", "inner" }, o.Element("relation").Elements("member").Select(e => e.Attribute("role").Value));
                 Assert.Equal(new[] { 0, 2 }, o.Elements("way").Skip(2).Select(w => w.Elements("tag").Count()));
+            }
+        }
+
+        [Fact]
+        public void OsmTagMapOfPointsOnly()
+        {
+            using (var m = new MpWiz())
+            {
+                m.Run(Map.Substring(0, Map.IndexOf("[POLYLINE]")), "-nooutput", "-0", "o.osm", "-osm", "-osm_tagmap_file", "tags.xml");
+                Assert.Equal(2, m.Code);
+                Assert.Equal(2, Xml(m, "o.osm").Root.Elements("node").Count());
+                Assert.Contains("<osm-tag key=\"Label\" value=\"Bank &amp; Co\"/>", m.Read("tags.xml"));
             }
         }
 
@@ -391,6 +414,38 @@ namespace mp.wiz.Tests
 
                 Run(m, "-0", "h.kml", "-kml", "-kml_dont_write_header");
                 Assert.StartsWith("<Placemark>", m.Read("h.kml"));
+            }
+        }
+
+        [Fact]
+        public void KmlReadOnlyStyleAndSeveralOuterRings()
+        {
+            using (var m = new MpWiz())
+            {
+                string st = m.Write("st.kml", "<Style id=\"s1\"/>");
+                File.SetAttributes(st, FileAttributes.ReadOnly);
+                // root may write any file whose mode forbids it; the immutable flag stops root too
+                bool root = Environment.UserName == "root";
+                if (root) System.Diagnostics.Process.Start("chattr", "+i " + st).WaitForExit();
+                m.Write("big.mp", Big);
+                try
+                {
+                    m.Run("[POLYGON]\nType=0x4e\nData0=(47,19),(47,19.1),(47.1,19.1),(47.1,19)\nData0=(47.02,19.02),(47.02,19.05),(47.05,19.05),(47.05,19.02)\n"
+                        + "Data0=(47.3,19.3),(47.3,19.4),(47.4,19.4),(47.4,19.3)\n[END]\n", "-h", "-nooutput", "-c", "big.mp", "-0", "k.kml", "-kml", "-kml_include_style", st);
+                }
+                finally
+                {
+                    if (root) System.Diagnostics.Process.Start("chattr", "-i " + st).WaitForExit();
+                }
+                Assert.True(m.Code == 2, m.Err);
+                XNamespace n = "http://www.opengis.net/kml/2.2";
+                XElement doc = Xml(m, "k.kml").Root.Element(n + "Document");
+                Assert.Equal("s1", (string)doc.Element(n + "Style").Attribute("id"));
+                // each outer ring is a Polygon of its own, the hole in the one that holds it
+                var polys = doc.Element(n + "Placemark").Element(n + "MultiGeometry").Elements(n + "Polygon");
+                Assert.Equal(new[] { "1 0", "1 1" }, polys.Select(p => p.Elements(n + "outerBoundaryIs").Count() + " " + p.Elements(n + "innerBoundaryIs").Count()).OrderBy(x => x));
+                Assert.StartsWith("19.020000,47.020000 ", polys.Single(p => p.Element(n + "innerBoundaryIs") != null).Element(n + "innerBoundaryIs").Value.Trim());
+                Assert.Contains("19.000000,47.000000 ", polys.Single(p => p.Element(n + "innerBoundaryIs") != null).Element(n + "outerBoundaryIs").Value);
             }
         }
 
