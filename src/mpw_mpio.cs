@@ -365,9 +365,7 @@ namespace mp.wiz
 			rr.created++;
 			if (onload != null && onload.Count > 0)
 			{
-				int before = s.num_pois + s.num_polylines + s.num_polygons + s.num_others;
-				Control.Onload(o, onload, s);
-				if (s.num_pois + s.num_polylines + s.num_polygons + s.num_others == before)
+				if (!Control.Onload(o, onload, s))
 				{
 					rr.filtered++;
 				}
