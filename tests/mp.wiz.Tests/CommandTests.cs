@@ -5,7 +5,7 @@ using Xunit;
 namespace mp.wiz.Tests
 {
 	/// <summary>
-	/// The commands of issues 11 and 12, run as users run them.
+	/// The commands that edit the map's shapes and extras, run as users run them.
 	/// </summary>
 	public class CommandTests
 	{
@@ -25,8 +25,6 @@ namespace mp.wiz.Tests
 		{
 			return Regex.Matches(text, Regex.Escape(what)).Count;
 		}
-
-		// ---- issue 11 ----
 
 		[Fact]
 		public void Join_JoinsTwoEndsAndLeavesThreeWayPoint()
@@ -128,8 +126,6 @@ namespace mp.wiz.Tests
 				Assert.Contains("Data0=(1.000000,1.000000),(1.000000,2.000000)\nData0=(3.000000,1.000000),(3.000000,2.000000)\n[END]", back);
 			}
 		}
-
-		// ---- issue 12 ----
 
 		const string CUTTERS = HDR + "[POLYGON]\nType=0x4\nLabel=A\nData0=(5,5),(5,6),(6,6)\n[END]\n"
 			+ "[POLYGON]\nType=0x4\nLabel=B\nData0=(0,0),(0,2),(2,2),(2,0)\n[END]\n";
