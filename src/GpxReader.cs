@@ -92,13 +92,13 @@ namespace mp.wiz
             float ele = float.MinValue;
             string href = null, time = null;
             string name = null, description = null, url = null, type = null;
-            bool debugme;
+            bool ignored;
             bool valid;
             XmlNodeType last = XmlNodeType.None;
 
             // Unknown elements and everything inside them are consumed and ignored, including
             // known names nested under an unknown one (invalid = true).
-            debugme = invalid || (!element.Equals("gpx") && /* d=1 doc */
+            ignored = invalid || (!element.Equals("gpx") && /* d=1 doc */
                                  !element.Equals("trk") && /* d=2 gpx (if valid) */
                                  !element.Equals("trkseg") && /* d=3 trk */
                                  !element.Equals("trkpt") && /* d=4 trkseg */
@@ -111,7 +111,7 @@ namespace mp.wiz
                                  !element.Equals("link") &&
                                  !element.Equals("type")
                                  );
-            if (debugme)
+            if (ignored)
             {
                 // An empty unknown element has no content and no EndElement, so reading on would
                 // consume the parent's nodes.
