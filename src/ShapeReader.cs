@@ -107,7 +107,6 @@ namespace mp.wiz {
 
         private Int32 ReadRecordHeader(Stream file) {
             Int32 recordNumber = ReadIntegerBig(file);
-            Int64 ps = file.Position;
             Int32 contentLength = ReadIntegerBig(file);
             return contentLength;
         }
@@ -122,7 +121,7 @@ namespace mp.wiz {
                 Double x = ReadDoubleLittle(file);
                 Double y = ReadDoubleLittle(file);
                 pnt.SetPosition(x,y);
-                o = (MpwObject) pnt;
+                o = pnt;
             }
             if( type==Shape.PolyLine || type==Shape.Polygon ) {
                     Double x1 = ReadDoubleLittle(file);
@@ -199,7 +198,7 @@ namespace mp.wiz {
             Int32 nfields = (headerlen - 33) / 32;
             // Starts at 1 for the deletion flag byte in front of every record, so the sum of field
             // lengths plus 1 must equal the record length.
-            Int32 m = 1;
+            Int32 fieldlensum = 1;
 
             for( int i=0; i<nfields; ++i ) {
                 Byte[] name = new Byte[11];
@@ -208,12 +207,12 @@ namespace mp.wiz {
                 for( j=0; j<11; ++j ) 
                     if(name[j]==0) break;                    
                 String fullname = ae.GetString(name, 0, j);
-                Byte[] typepose = new Byte[1];
-                file.Read(typepose,0,1);
-                var type = ae.GetChars(typepose)[0];
+                Byte[] typebyte = new Byte[1];
+                file.Read(typebyte,0,1);
+                var type = ae.GetChars(typebyte)[0];
                 ReadIntegerLittle(file); // field metadata - address
                 Int32 len = file.ReadByte();
-                m += len;
+                fieldlensum += len;
                 Int32 dec = file.ReadByte();
                 file.Seek(14,System.IO.SeekOrigin.Current);
                 Shape.fieldtype f = new Shape.fieldtype();
@@ -228,7 +227,7 @@ namespace mp.wiz {
                 throw new Exception("ShapeReader: dbf header does not end with 0x0D byte");
             if( file.Position != headerlen )
                 throw new Exception("ShapeReader: reading the dbf header to the end didn't take current file position to the ordinal indicated by header itself");                
-            if( reclen != m )
+            if( reclen != fieldlensum )
                 throw new Exception("ShapeReader: summarized length of dbf fields does not match the value indicated by the header");                
             return res;
         }
@@ -249,7 +248,7 @@ namespace mp.wiz {
 
         private Int32 ReadKind(String file,mpw_store s,int kind) {
             MpwObject fake = new MpwObject();
-            // With K_ANY the file name is used as given; otherwise the kind name is appended, e.g.
+            // With ALL_INT the file name is used as given; otherwise the kind name is appended, e.g.
             // "roads" becomes "roads_" plus the kind name plus ".shp".
             FileStream fsr = new FileStream(file+((kind==MpwObject.ALL_INT)?"":"_"+MpwObject.kindname(kind))+".shp",FileMode.Open);
             FileStream fdb = null;
@@ -272,7 +271,7 @@ namespace mp.wiz {
                 if( fdb != null ) fdb.Close();
                 return 0;
             }
-            Int32 reader = 0;
+            Int32 count = 0;
             while(fsr.Length > fsr.Position) {
                 // The content length is in 16-bit words and leaves out the 8 bytes of the record
                 // header; e.g. 10 words gives 20, and a null shape's 2 words give 4.
@@ -286,7 +285,7 @@ namespace mp.wiz {
                             s.mpw_store_add(o);
                         else 
                             s.mpw_store_add_other(o);
-                        reader++;
+                        count++;
                     } else if( fdb != null ) {
                         // A null shape still owns a row in the attribute table, so the row is read
                         // into a throwaway object to keep the two files in step.
@@ -297,19 +296,19 @@ namespace mp.wiz {
             fsr.Close();
             if (fdb != null) 
                 fdb.Close();   
-            return reader;
+            return count;
         }
 
         public Int32 Read(String file,mpw_store s) {
-            Int32 reader = 0;
+            Int32 count = 0;
             // Either one file set per real kind, each named with its kind, or a single file set;
             // the count is the number of objects added to the store.
             if( this.add_kind_names ) 
                 foreach( Int32 kind in MpwObject.REAL_KINDS ) 
-                    reader+=ReadKind(file, s, kind);
+                    count+=ReadKind(file, s, kind);
             else
-                reader=ReadKind(file, s, MpwObject.ALL_INT);
-            return reader;
+                count=ReadKind(file, s, MpwObject.ALL_INT);
+            return count;
         }
 
     }
