@@ -315,7 +315,7 @@ class mpw_generate_rnode : mpw_function
 
             s.restricts.Clear();
             // route_search_pos needs the table in position order.
-            r.Sort(new System.Comparison<mpw_generate_rnode.route_item>(mpw_generate_rnode.route_item.compare_by_position));
+            r.Sort(route_item.compare_by_position);
 
             for (int i1 = 0; i1 < s.num_polylines; ++i1)
             {
@@ -349,8 +349,7 @@ class mpw_generate_rnode : mpw_function
                         poss_n.Add(new Dictionary<Polynode, route_item>());
                         Vertex v = vl.vertex[j];
                         // find marked points with same position
-                        int k = 0;
-                        k = route_search_pos(r, v);
+                        int k = route_search_pos(r, v);
                         // mark that this particular line is relating to this node (j)
                         if (k != -1)
                         {
@@ -380,7 +379,7 @@ class mpw_generate_rnode : mpw_function
                     // rpath = {},{L2},{L2}.
                     fpath[0] = new Dictionary<Polynode, route_item>((Dictionary<Polynode, route_item>)poss_n[0]);
                     for (int j = 1; j < vl.num_vertices; ++j)
-                        fpath[j] = inters((Dictionary<Polynode, route_item>)poss_n[j], (Dictionary<Polynode, route_item>)fpath[j - 1]);
+                        fpath[j] = inters((Dictionary<Polynode, route_item>)poss_n[j], fpath[j - 1]);
 
                     // traverse in reverse
                     List<Dictionary<Polynode, route_item>> rpath = new List<Dictionary<Polynode, route_item>>();
@@ -390,7 +389,7 @@ class mpw_generate_rnode : mpw_function
 
                     rpath[vl.num_vertices - 1] = new Dictionary<Polynode, route_item>((Dictionary<Polynode, route_item>)poss_n[vl.num_vertices - 1]);
                     for (int j = vl.num_vertices - 2; j >= 0; --j)
-                        rpath[j] = inters((Dictionary<Polynode, route_item>)poss_n[j], (Dictionary<Polynode, route_item>)rpath[j + 1]);
+                        rpath[j] = inters((Dictionary<Polynode, route_item>)poss_n[j], rpath[j + 1]);
 
                     // find size of intersection
                     int[] inters_sizes = new int[vl.num_vertices];
@@ -582,8 +581,8 @@ class mpw_generate_rnode : mpw_function
                 }
             }
 
-            r0.Sort(new System.Comparison<mpw_generate_rnode.route_item>(mpw_generate_rnode.route_item.compare_by_position));
-            r1.Sort(new System.Comparison<mpw_generate_rnode.route_item>(mpw_generate_rnode.route_item.compare_by_object));
+            r0.Sort(route_item.compare_by_position);
+            r1.Sort(route_item.compare_by_object);
 
             counter = 0;
             for (; counter < s.num_polylines; counter++)
@@ -681,7 +680,7 @@ class mpw_generate_rnode : mpw_function
 
                         // The neighbour must be on the same owner and contour, or the arm runs
                         // past the end of that contour's rnodes.
-                        if ((new0 >= 0) && (new0 < total_nodes) && ((object)r1[new0].owner == (object)r1[good0].owner) && r1[new0].contour_n == r1[good0].contour_n)
+                        if ((new0 >= 0) && (new0 < total_nodes) && (r1[new0].owner == r1[good0].owner) && r1[new0].contour_n == r1[good0].contour_n)
                         { }
                         else
                             isplausible = false;
@@ -699,7 +698,7 @@ class mpw_generate_rnode : mpw_function
                             else
                                 new2 = good2 - 1;
 
-                            if (new2 >= 0 && new2 < total_nodes && (object)r1[new2].owner == (object)r1[good2].owner && r1[new2].contour_n == r1[good2].contour_n)
+                            if (new2 >= 0 && new2 < total_nodes && r1[new2].owner == r1[good2].owner && r1[new2].contour_n == r1[good2].contour_n)
                             { }
                             else
                                 isplausible = false;
@@ -972,7 +971,7 @@ class mpw_generate_rnode : mpw_function
                 }
             }
         }
-        table.Sort(new System.Comparison<mpw_generate_rnode.route_item>(mpw_generate_rnode.route_item.compare_by_position));
+        table.Sort(route_item.compare_by_position);
         return table;
     }
 
@@ -1053,7 +1052,7 @@ class mpw_generate_rnode : mpw_function
         pt.owner = o;
         pt.node_n = node;
 
-        result = mpw_generate_rnode.route_item.compare_by_object((r[m]), pt);
+        result = route_item.compare_by_object(r[m], pt);
 
         while ((re - rs > 0) && result != 0)
         {
@@ -1063,7 +1062,7 @@ class mpw_generate_rnode : mpw_function
                 re = m - 1;
 
             m = (rs + re) / 2;
-            result = mpw_generate_rnode.route_item.compare_by_object((r[m]), pt);
+            result = route_item.compare_by_object(r[m], pt);
         }
         if (result == 0)
             return m;
@@ -1082,7 +1081,7 @@ class mpw_generate_rnode : mpw_function
         for (int k = i + 1; k < r.Count; k++)
         {
             if ((r[i].x != r[k].x) || (r[i].y != r[k].y)) break;
-            if (((object)r[i].owner != (object)r[k].owner) || (r[i].contour_n != r[k].contour_n))
+            if ((r[i].owner != r[k].owner) || (r[i].contour_n != r[k].contour_n))
                 return true;
         }
         return false;
@@ -1110,7 +1109,7 @@ class mpw_generate_rnode : mpw_function
     static double rnode_distance(VertexList c,
                                 int n1, int n2)
     {
-        double result = 0l;
+        double result = 0;
 
         for (; n1 < n2; n1++)
         {
