@@ -161,9 +161,9 @@ namespace mp.wiz
 
       // get max size for node table
       int maxno = s.num_pois;
-      // Starts at maxno = POI count, then adds every vertex of kinds 2 and 4, giving an upper
-      // bound for the node table.
-      for (sbyte kind = 2; kind <= 4; kind *= 2)
+      // Starts at maxno = POI count, then adds every vertex of polylines and polygons, giving an
+      // upper bound for the node table.
+      for (sbyte kind = MpwObject.POLYLINE_INT; kind <= MpwObject.POLYGON_INT; kind *= 2)
       {
         // get how many there are
         no = s.mpw_object_get_kind_number(kind);
@@ -191,11 +191,11 @@ namespace mp.wiz
       {
         // init node table
         int vc = 0;
-        // Kind 1 is not copied, so vc may stay below maxno; only the first vc slots are used.
+        // POIs are not copied, so vc may stay below maxno; only the first vc slots are used.
         mpw_closenode.ntable[] nt = new mpw_closenode.ntable[maxno];
 
         // get enough points
-        for (sbyte kind = 2; kind <= 4; kind *= 2)
+        for (sbyte kind = MpwObject.POLYLINE_INT; kind <= MpwObject.POLYGON_INT; kind *= 2)
         {
           // get how many there are
           no = s.mpw_object_get_kind_number(kind);

@@ -782,7 +782,7 @@ class mpw_generate_rnode : mpw_function
                 string typ = s.polylines[counter].GetExtra("Type");
                 if (typ != null && typ.Equals(tr_typ))
                 {
-                    s.mpw_store_remove(2, counter);
+                    s.mpw_store_remove(MpwObject.POLYLINE_INT, counter);
                     layer_line++;
                 }
                 else counter++;
