@@ -192,7 +192,7 @@ namespace mp.wiz
         // init node table
         int vc = 0;
         // POIs are not copied, so vc may stay below maxno; only the first vc slots are used.
-        mpw_closenode.ntable[] nt = new mpw_closenode.ntable[maxno];
+        ntable[] nt = new ntable[maxno];
 
         // get enough points
         for (sbyte kind = MpwObject.POLYLINE_INT; kind <= MpwObject.POLYGON_INT; kind *= 2)
