@@ -134,7 +134,7 @@ class mpw_generate_rnode : mpw_function
         mpw_restrict res = new mpw_restrict();
         sbyte init_level = 0;
         int marked_short_sections = 0;
-        int layer_line;
+        int deleted_tr_lines;
         int h, i;
         rnode node;
         int k1 = 0;
@@ -771,7 +771,7 @@ class mpw_generate_rnode : mpw_function
                 }
             }
         }
-        layer_line = 0;
+        deleted_tr_lines = 0;
         //удаление линий запрета поворота, если есть команда удаления
         if (tr_typ != null && tr_del)
         {
@@ -783,7 +783,7 @@ class mpw_generate_rnode : mpw_function
                 if (typ != null && typ.Equals(tr_typ))
                 {
                     s.mpw_store_remove(MpwObject.POLYLINE_INT, counter);
-                    layer_line++;
+                    deleted_tr_lines++;
                 }
                 else counter++;
             }
@@ -876,7 +876,7 @@ class mpw_generate_rnode : mpw_function
             + "          # of generated nodes: " + (swithzero ? n : n - 1).ToString() + ",\n"
             + "          # of added resrictions: " + res_num.ToString() + "\n"
             + "          # of marked short sections: " + marked_short_sections.ToString() + "\n"
-            + "          # of deleted turn restriction lines: " + layer_line.ToString() + "\n"
+            + "          # of deleted turn restriction lines: " + deleted_tr_lines.ToString() + "\n"
             + "          # of invalid turnrestrictions:" + bad_res_num.ToString() + "\n");
 
         return (n - 1);

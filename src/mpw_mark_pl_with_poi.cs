@@ -82,7 +82,7 @@ namespace mp.wiz
 
 
 		double minl;
-		double l;
+		double spacing;
 		string type;
 		typeProvider tp;
 		bool randomize;
@@ -124,7 +124,7 @@ namespace mp.wiz
 				// "500,100,0x2f00".
 				string[] argv = arg == null ? null : arg.Split (new char[] {','});
 				if (argv != null && argv.Length == 3 &&
-				    ParseHelper.test_double (argv [0], out a.l) &&
+				    ParseHelper.test_double (argv [0], out a.spacing) &&
 				    ParseHelper.test_double (argv [1], out a.minl) &&
 				    argv [2].Length > 0) {
 					a.type = argv [2];
@@ -257,14 +257,14 @@ namespace mp.wiz
 							// reaches the minimum length; otherwise it gets floor(length/spacing)
 							// points, evenly spread, the first half a step in. For example, length
 							// 1000 with spacing 300 gives 3 points at 166.7, 500 and 833.3.
-							if (dl < 2 * l) {
+							if (dl < 2 * spacing) {
 								if (dl >= minl) {
 									extra = 1;
 									dcorrect = dl / 2;
 								} else
 									extra = 0;
 							} else {
-								n = Math.Floor (dl / l);
+								n = Math.Floor (dl / spacing);
 								extra = (int)n;
 								dd = dl / n;
 								dcorrect = dd / 2;
