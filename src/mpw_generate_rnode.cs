@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
+using System.Linq;
 
 namespace mp.wiz
 {
@@ -239,7 +240,7 @@ class mpw_generate_rnode : mpw_function
                         // создаем новые секции по maxrnodes в каждой
                         while (z1 < poly.contour[k1].num_rnodes - 1)
                         {
-                            VertexList v = new VertexList();
+                            VertexList v;
                             // The last section is clamped to the final rnode, so it may hold fewer
                             // than maxrnodes nodes.
                             int z2 = z1 + this.maxrnodes - 1;
@@ -432,9 +433,9 @@ class mpw_generate_rnode : mpw_function
                     route_item[] tr = new route_item[3];
                     // intersect keeps the values of poss_n[eidx], so tr[0] and tr[2] are the items
                     // of the from-line and the to-line at the junction vertex itself.
-                    Polynode owner0 = System.Linq.Enumerable.First(fpath[eidx].Keys);
+                    Polynode owner0 = fpath[eidx].Keys.First();
                     tr[0] = fpath[eidx][owner0];
-                    Polynode owner2 = System.Linq.Enumerable.First(rpath[eidx].Keys);
+                    Polynode owner2 = rpath[eidx].Keys.First();
                     tr[2] = rpath[eidx][owner2];
                     // Both items sit at one point, and they can still carry different ids only if
                     // they were numbered as different nodes, so the restriction is rejected.
