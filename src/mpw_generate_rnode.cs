@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
+using System.Linq;
 
 namespace mp.wiz
 {
@@ -134,7 +135,7 @@ class mpw_generate_rnode : mpw_function
         mpw_restrict res = new mpw_restrict();
         sbyte init_level = 0;
         int marked_short_sections = 0;
-        int layer_line;
+        int deleted_tr_lines;
         int h, i;
         rnode node;
         int k1 = 0;
@@ -239,7 +240,7 @@ class mpw_generate_rnode : mpw_function
                         // создаем новые секции по maxrnodes в каждой
                         while (z1 < poly.contour[k1].num_rnodes - 1)
                         {
-                            VertexList v = new VertexList();
+                            VertexList v;
                             // The last section is clamped to the final rnode, so it may hold fewer
                             // than maxrnodes nodes.
                             int z2 = z1 + this.maxrnodes - 1;
@@ -315,7 +316,7 @@ class mpw_generate_rnode : mpw_function
 
             s.restricts.Clear();
             // route_search_pos needs the table in position order.
-            r.Sort(new System.Comparison<mpw_generate_rnode.route_item>(mpw_generate_rnode.route_item.compare_by_position));
+            r.Sort(route_item.compare_by_position);
 
             for (int i1 = 0; i1 < s.num_polylines; ++i1)
             {
@@ -349,8 +350,7 @@ class mpw_generate_rnode : mpw_function
                         poss_n.Add(new Dictionary<Polynode, route_item>());
                         Vertex v = vl.vertex[j];
                         // find marked points with same position
-                        int k = 0;
-                        k = route_search_pos(r, v);
+                        int k = route_search_pos(r, v);
                         // mark that this particular line is relating to this node (j)
                         if (k != -1)
                         {
@@ -380,7 +380,7 @@ class mpw_generate_rnode : mpw_function
                     // rpath = {},{L2},{L2}.
                     fpath[0] = new Dictionary<Polynode, route_item>((Dictionary<Polynode, route_item>)poss_n[0]);
                     for (int j = 1; j < vl.num_vertices; ++j)
-                        fpath[j] = inters((Dictionary<Polynode, route_item>)poss_n[j], (Dictionary<Polynode, route_item>)fpath[j - 1]);
+                        fpath[j] = inters((Dictionary<Polynode, route_item>)poss_n[j], fpath[j - 1]);
 
                     // traverse in reverse
                     List<Dictionary<Polynode, route_item>> rpath = new List<Dictionary<Polynode, route_item>>();
@@ -390,7 +390,7 @@ class mpw_generate_rnode : mpw_function
 
                     rpath[vl.num_vertices - 1] = new Dictionary<Polynode, route_item>((Dictionary<Polynode, route_item>)poss_n[vl.num_vertices - 1]);
                     for (int j = vl.num_vertices - 2; j >= 0; --j)
-                        rpath[j] = inters((Dictionary<Polynode, route_item>)poss_n[j], (Dictionary<Polynode, route_item>)rpath[j + 1]);
+                        rpath[j] = inters((Dictionary<Polynode, route_item>)poss_n[j], rpath[j + 1]);
 
                     // find size of intersection
                     int[] inters_sizes = new int[vl.num_vertices];
@@ -433,9 +433,9 @@ class mpw_generate_rnode : mpw_function
                     route_item[] tr = new route_item[3];
                     // intersect keeps the values of poss_n[eidx], so tr[0] and tr[2] are the items
                     // of the from-line and the to-line at the junction vertex itself.
-                    Polynode owner0 = System.Linq.Enumerable.First(fpath[eidx].Keys);
+                    Polynode owner0 = fpath[eidx].Keys.First();
                     tr[0] = fpath[eidx][owner0];
-                    Polynode owner2 = System.Linq.Enumerable.First(rpath[eidx].Keys);
+                    Polynode owner2 = rpath[eidx].Keys.First();
                     tr[2] = rpath[eidx][owner2];
                     // Both items sit at one point, and they can still carry different ids only if
                     // they were numbered as different nodes, so the restriction is rejected.
@@ -582,8 +582,8 @@ class mpw_generate_rnode : mpw_function
                 }
             }
 
-            r0.Sort(new System.Comparison<mpw_generate_rnode.route_item>(mpw_generate_rnode.route_item.compare_by_position));
-            r1.Sort(new System.Comparison<mpw_generate_rnode.route_item>(mpw_generate_rnode.route_item.compare_by_object));
+            r0.Sort(route_item.compare_by_position);
+            r1.Sort(route_item.compare_by_object);
 
             counter = 0;
             for (; counter < s.num_polylines; counter++)
@@ -681,7 +681,7 @@ class mpw_generate_rnode : mpw_function
 
                         // The neighbour must be on the same owner and contour, or the arm runs
                         // past the end of that contour's rnodes.
-                        if ((new0 >= 0) && (new0 < total_nodes) && ((object)r1[new0].owner == (object)r1[good0].owner) && r1[new0].contour_n == r1[good0].contour_n)
+                        if ((new0 >= 0) && (new0 < total_nodes) && (r1[new0].owner == r1[good0].owner) && r1[new0].contour_n == r1[good0].contour_n)
                         { }
                         else
                             isplausible = false;
@@ -699,7 +699,7 @@ class mpw_generate_rnode : mpw_function
                             else
                                 new2 = good2 - 1;
 
-                            if (new2 >= 0 && new2 < total_nodes && (object)r1[new2].owner == (object)r1[good2].owner && r1[new2].contour_n == r1[good2].contour_n)
+                            if (new2 >= 0 && new2 < total_nodes && r1[new2].owner == r1[good2].owner && r1[new2].contour_n == r1[good2].contour_n)
                             { }
                             else
                                 isplausible = false;
@@ -772,7 +772,7 @@ class mpw_generate_rnode : mpw_function
                 }
             }
         }
-        layer_line = 0;
+        deleted_tr_lines = 0;
         //удаление линий запрета поворота, если есть команда удаления
         if (tr_typ != null && tr_del)
         {
@@ -783,8 +783,8 @@ class mpw_generate_rnode : mpw_function
                 string typ = s.polylines[counter].GetExtra("Type");
                 if (typ != null && typ.Equals(tr_typ))
                 {
-                    s.mpw_store_remove(2, counter);
-                    layer_line++;
+                    s.mpw_store_remove(MpwObject.POLYLINE_INT, counter);
+                    deleted_tr_lines++;
                 }
                 else counter++;
             }
@@ -877,7 +877,7 @@ class mpw_generate_rnode : mpw_function
             + "          # of generated nodes: " + (swithzero ? n : n - 1).ToString() + ",\n"
             + "          # of added resrictions: " + res_num.ToString() + "\n"
             + "          # of marked short sections: " + marked_short_sections.ToString() + "\n"
-            + "          # of deleted turn restriction lines: " + layer_line.ToString() + "\n"
+            + "          # of deleted turn restriction lines: " + deleted_tr_lines.ToString() + "\n"
             + "          # of invalid turnrestrictions:" + bad_res_num.ToString() + "\n");
 
         return (n - 1);
@@ -972,7 +972,7 @@ class mpw_generate_rnode : mpw_function
                 }
             }
         }
-        table.Sort(new System.Comparison<mpw_generate_rnode.route_item>(mpw_generate_rnode.route_item.compare_by_position));
+        table.Sort(route_item.compare_by_position);
         return table;
     }
 
@@ -1053,7 +1053,7 @@ class mpw_generate_rnode : mpw_function
         pt.owner = o;
         pt.node_n = node;
 
-        result = mpw_generate_rnode.route_item.compare_by_object((r[m]), pt);
+        result = route_item.compare_by_object(r[m], pt);
 
         while ((re - rs > 0) && result != 0)
         {
@@ -1063,7 +1063,7 @@ class mpw_generate_rnode : mpw_function
                 re = m - 1;
 
             m = (rs + re) / 2;
-            result = mpw_generate_rnode.route_item.compare_by_object((r[m]), pt);
+            result = route_item.compare_by_object(r[m], pt);
         }
         if (result == 0)
             return m;
@@ -1082,7 +1082,7 @@ class mpw_generate_rnode : mpw_function
         for (int k = i + 1; k < r.Count; k++)
         {
             if ((r[i].x != r[k].x) || (r[i].y != r[k].y)) break;
-            if (((object)r[i].owner != (object)r[k].owner) || (r[i].contour_n != r[k].contour_n))
+            if ((r[i].owner != r[k].owner) || (r[i].contour_n != r[k].contour_n))
                 return true;
         }
         return false;
@@ -1110,7 +1110,7 @@ class mpw_generate_rnode : mpw_function
     static double rnode_distance(VertexList c,
                                 int n1, int n2)
     {
-        double result = 0l;
+        double result = 0;
 
         for (; n1 < n2; n1++)
         {
