@@ -102,7 +102,7 @@ namespace mp.wiz
                 }
             }
             // The switch and its argument are both consumed.
-            parsed = 3;
+            parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             return d;
         }
 
@@ -113,7 +113,7 @@ namespace mp.wiz
             {
                 case "-remove":
                     this.markonly = false;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
             
             }

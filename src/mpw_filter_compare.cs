@@ -53,7 +53,7 @@ namespace mp.wiz
                 throw new Exception(COMNAME+": requires an operator sign (=, <, >, <=, >=)");
             }
             f.soperator=arg;
-            parsed=3;
+            parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             return f;
         }
         
@@ -62,28 +62,28 @@ namespace mp.wiz
             switch (sw)
             {
                 case IGNORECASE:
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     this.ignorecase = true;
                     break;
                 case AS_NUMBER:
-                    parsed= 1;
+                    parsed = PARSE_OK;
                     this.asnumber = true;
                     break;
                 case NONINCLUSIVE:
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     this.noninclusive = true;
                     break;
                 case LEFT:
                     this.left = arg;
                     if (arg == null)
                         throw new Exception(COMNAME + ": -left: requires a token");
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 case RIGHT:
                     this.right = arg;
                     if (arg == null)
                         throw new Exception(COMNAME + ": -right: requires a token");
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 // Any switch this function does not know triggers the operand check, so -left and
                 // -right must be given before the next command.

@@ -50,7 +50,7 @@ namespace mp.wiz
 				throw new Exception(COMNAME+": requires a regex argument");
 			}
 			f.extrafilter=arg;
-			parsed=3;
+			parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 			return f;
 		}	
 			
@@ -58,7 +58,7 @@ namespace mp.wiz
 			int parsed=0;
 			if(sw=="-T" || sw=="-traverse_extra_filter" || sw=="-t" || sw=="-negate"){
 				this.negate=true;
-				parsed=1;
+				parsed = PARSE_OK;
 			}
 			return parsed;
 		}

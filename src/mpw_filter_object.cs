@@ -209,7 +209,7 @@ namespace mp.wiz
 
 				mff.cmd_str = arg;
 			
-                parsed = 3;
+                parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 
 				break;
 			
@@ -252,7 +252,7 @@ namespace mp.wiz
 				// progress message shows the filter without "@x".
 				mff.cmd_str = arg;
 			
-                parsed = 3;
+                parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 
 				break;
 
@@ -267,7 +267,7 @@ namespace mp.wiz
 
 				mff.t = filter_t.minarea;
 
-				parsed = 3;
+				parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 				
 				mff.cmd_str = arg;
 
@@ -283,7 +283,7 @@ namespace mp.wiz
 
 				mff.t = filter_t.maxarea;
 
- 				parsed = 3;
+ 				parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 				
  				mff.cmd_str = arg;
 				
@@ -294,8 +294,9 @@ namespace mp.wiz
 
 				mff.t = filter_t.unfilter;
 
-				// Unfilter takes no value of its own, unlike the other switches, which report 3.
-				parsed = 1;
+				// Unfilter takes no value of its own, unlike the other switches, which also report
+				// PARSE_ARG_CONSUMED.
+				parsed = PARSE_OK;
 				
 				mff.cmd_str = arg;
 
@@ -327,7 +328,7 @@ namespace mp.wiz
 
 				mff.t = filter_t.level;
 
- 				parsed = 3;
+ 				parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 				
  				mff.cmd_str = arg;
 

@@ -43,7 +43,7 @@ namespace mp.wiz
 			if (arg == null) throw new Exception(COMNAME + ": give a directory name as parameter");
             mff.dir = arg;
 
-			parsed = 3;
+			parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 
 			return mff;
 		}

@@ -60,7 +60,7 @@ namespace mp.wiz
             if (arg.Length > 0 && arg[0] == '!')
             {
                 r.polygon_filename = arg.Substring(1);
-                parsed = 3;
+                parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                 return r;
             }
 
@@ -70,7 +70,7 @@ namespace mp.wiz
                 FileStream fs = File.Open(arg, FileMode.Open, FileAccess.Read);
                 if (fs == null)
                 {
-                    parsed = 4;
+                    parsed = PARSE_ARG_ERROR;
                     throw new Exception("rectangle/polygon filter: cannot open input file:" + arg);
                 }
                 StreamReader ccin = new StreamReader(fs);
@@ -116,11 +116,11 @@ namespace mp.wiz
 
             if (ok)
             {
-                parsed = 4;
+                parsed = PARSE_ARG_ERROR;
                 throw (new Exception("rectangle/polygon filter: requires one or more minlat,minlon,maxlat,maxlon quartets separated by comma"));
             }
 
-            parsed = 3;
+            parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             return r;
         }
 
@@ -133,17 +133,17 @@ namespace mp.wiz
                 case "-i":
                 case "-inclusive":
                     inclusive = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-B":
                 case "-bound_check":
-                    ret = 1;
+                    ret = PARSE_OK;
                     bound_check = true;
                     break;
 
                 case "-bound_check_intersection":
-                    ret = 1;
+                    ret = PARSE_OK;
                     bound_check = bound_check_intersection = true;
                     break;
 
@@ -153,7 +153,7 @@ namespace mp.wiz
                         throw (new Exception("rectangle/polygon filter: -C requires an .mp extra line"));
 
                     polygon_extra = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
             }
 

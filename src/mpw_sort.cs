@@ -66,7 +66,7 @@ namespace mp.wiz
         {
             base.Create(sw, arg, out parsed, decs);
             if (arg == null) throw new Exception(COMNAME + ": requires an extra name argument");
-            parsed = 3;
+            parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             mpw_sort f = new mpw_sort();
             f.sortparams = new LinkedList<sortparam>();
             // The first key is a string compare, ascending, with missing values at the end, until
@@ -85,32 +85,32 @@ namespace mp.wiz
                 case "-additional_sort":
                     if (arg == null) throw new Exception(COMNAME + ": -additional_extra requires an extraname argument");
                     sortparams.AddLast(new sortparam(arg, comparetype.as_string, false, false));
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 case "-as_string":
                     last.Value.ctype = comparetype.as_string;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
                 case "-as_hex":
                     last.Value.ctype = comparetype.as_hex;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
                 case "-as_dec":
                     last.Value.ctype = comparetype.as_dec;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
                 case "-as_float":
                     last.Value.ctype = comparetype.as_float;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
                 case "-desc":
                     last.Value.desc = true;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
                 case "-emptys":
                         if (arg == null || (!arg.Equals("to_start") && !arg.Equals("to_end"))) throw new Exception(COMNAME + ": -emptys reqiures 'to_start' or 'to_end' parameter");
                         last.Value.emptys_to_start = arg.Equals("to_start");
-                        parsed = 3;
+                        parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 case "-kind":
                     if (arg == null) throw new Exception(COMNAME + ": -kind requires an argument");
@@ -121,7 +121,7 @@ namespace mp.wiz
                         case "POLYGON": kind = 4; break;
                         default: throw new Exception(COMNAME + ": -kind requires one of them: POI, POLYLINE, POLYGON");
                     }
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 
                 

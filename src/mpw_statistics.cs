@@ -73,7 +73,7 @@ namespace mp.wiz
             if (arg == null || arg.Length == 0)
                 throw new Exception("statistics: requires a file name argument");
             f.file = arg;
-            parsed = 3;
+            parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             return f;
         }
         public override int Parse(string sw, string arg)
@@ -81,14 +81,14 @@ namespace mp.wiz
             int parsed = 0;
             switch (sw)
             {
-                case "-nodes": mathstat = true; parsed = 1; break;
+                case "-nodes": mathstat = true; parsed = PARSE_OK; break;
                 // -kind prefixes each key with the object code, so counts are kept separately for
                 // each kind.
-                case "-kind": parsed = 1; dokind = true; break;
+                case "-kind": parsed = PARSE_OK; dokind = true; break;
                 case "-extras":
                     if (arg == null || arg.Length == 0) throw new Exception("statistics: requires a regex to match extra names");
                     extraregex = arg;
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
             }
             return parsed;
