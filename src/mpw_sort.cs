@@ -39,10 +39,10 @@ namespace mp.wiz
         /// </summary>
         private LinkedList<sortparam> sortparams;
         /// <summary>
-        /// -1 sorts all three kinds; 1, 2 and 4 restrict the sort to points, lines or areas
-        /// respectively.
+        /// ALL_INT sorts all three kinds; POI_INT, POLYLINE_INT and POLYGON_INT restrict the sort to
+        /// points, lines or areas respectively.
         /// </summary>
-        private int kind = -1;
+        private int kind = MpwObject.ALL_INT;
 
         public mpw_sort(bool add)
             : base(add)
@@ -116,9 +116,9 @@ namespace mp.wiz
                     if (arg == null) throw new Exception(COMNAME + ": -kind requires an argument");
                     switch (arg)
                     {
-                        case "POI": kind = 1; break;
-                        case "POLYLINE": kind = 2; break;
-                        case "POLYGON": kind = 4; break;
+                        case "POI": kind = MpwObject.POI_INT; break;
+                        case "POLYLINE": kind = MpwObject.POLYLINE_INT; break;
+                        case "POLYGON": kind = MpwObject.POLYGON_INT; break;
                         default: throw new Exception(COMNAME + ": -kind requires one of them: POI, POLYLINE, POLYGON");
                     }
                     parsed = PARSE_ARG_CONSUMED | PARSE_OK;
@@ -138,7 +138,7 @@ namespace mp.wiz
         private int comp(MpwObject o1, MpwObject o2, sortparam sp) {
             string en = sp.extraname;
             bool emptys_to_start = sp.emptys_to_start;
-            comparetype cper = sp.ctype;
+            comparetype ctype = sp.ctype;
             int ret = 0;
             string o1st = o1.GetExtra(en);
             string o2st = o2.GetExtra(en);
@@ -151,7 +151,7 @@ namespace mp.wiz
             if (o1st == null) return emptys_to_start ? -1 : 1;
             if (o2st == null) return emptys_to_start ? 1 : -1;
 
-            switch (cper)
+            switch (ctype)
             {
                 case comparetype.as_string:
                     ret = o1st.CompareTo(o2st);
@@ -207,9 +207,9 @@ namespace mp.wiz
             mpw_msgs.msg(COMNAME + ": sorting objects... ");
             // List.Sort is not stable, so objects that are equal on every key may change their
             // relative order.
-            if (kind == -1 || kind == 1) s.pois.Sort(compareMore);
-            if (kind == -1 || kind == 2) s.polylines.Sort(compareMore);
-            if (kind == -1 || kind == 4) s.polygons.Sort(compareMore);
+            if (kind == MpwObject.ALL_INT || kind == MpwObject.POI_INT) s.pois.Sort(compareMore);
+            if (kind == MpwObject.ALL_INT || kind == MpwObject.POLYLINE_INT) s.polylines.Sort(compareMore);
+            if (kind == MpwObject.ALL_INT || kind == MpwObject.POLYGON_INT) s.polygons.Sort(compareMore);
             mpw_msgs.msg("done.\n");
             return 0;
         
