@@ -114,14 +114,14 @@ namespace mp.wiz
                     MpwObject o=s.mpw_object_get_object(kind,i);
                     bool isok=false;
                     
-                    String xx=ExtraNameParser.Apply(o,llist,d);     
-                    String yy=ExtraNameParser.Apply(o, rlist,d);
+                    String lvalue=ExtraNameParser.Apply(o,llist,d);     
+                    String rvalue=ExtraNameParser.Apply(o, rlist,d);
 
                     // Two empty operands count as a match; exactly one empty operand is a
                     // mismatch.
-                    if (String.IsNullOrEmpty(xx) || String.IsNullOrEmpty(yy))
+                    if (String.IsNullOrEmpty(lvalue) || String.IsNullOrEmpty(rvalue))
                     {
-                        if (String.IsNullOrEmpty(xx) && String.IsNullOrEmpty(yy)){ isok = true; }
+                        if (String.IsNullOrEmpty(lvalue) && String.IsNullOrEmpty(rvalue)){ isok = true; }
                         if (!isok) 
                         {
                             if (!noninclusive) 
@@ -139,14 +139,14 @@ namespace mp.wiz
           
 
                     bool exceptionthrown=false;
-                    double xvals=0;
-                    double yvals=0;
+                    double lnumber=0;
+                    double rnumber=0;
                     // With -numbers, text that does not parse leaves isok false, so the object is
                     // removed.
                     if(asnumber){
                         try{
-                            xvals=Double.Parse(xx);
-                            yvals=Double.Parse(yy);
+                            lnumber=Double.Parse(lvalue);
+                            rnumber=Double.Parse(rvalue);
                         }catch(Exception ){
                             exceptionthrown=true;
                         }
@@ -154,51 +154,51 @@ namespace mp.wiz
                     // For "R" case is left as is and handled by RegexOptions.IgnoreCase, so the
                     // pattern is not changed.
                     if( soperator!="R" && ignorecase ){
-                        xx=xx.ToLower();
-                        yy=yy.ToLower();
+                        lvalue=lvalue.ToLower();
+                        rvalue=rvalue.ToLower();
                     }
                     if(!exceptionthrown){
                         switch(soperator){
                             case "=": 
                                 if(!asnumber){
-                                    isok=xx.Equals(yy);
+                                    isok=lvalue.Equals(rvalue);
                                 }else{
-                                    isok=xvals==yvals;
+                                    isok=lnumber==rnumber;
                                 }
                                 break;
                             case "<": 
                                 if(!asnumber){
                                     // String.Compare is culture-aware.
-                                    isok= String.Compare(xx,yy)<0;
+                                    isok= String.Compare(lvalue,rvalue)<0;
                                 }else{
-                                    isok=xvals<yvals;
+                                    isok=lnumber<rnumber;
                                 }
                                 break;
                             case ">": 
                                 if(!asnumber){
-                                    isok= String.Compare(xx,yy)>0;
+                                    isok= String.Compare(lvalue,rvalue)>0;
                                 }else{
-                                    isok=xvals>yvals;
+                                    isok=lnumber>rnumber;
                                 }
                                 break;
                             case "<=": 
-                                int z= String.Compare(xx,yy);
+                                int z= String.Compare(lvalue,rvalue);
                                 if(!asnumber){
                                     if( z<=0 ){
                                         isok=true;
                                     }
                                 }else{
-                                    isok=xvals<=yvals;
+                                    isok=lnumber<=rnumber;
                                 }
                                 break;
                             case ">=": 
-                                z= String.Compare(xx,yy);
+                                z= String.Compare(lvalue,rvalue);
                                 if(!asnumber){
                                     if( z>=0 ){
                                         isok=true;
                                     }
                                 }else{
-                                    isok=xvals>=yvals;
+                                    isok=lnumber>=rnumber;
                                 }
                                 break;
                             case "R":
@@ -209,9 +209,9 @@ namespace mp.wiz
                                            reo=RegexOptions.IgnoreCase;
                                        else
                                            reo=RegexOptions.None;
-                                    isok=Regex.IsMatch(xx,yy,reo);
+                                    isok=Regex.IsMatch(lvalue,rvalue,reo);
                                 }catch(Exception){
-                                    throw new Exception(COMNAME + ": R: the right operand is not a valid regular expression: " + yy);
+                                    throw new Exception(COMNAME + ": R: the right operand is not a valid regular expression: " + rvalue);
                                 }
                                 break;
                         }

@@ -586,24 +586,24 @@ namespace mp.wiz
             case filter_t.minarea:
             case filter_t.maxarea:
             {
-            	double values, set_bound;
+            	double value, upper_bound;
             
             	if(o.kind == MpwObject.POLYLINE_INT && q_lines)
             	{
-            		values = get_length(o) / 1000;
+            		value = get_length(o) / 1000;
             		
             		// A max_area of -1 means no upper bound was given.
-            		set_bound = max_area == -1 ? Double.MaxValue : max_area;
-            		if(min_area > values || set_bound < values)
+            		upper_bound = max_area == -1 ? Double.MaxValue : max_area;
+            		if(min_area > value || upper_bound < value)
             			result = false;
 			        return (result == true && negate == false) || (result == false && negate == true);
             	}
             	else if(o.kind == MpwObject.POLYGON_INT && q_lines == false)
             	{
-            		values = get_area(o) / 1000000;
+            		value = get_area(o) / 1000000;
             
-            		set_bound = max_area == -1 ? Double.MaxValue : max_area;
-            		if(min_area > values || set_bound < values)
+            		upper_bound = max_area == -1 ? Double.MaxValue : max_area;
+            		if(min_area > value || upper_bound < value)
             			result = false;
 			        return (result == true && negate == false) || (result == false && negate == true);
 				}
@@ -681,14 +681,14 @@ namespace mp.wiz
 
                     for (int j = 0; j < toremove_list[i].num_contours; )
                     {
-                        double values;
+                        double value;
 
                         if (q_lines)
-                            values = toremove_list[i].contour[j].Length() / 1000;
+                            value = toremove_list[i].contour[j].Length() / 1000;
                         else
-                            values = toremove_list[i].contour[j].AreaSqm() / 1000000;
+                            value = toremove_list[i].contour[j].AreaSqm() / 1000000;
 
-                        bool remove = max_area != -1 ? (values > max_area) : (values < min_area);
+                        bool remove = max_area != -1 ? (value > max_area) : (value < min_area);
                         if (remove == true)
                         {
                             if (inclusive == true)
@@ -844,13 +844,13 @@ namespace mp.wiz
 					// into slot i.
 					for (int i = 0; i < s.mpw_object_get_kind_number(real_kind); )
 					{
-						MpwObject object_get_obj_pass_filter = s.mpw_object_get_object(real_kind, i);
+						MpwObject o = s.mpw_object_get_object(real_kind, i);
 
-						if (mpw_filter_match(object_get_obj_pass_filter) == false)
+						if (mpw_filter_match(o) == false)
 						{
 							if (inclusive == true)
 							{
-								s.mpw_store_add_other(object_get_obj_pass_filter);
+								s.mpw_store_add_other(o);
 							}
 
 							s.mpw_store_remove(real_kind, i);
@@ -872,14 +872,14 @@ namespace mp.wiz
 				{
 					for (int i = 0; i < s.mpw_object_get_kind_number(real_kind); )
 					{
-						MpwObject object_get_obj_pass_filter = s.mpw_object_get_object(real_kind, i);
+						MpwObject o = s.mpw_object_get_object(real_kind, i);
 
 						// A level filter ignores negate and the header.
-						if (levels.Contains(object_get_obj_pass_filter.level) == false)
+						if (levels.Contains(o.level) == false)
 						{
 							if (inclusive == true)
 							{
-								s.mpw_store_add_other(object_get_obj_pass_filter);
+								s.mpw_store_add_other(o);
 							}
 
 							s.mpw_store_remove(real_kind, i);

@@ -78,7 +78,7 @@ namespace mp.wiz
                 ccin.Close();
             }
 
-            bool ok = false;
+            bool bad = false;
             String[] rss = arg.Split(new char[] { ',' });
             // The value count must be a multiple of four. Latitude goes to y and longitude to x,
             // so "10,20,11,21" gives y from 10 to 11 and x from 20 to 21.
@@ -92,14 +92,14 @@ namespace mp.wiz
                          !ParseHelper.test_double(rss[(i * 4) + 2], out r.rs[i].max.y) ||
                          !ParseHelper.test_double(rss[(i * 4) + 3], out r.rs[i].max.x))
                     {
-                        // Here ok marks a parse error: a value that is not a number, or a
+                        // Here bad marks a parse error: a value that is not a number, or a
                         // rectangle with zero or negative width or height.
-                        ok = true;
+                        bad = true;
                         break;
                     }
                     if (r.rs[i].min.x >= r.rs[i].max.x || r.rs[i].min.y >= r.rs[i].max.y)
                     {
-                        ok = true;
+                        bad = true;
                         break;
                     }
                 }
@@ -112,9 +112,9 @@ namespace mp.wiz
                 r.rs[0] = b;
             }
             else
-                ok = true;
+                bad = true;
 
-            if (ok)
+            if (bad)
             {
                 parsed = PARSE_ARG_ERROR;
                 throw (new Exception("rectangle/polygon filter: requires one or more minlat,minlon,maxlat,maxlon quartets separated by comma"));

@@ -17,7 +17,7 @@ namespace mp.wiz
         /// <summary>
         /// The output file is replaced on each run.
         /// </summary>
-        string file;
+        string filename;
         string extraregex;
         bool dokind = false;
         bool mathstat = false;
@@ -72,7 +72,7 @@ namespace mp.wiz
             mpw_statistics f = new mpw_statistics();
             if (arg == null || arg.Length == 0)
                 throw new Exception("statistics: requires a file name argument");
-            f.file = arg;
+            f.filename = arg;
             parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             return f;
         }
@@ -96,7 +96,7 @@ namespace mp.wiz
         public override int Exec(mpw_store s, run_result rr)
         {
             mpw_msgs.msg("statistics: creating  extra statistics...");
-            StreamWriter file = new StreamWriter(new FileStream(this.file, FileMode.Create), Encoding.UTF8);
+            StreamWriter file = new StreamWriter(new FileStream(this.filename, FileMode.Create), Encoding.UTF8);
 
 
 #pragma warning disable CS8602 // Dereference of a possibly null reference.
@@ -198,29 +198,29 @@ namespace mp.wiz
                                 statname += "\x8";
                             }
                         }
-                        statrec oldval;
+                        statrec rec;
 
                         // The printed values are taken from the first object that produced each
                         // key.
-                        if (!stats.TryGetValue(statname, out oldval))
+                        if (!stats.TryGetValue(statname, out rec))
                         {
-                            oldval = new statrec();
-                            stats.Add(statname, oldval);
+                            rec = new statrec();
+                            stats.Add(statname, rec);
                             foreach (string s2 in extrastoprint)
                             {
                                 string value = null;
                                 if ((value = o.GetExtra(s2)) != null)
                                 {
-                                    oldval.values.Add(value);
+                                    rec.values.Add(value);
                                 }
                                 else
                                 {
-                                    oldval.values.Add("");
+                                    rec.values.Add("");
                                 }
                             }
                         }
-                        oldval.n++;
-                        oldval.num_vertices.AddLast(o.num_vertices);
+                        rec.n++;
+                        rec.num_vertices.AddLast(o.num_vertices);
                     }
                 }
                 if (mathstat)
