@@ -718,7 +718,7 @@ namespace mp.wiz
                     if (toremove_list[i].num_contours > 0)
                         i++; // advance to next node only if actual node had some contours to check
                     else
-                        s.mpw_store_remove(q_lines ? (sbyte)MpwObject.POLYLINE_INT : (sbyte)MpwObject.POLYGON_INT, i);
+                        s.mpw_store_remove(q_lines ? MpwObject.POLYLINE_INT : MpwObject.POLYGON_INT, i);
                 }
             }
 

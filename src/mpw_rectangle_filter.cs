@@ -235,7 +235,7 @@ namespace mp.wiz
 
                         if (!bound_check)
                         {
-                            Polynode np, rp = p;
+                            Polynode np;
 
                             if (kd == MpwObject.POLYLINE_INT)
                             {
@@ -259,11 +259,10 @@ namespace mp.wiz
                                 // A polygon is kept if its intersection with the area is not
                                 // empty. The clipped shape is not stored; the original object is
                                 // kept.
-                                np = GpcWrapper.Clip(GpcOperation.Intersection, rp, plg);
+                                np = GpcWrapper.Clip(GpcOperation.Intersection, p, plg);
                                 ok = (np != null && np.num_contours > 0);
                             }
 
-                            rp = null;
                             np = null;
                         }
                         else

@@ -99,7 +99,6 @@ namespace mp.wiz
             StreamWriter file = new StreamWriter(new FileStream(this.filename, FileMode.Create), Encoding.UTF8);
 
 
-#pragma warning disable CS8602 // Dereference of a possibly null reference.
             if (extraregex == null)
             {
                 Dictionary<string, int> stats = new Dictionary<string, int>();
@@ -165,8 +164,7 @@ namespace mp.wiz
                         {
                             if (Regex.IsMatch(s2.Key, extraregex))
                             {
-                                string extraname = s2.Key;
-                                extrastoprint.Add(extraname);
+                                extrastoprint.Add(s2.Key);
                             }
                         }
                     }
@@ -266,8 +264,7 @@ namespace mp.wiz
                         {
                             file.Write("\t");
                         }
-                        String s3 = s2;
-                        file.Write(s3);
+                        file.Write(s2);
                         hasnoextra = false;
                     }
                     file.Write("\t<count>");
@@ -312,7 +309,6 @@ namespace mp.wiz
             mpw_msgs.msg(" done.\n");
             return 0;
         }
-#pragma warning restore CS8602 // Dereference of a possibly null reference.
     }
 
 }
