@@ -209,7 +209,7 @@ namespace mp.wiz
 
 				mff.cmd_str = arg;
 			
-                parsed = 3;
+                parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 
 				break;
 			
@@ -252,7 +252,7 @@ namespace mp.wiz
 				// progress message shows the filter without "@x".
 				mff.cmd_str = arg;
 			
-                parsed = 3;
+                parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 
 				break;
 
@@ -267,7 +267,7 @@ namespace mp.wiz
 
 				mff.t = filter_t.minarea;
 
-				parsed = 3;
+				parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 				
 				mff.cmd_str = arg;
 
@@ -283,7 +283,7 @@ namespace mp.wiz
 
 				mff.t = filter_t.maxarea;
 
- 				parsed = 3;
+ 				parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 				
  				mff.cmd_str = arg;
 				
@@ -294,8 +294,9 @@ namespace mp.wiz
 
 				mff.t = filter_t.unfilter;
 
-				// Unfilter takes no value of its own, unlike the other switches, which report 3.
-				parsed = 1;
+				// Unfilter takes no value of its own, unlike the other switches, which also report
+				// PARSE_ARG_CONSUMED.
+				parsed = PARSE_OK;
 				
 				mff.cmd_str = arg;
 
@@ -327,7 +328,7 @@ namespace mp.wiz
 
 				mff.t = filter_t.level;
 
- 				parsed = 3;
+ 				parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 				
  				mff.cmd_str = arg;
 
@@ -585,24 +586,24 @@ namespace mp.wiz
             case filter_t.minarea:
             case filter_t.maxarea:
             {
-            	double values, set_bound;
+            	double value, upper_bound;
             
             	if(o.kind == MpwObject.POLYLINE_INT && q_lines)
             	{
-            		values = get_length(o) / 1000;
+            		value = get_length(o) / 1000;
             		
             		// A max_area of -1 means no upper bound was given.
-            		set_bound = max_area == -1 ? Double.MaxValue : max_area;
-            		if(min_area > values || set_bound < values)
+            		upper_bound = max_area == -1 ? Double.MaxValue : max_area;
+            		if(min_area > value || upper_bound < value)
             			result = false;
 			        return (result == true && negate == false) || (result == false && negate == true);
             	}
             	else if(o.kind == MpwObject.POLYGON_INT && q_lines == false)
             	{
-            		values = get_area(o) / 1000000;
+            		value = get_area(o) / 1000000;
             
-            		set_bound = max_area == -1 ? Double.MaxValue : max_area;
-            		if(min_area > values || set_bound < values)
+            		upper_bound = max_area == -1 ? Double.MaxValue : max_area;
+            		if(min_area > value || upper_bound < value)
             			result = false;
 			        return (result == true && negate == false) || (result == false && negate == true);
 				}
@@ -680,14 +681,14 @@ namespace mp.wiz
 
                     for (int j = 0; j < toremove_list[i].num_contours; )
                     {
-                        double values;
+                        double value;
 
                         if (q_lines)
-                            values = toremove_list[i].contour[j].Length() / 1000;
+                            value = toremove_list[i].contour[j].Length() / 1000;
                         else
-                            values = toremove_list[i].contour[j].AreaSqm() / 1000000;
+                            value = toremove_list[i].contour[j].AreaSqm() / 1000000;
 
-                        bool remove = max_area != -1 ? (values > max_area) : (values < min_area);
+                        bool remove = max_area != -1 ? (value > max_area) : (value < min_area);
                         if (remove == true)
                         {
                             if (inclusive == true)
@@ -717,7 +718,7 @@ namespace mp.wiz
                     if (toremove_list[i].num_contours > 0)
                         i++; // advance to next node only if actual node had some contours to check
                     else
-                        s.mpw_store_remove(q_lines ? (sbyte)MpwObject.POLYLINE_INT : (sbyte)MpwObject.POLYGON_INT, i);
+                        s.mpw_store_remove(q_lines ? MpwObject.POLYLINE_INT : MpwObject.POLYGON_INT, i);
                 }
             }
 
@@ -843,13 +844,13 @@ namespace mp.wiz
 					// into slot i.
 					for (int i = 0; i < s.mpw_object_get_kind_number(real_kind); )
 					{
-						MpwObject object_get_obj_pass_filter = s.mpw_object_get_object(real_kind, i);
+						MpwObject o = s.mpw_object_get_object(real_kind, i);
 
-						if (mpw_filter_match(object_get_obj_pass_filter) == false)
+						if (mpw_filter_match(o) == false)
 						{
 							if (inclusive == true)
 							{
-								s.mpw_store_add_other(object_get_obj_pass_filter);
+								s.mpw_store_add_other(o);
 							}
 
 							s.mpw_store_remove(real_kind, i);
@@ -871,14 +872,14 @@ namespace mp.wiz
 				{
 					for (int i = 0; i < s.mpw_object_get_kind_number(real_kind); )
 					{
-						MpwObject object_get_obj_pass_filter = s.mpw_object_get_object(real_kind, i);
+						MpwObject o = s.mpw_object_get_object(real_kind, i);
 
 						// A level filter ignores negate and the header.
-						if (levels.Contains(object_get_obj_pass_filter.level) == false)
+						if (levels.Contains(o.level) == false)
 						{
 							if (inclusive == true)
 							{
-								s.mpw_store_add_other(object_get_obj_pass_filter);
+								s.mpw_store_add_other(o);
 							}
 
 							s.mpw_store_remove(real_kind, i);

@@ -60,7 +60,7 @@ namespace mp.wiz
             if (arg.Length > 0 && arg[0] == '!')
             {
                 r.polygon_filename = arg.Substring(1);
-                parsed = 3;
+                parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                 return r;
             }
 
@@ -70,7 +70,7 @@ namespace mp.wiz
                 FileStream fs = File.Open(arg, FileMode.Open, FileAccess.Read);
                 if (fs == null)
                 {
-                    parsed = 4;
+                    parsed = PARSE_ARG_ERROR;
                     throw new Exception("rectangle/polygon filter: cannot open input file:" + arg);
                 }
                 StreamReader ccin = new StreamReader(fs);
@@ -78,7 +78,7 @@ namespace mp.wiz
                 ccin.Close();
             }
 
-            bool ok = false;
+            bool bad = false;
             String[] rss = arg.Split(new char[] { ',' });
             // The value count must be a multiple of four. Latitude goes to y and longitude to x,
             // so "10,20,11,21" gives y from 10 to 11 and x from 20 to 21.
@@ -92,14 +92,14 @@ namespace mp.wiz
                          !ParseHelper.test_double(rss[(i * 4) + 2], out r.rs[i].max.y) ||
                          !ParseHelper.test_double(rss[(i * 4) + 3], out r.rs[i].max.x))
                     {
-                        // Here ok marks a parse error: a value that is not a number, or a
+                        // Here bad marks a parse error: a value that is not a number, or a
                         // rectangle with zero or negative width or height.
-                        ok = true;
+                        bad = true;
                         break;
                     }
                     if (r.rs[i].min.x >= r.rs[i].max.x || r.rs[i].min.y >= r.rs[i].max.y)
                     {
-                        ok = true;
+                        bad = true;
                         break;
                     }
                 }
@@ -112,15 +112,15 @@ namespace mp.wiz
                 r.rs[0] = b;
             }
             else
-                ok = true;
+                bad = true;
 
-            if (ok)
+            if (bad)
             {
-                parsed = 4;
+                parsed = PARSE_ARG_ERROR;
                 throw (new Exception("rectangle/polygon filter: requires one or more minlat,minlon,maxlat,maxlon quartets separated by comma"));
             }
 
-            parsed = 3;
+            parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             return r;
         }
 
@@ -133,17 +133,17 @@ namespace mp.wiz
                 case "-i":
                 case "-inclusive":
                     inclusive = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-B":
                 case "-bound_check":
-                    ret = 1;
+                    ret = PARSE_OK;
                     bound_check = true;
                     break;
 
                 case "-bound_check_intersection":
-                    ret = 1;
+                    ret = PARSE_OK;
                     bound_check = bound_check_intersection = true;
                     break;
 
@@ -153,7 +153,7 @@ namespace mp.wiz
                         throw (new Exception("rectangle/polygon filter: -C requires an .mp extra line"));
 
                     polygon_extra = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
             }
 
@@ -235,7 +235,7 @@ namespace mp.wiz
 
                         if (!bound_check)
                         {
-                            Polynode np, rp = p;
+                            Polynode np;
 
                             if (kd == MpwObject.POLYLINE_INT)
                             {
@@ -259,11 +259,10 @@ namespace mp.wiz
                                 // A polygon is kept if its intersection with the area is not
                                 // empty. The clipped shape is not stored; the original object is
                                 // kept.
-                                np = GpcWrapper.Clip(GpcOperation.Intersection, rp, plg);
+                                np = GpcWrapper.Clip(GpcOperation.Intersection, p, plg);
                                 ok = (np != null && np.num_contours > 0);
                             }
 
-                            rp = null;
                             np = null;
                         }
                         else

@@ -17,7 +17,7 @@ namespace mp.wiz
         /// <summary>
         /// The output file is replaced on each run.
         /// </summary>
-        string file;
+        string filename;
         string extraregex;
         bool dokind = false;
         bool mathstat = false;
@@ -72,8 +72,8 @@ namespace mp.wiz
             mpw_statistics f = new mpw_statistics();
             if (arg == null || arg.Length == 0)
                 throw new Exception("statistics: requires a file name argument");
-            f.file = arg;
-            parsed = 3;
+            f.filename = arg;
+            parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             return f;
         }
         public override int Parse(string sw, string arg)
@@ -81,14 +81,14 @@ namespace mp.wiz
             int parsed = 0;
             switch (sw)
             {
-                case "-nodes": mathstat = true; parsed = 1; break;
+                case "-nodes": mathstat = true; parsed = PARSE_OK; break;
                 // -kind prefixes each key with the object code, so counts are kept separately for
                 // each kind.
-                case "-kind": parsed = 1; dokind = true; break;
+                case "-kind": parsed = PARSE_OK; dokind = true; break;
                 case "-extras":
                     if (arg == null || arg.Length == 0) throw new Exception("statistics: requires a regex to match extra names");
                     extraregex = arg;
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
             }
             return parsed;
@@ -96,10 +96,9 @@ namespace mp.wiz
         public override int Exec(mpw_store s, run_result rr)
         {
             mpw_msgs.msg("statistics: creating  extra statistics...");
-            StreamWriter file = new StreamWriter(new FileStream(this.file, FileMode.Create), Encoding.UTF8);
+            StreamWriter file = new StreamWriter(new FileStream(this.filename, FileMode.Create), Encoding.UTF8);
 
 
-#pragma warning disable CS8602 // Dereference of a possibly null reference.
             if (extraregex == null)
             {
                 Dictionary<string, int> stats = new Dictionary<string, int>();
@@ -165,8 +164,7 @@ namespace mp.wiz
                         {
                             if (Regex.IsMatch(s2.Key, extraregex))
                             {
-                                string extraname = s2.Key;
-                                extrastoprint.Add(extraname);
+                                extrastoprint.Add(s2.Key);
                             }
                         }
                     }
@@ -198,29 +196,29 @@ namespace mp.wiz
                                 statname += "\x8";
                             }
                         }
-                        statrec oldval;
+                        statrec rec;
 
                         // The printed values are taken from the first object that produced each
                         // key.
-                        if (!stats.TryGetValue(statname, out oldval))
+                        if (!stats.TryGetValue(statname, out rec))
                         {
-                            oldval = new statrec();
-                            stats.Add(statname, oldval);
+                            rec = new statrec();
+                            stats.Add(statname, rec);
                             foreach (string s2 in extrastoprint)
                             {
                                 string value = null;
                                 if ((value = o.GetExtra(s2)) != null)
                                 {
-                                    oldval.values.Add(value);
+                                    rec.values.Add(value);
                                 }
                                 else
                                 {
-                                    oldval.values.Add("");
+                                    rec.values.Add("");
                                 }
                             }
                         }
-                        oldval.n++;
-                        oldval.num_vertices.AddLast(o.num_vertices);
+                        rec.n++;
+                        rec.num_vertices.AddLast(o.num_vertices);
                     }
                 }
                 if (mathstat)
@@ -266,8 +264,7 @@ namespace mp.wiz
                         {
                             file.Write("\t");
                         }
-                        String s3 = s2;
-                        file.Write(s3);
+                        file.Write(s2);
                         hasnoextra = false;
                     }
                     file.Write("\t<count>");
@@ -312,7 +309,6 @@ namespace mp.wiz
             mpw_msgs.msg(" done.\n");
             return 0;
         }
-#pragma warning restore CS8602 // Dereference of a possibly null reference.
     }
 
 }
