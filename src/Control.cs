@@ -267,7 +267,7 @@ namespace mp.wiz
 
 							String[] subparams = CmdLineParser.parse(file);
 
-							int rc = Exec(subparams, level+1);
+							Exec(subparams, level+1);
 
 							commandfiles.Remove(next);
 
@@ -279,10 +279,10 @@ namespace mp.wiz
 
 					// Bit 1: option recognized; bit 2: it also consumed the next argument.
 					int result = parseglobaloptions(args[i], next);
-					if ((result & 1) == 1)
+					if ((result & mpw_function.PARSE_OK) == mpw_function.PARSE_OK)
 					{
 						//volt - megvolt már
-						if ((result & 2) == 2)
+						if ((result & mpw_function.PARSE_ARG_CONSUMED) == mpw_function.PARSE_ARG_CONSUMED)
 						{
 							//következő is boygozva ezzel
 							i++;
@@ -320,13 +320,13 @@ namespace mp.wiz
 						operations.Add(in_ot);
 					}
 
-					if ((parsed & 2) == 2)
+					if ((parsed & mpw_function.PARSE_ARG_CONSUMED) == mpw_function.PARSE_ARG_CONSUMED)
 					{
 						i++;
 					}
 					// Bit 8 marks an operation that loads data itself, which disables reading
 					// standard input by default.
-					if ((parsed & 8) == 8)
+					if ((parsed & mpw_function.PARSE_ARG_LOAD) == mpw_function.PARSE_ARG_LOAD)
 					{
 						hasload = true;
 					}
@@ -334,7 +334,7 @@ namespace mp.wiz
 				else
 				{
 					parsed = in_ot.Parse(args[i], next);
-					if ((parsed & 1) != 1)
+					if ((parsed & mpw_function.PARSE_OK) != mpw_function.PARSE_OK)
 					{
 						// The argument is not this operation's; step back so it is reparsed as a
 						// new option, and let the operation finish with a switch it cannot know.
@@ -342,7 +342,7 @@ namespace mp.wiz
 						in_ot.Parse("neverexistedswitch", null);
 						in_ot = null;
 					}
-					else if ((parsed & 2) == 2)
+					else if ((parsed & mpw_function.PARSE_ARG_CONSUMED) == mpw_function.PARSE_ARG_CONSUMED)
 					{
 						i++;
 					}
@@ -448,23 +448,23 @@ namespace mp.wiz
 
 				c_oplimit--;
 
-				long asd = GC.GetTotalMemory(false);
+				long usedmemory = GC.GetTotalMemory(false);
 
 				// No collection after the last operation, since output follows immediately.
 				if (i < operations.Count - 1)
 				{
 					// Limit is in MB; the default 16384 means 16 GB before a memory-driven
 					// collection.
-					if ((c_oplimit == 0) || (asd > gc_memlimit * 1024 * 1024))
+					if ((c_oplimit == 0) || (usedmemory > gc_memlimit * 1024 * 1024))
 					{
-						mpw_msgs.msg("garbage collect: collecting garbage because of " + ((c_oplimit == 0) ? "reaching operation limit (" + gc_oplimit + ")" : "passing memory limit (" + gc_memlimit + "MB)\r\n"), 2);
-						mpw_msgs.msg("  used memory before GC: " + asd + "\r\n", 2);
+						mpw_msgs.msg("garbage collect: collecting garbage because of " + ((c_oplimit == 0) ? "reaching operation limit (" + gc_oplimit + ")" : "passing memory limit (" + gc_memlimit + "MB)\r\n"), mpw_msgs.MSG_LEVEL_DEBUG);
+						mpw_msgs.msg("  used memory before GC: " + usedmemory + "\r\n", mpw_msgs.MSG_LEVEL_DEBUG);
 
 						GC.Collect();
 						GC.WaitForPendingFinalizers();
 
-						mpw_msgs.msg("  used memory after GC: " + GC.GetTotalMemory(false) + "\r\n", 2);
-						mpw_msgs.msg_time(2);
+						mpw_msgs.msg("  used memory after GC: " + GC.GetTotalMemory(false) + "\r\n", mpw_msgs.MSG_LEVEL_DEBUG);
+						mpw_msgs.msg_time(mpw_msgs.MSG_LEVEL_DEBUG);
 
 						if (c_oplimit == 0)
 						{
@@ -512,7 +512,7 @@ namespace mp.wiz
 		/// </summary>
 		private int parseglobaloptions(String s, String arg)
 		{
-			bool h = true;
+			bool known = true;
 			int rval = 0;
 
 			switch (s)
@@ -526,7 +526,7 @@ namespace mp.wiz
 						}
 
 						memlimit = l;
-						rval = 2;
+						rval = mpw_function.PARSE_ARG_CONSUMED;
 						break;
 					}
 				case "-gc_oplimit":
@@ -538,7 +538,7 @@ namespace mp.wiz
 						}
 
 						oplimit = l;
-						rval = 2;
+						rval = mpw_function.PARSE_ARG_CONSUMED;
 						break;
 					}
 				case "-v":
@@ -573,11 +573,11 @@ namespace mp.wiz
 						throw new Exception("input: more than one input file specified");
 					}
 					input = new FileStream(arg, FileMode.Open, FileAccess.Read);
-					rval = 2;
+					rval = mpw_function.PARSE_ARG_CONSUMED;
 					break;
 				case "-input_charset":
 					encoding = arg;
-					rval = 2;
+					rval = mpw_function.PARSE_ARG_CONSUMED;
 					break;
 				case "-$":
 				case "-output":
@@ -597,7 +597,7 @@ namespace mp.wiz
 
 						// Create truncates an existing file; -@/-append adds to its end.
 						output = new FileStream(arg, (append ? System.IO.FileMode.Append : System.IO.FileMode.Create));
-						rval = 2;
+						rval = mpw_function.PARSE_ARG_CONSUMED;
 						break;
 					}
 				case "-nooutput":
@@ -623,15 +623,15 @@ namespace mp.wiz
 					break;
 
 				default:
-					h = false;
+					known = false;
 					break;
 			}
 
-			if (h == false)
+			if (known == false)
 			{
 				return 0;
 			}
-			return 1 | rval;
+			return mpw_function.PARSE_OK | rval;
 		}
 	}
 }
