@@ -37,7 +37,7 @@ namespace mp.wiz
 			base.Create(sw,arg,out parsed,decs);
 
 			SetOptions f = new SetOptions();
-			parsed = 1;
+			parsed = PARSE_OK;
 
 			return f;
 		}
@@ -48,18 +48,18 @@ namespace mp.wiz
 				case "-gc_memlimit":
 					if (!ParseHelper.test_long(arg, out memlimit) || memlimit < 1)
 						throw new Exception(COMNAME + ": gc_memlimit: give a long int argument greater than 0 (in MB)");
-					return 3;
+					return PARSE_OK | PARSE_ARG_CONSUMED;
 				case "-gc_oplimit":
 					if (!ParseHelper.test_uint(arg, out oplimit) || oplimit == 0)
 						throw new Exception(COMNAME + ": gc_oplimit: give a positive int argument");
-					return 3;
+					return PARSE_OK | PARSE_ARG_CONSUMED;
 				case "-input_charset":
 					if (arg == null)
 						throw new Exception(COMNAME + ": input_charset: give a codepage name");
 					charset = arg;
-					return 3;
+					return PARSE_OK | PARSE_ARG_CONSUMED;
 			}
-			return 0;
+			return PARSE_NOPE;
 		}
 
 		public override int Exec(mpw_store s, run_result rr)

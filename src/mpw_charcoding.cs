@@ -105,7 +105,7 @@ namespace mp.wiz
       }
 
       // arg was used
-      parsed = 3;
+      parsed = PARSE_OK | PARSE_ARG_CONSUMED;
 
       // return new function
       return func;
@@ -117,7 +117,7 @@ namespace mp.wiz
     public override int Parse(String sw, String arg)
     {
       // extraname
-      int parsed = 0;
+      int parsed = PARSE_NOPE;
 
       // long version
       switch (sw)
@@ -131,8 +131,8 @@ namespace mp.wiz
 
           // save name
           extr_name = arg;
-          // Value 3 means the switch and its argument were consumed, matching Create.
-          parsed = 3;
+          // The switch and its argument were consumed, matching Create.
+          parsed = PARSE_OK | PARSE_ARG_CONSUMED;
           break;
 
         // convert only first character
@@ -141,7 +141,7 @@ namespace mp.wiz
         case ("-0th_character"):
           this.veryfirst = true;
           this.everyfirst = false;
-          parsed = 1;
+          parsed = PARSE_OK;
           break;
 
         // convert every first character in a word
@@ -150,7 +150,7 @@ namespace mp.wiz
         case ("-1st_character_of_every_word"):
           this.veryfirst = false;
           this.everyfirst = true;
-          parsed = 1;
+          parsed = PARSE_OK;
           break;
 
         // word separators
@@ -171,7 +171,7 @@ namespace mp.wiz
           {
             this.seps[i++] = c;
           }
-          parsed = 3;
+          parsed = PARSE_OK | PARSE_ARG_CONSUMED;
           break;
       }
 
@@ -188,7 +188,7 @@ namespace mp.wiz
       mpw_msgs.msg(COMNAME + ": converting characters... ");
 
       // for all object kinds
-      for (sbyte kind = 1; kind <= 4; kind *= 2)
+      for (sbyte kind = MpwObject.POI_INT; kind <= MpwObject.POLYGON_INT; kind *= 2)
       {
         // how many objects there are
         int no = s.mpw_object_get_kind_number(kind);
@@ -283,11 +283,11 @@ namespace mp.wiz
               char new_a = c;
               // Same lookup as the navigator table but over a larger set; chars not listed,
               // including other accented letters, are kept unchanged.
-              foreach (string same_garmin in accentless_a)
+              foreach (string same_accentless in accentless_a)
               {
-                if (c == same_garmin[0])
+                if (c == same_accentless[0])
                 {
-                  new_a = same_garmin[1];
+                  new_a = same_accentless[1];
                   break;
                 }
               }
