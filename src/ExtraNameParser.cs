@@ -106,10 +106,10 @@ namespace mp.wiz
                         string[] parts =  sb.ToString().Split("=".ToCharArray(),2);
                         if (parts != null && parts.Length == 2)
                         {
-                            string[] colonparts = parts[1].Split(',');
-                            if (colonparts.Length == 2 &&
-                                ParseHelper.test_int(colonparts[0], out start) &&
-                                ParseHelper.test_int(colonparts[1], out length)&& start>=0&&length>0)
+                            string[] commaparts = parts[1].Split(',');
+                            if (commaparts.Length == 2 &&
+                                ParseHelper.test_int(commaparts[0], out start) &&
+                                ParseHelper.test_int(commaparts[1], out length)&& start>=0&&length>0)
                             {
                                 err = false;
                                 sb = new StringBuilder(parts[0]);
@@ -120,7 +120,7 @@ namespace mp.wiz
                             }
 
                         }
-                        add_to_replace_array(sb.ToString(), st, (int)start, (int)length, lines);
+                        add_to_replace_array(sb.ToString(), st, start, length, lines);
                         sb = new StringBuilder();
                         st = S_LITERAL;
                         continue;

@@ -19,14 +19,13 @@ namespace mp.wiz
 
         public new void RemoveAt(int index)
         {
-            int length;
-            length = this.Count-1;
-            if (length != index)
+            int last;
+            last = this.Count-1;
+            if (last != index)
             {
-                this[index] = default(T);
-                this[index] = this[length];
+                this[index] = this[last];
             }
-            base.RemoveAt(length);
+            base.RemoveAt(last);
             // Shrinks capacity once half of it is unused.
             if (this.Count * 2 <= this.Capacity)
             {

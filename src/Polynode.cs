@@ -386,7 +386,7 @@ namespace mp.wiz
 							}
 						}
 						else {
-							if((((double)Pcontour[ctr].DumbContainsNumnodes(Pcontour[i])) / ((double)(Pcontour[i].num_vertices))) >= node_ratio )
+							if((((double)Pcontour[ctr].DumbContainsNumnodes(Pcontour[i])) / Pcontour[i].num_vertices) >= node_ratio )
 								{
 								hole_ctr++;
 								}

@@ -13,7 +13,7 @@ namespace mp.wiz
 		/// becomes 0, silencing msg.
 		/// </summary>
 		private static int verbose = 2;
-		private static DateTime mystime = DateTime.Now;
+		private static DateTime lasttime = DateTime.Now;
 
 		public const int MSG_LEVEL_NORMAL = 1;
 		public const int MSG_LEVEL_DEBUG = 2;
@@ -58,9 +58,9 @@ namespace mp.wiz
 			DateTime time = DateTime.Now;
 			if (verbose > 1)
 			{
-				TimeSpan d=time - mystime;
+				TimeSpan d=time - lasttime;
 				Console.Error.WriteLine("      (" + d.Hours + ":" + d.Minutes + ":" + d.Seconds + "." + d.Milliseconds + ")");
-				mystime = time;
+				lasttime = time;
 			}
 		}
 		public static void set_verbose(int level)

@@ -82,8 +82,8 @@ namespace mp.wiz
                 return false;
             }
             int pos2 = pos1 + len - 1;
-            double dd = 0.0;
-            double bef = 0.0;
+            double whole = 0.0;
+            double fraction = 0.0;
             bool isneg = false;
             bool digit = false;
             // skip leading spaces
@@ -108,7 +108,7 @@ namespace mp.wiz
                 char c = inp[pos1];
                 if (c >= '0' && c <= '9')
                 {
-                    dd = dd * 10 + (c - 48);
+                    whole = whole * 10 + (c - 48);
                     digit = true;
                 }
                 else if (c == '.')
@@ -130,7 +130,7 @@ namespace mp.wiz
                     char c = inp[pos2];
                     if (c >= '0' && c <= '9')
                     {
-                        bef = (bef + (c - 48)) / 10.0;
+                        fraction = (fraction + (c - 48)) / 10.0;
                         digit = true;
                     }
                     else
@@ -139,7 +139,7 @@ namespace mp.wiz
                     }
                 }
             }
-            outp = (dd + bef) * (isneg ? -1 : 1);
+            outp = (whole + fraction) * (isneg ? -1 : 1);
             return digit;
         }
 
