@@ -72,9 +72,9 @@ namespace mp.wiz
                 n++;
             }
 
-            // Kind 2 is the first track kind; without polygons the upper bound stays at 2, so only
-            // that kind is visited.
-            for (sbyte kind = 2; kind <= (gpx_writepolygons ? MpwObject.POLYGON_INT : 2); kind = MpwObject.NextKind(kind))
+            // Polylines are the first track kind; without polygons the upper bound stays at
+            // POLYLINE_INT, so only that kind is visited.
+            for (sbyte kind = MpwObject.POLYLINE_INT; kind <= (gpx_writepolygons ? MpwObject.POLYGON_INT : MpwObject.POLYLINE_INT); kind = MpwObject.NextKind(kind))
             {
                 for (j = 0; j < mpw_storeInMemory.mpw_object_get_kind_number(kind); j++)
                 {

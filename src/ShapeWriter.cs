@@ -520,11 +520,11 @@ namespace mp.wiz
                 // create dbf
                 ASCIIEncoding ae = new ASCIIEncoding();
                 Dictionary<string, Shape.fieldtype> flds;
-                if(kind == 1)
+                if(kind == MpwObject.POI_INT)
                 {
                     flds = CreateFields(s.pois, useemptyatt, mand_atts, upper_fieldnames, 
                         emptyatt_nozerolength, shp_ens);
-                } else if(kind == 2)
+                } else if(kind == MpwObject.POLYLINE_INT)
                 {
                     flds = CreateFields(s.polylines, useemptyatt, mand_atts, upper_fieldnames,
                         emptyatt_nozerolength, shp_ens);

@@ -206,7 +206,7 @@ namespace mp.wiz
             int an = 0; // arc number
             WriteArcsHeader(sw);
             // write polygons and polylines to arcs structure
-            foreach(var k in new[] { (sbyte)2, (sbyte)4 })
+            foreach(var k in new[] { MpwObject.POLYLINE_INT, MpwObject.POLYGON_INT })
             {
                 sbyte kind = k;
                 int n = s.mpw_object_get_kind_number(kind);
@@ -219,13 +219,13 @@ namespace mp.wiz
                     var p = (Polynode)s.mpw_object_get_object(kind, i);
                     // A LineString refers to exactly one arc, so multi-contour polylines cannot be
                     // written.
-                    if (p.kind == 2 && p.num_contours > 1)
+                    if (p.kind == MpwObject.POLYLINE_INT && p.num_contours > 1)
                     {
                         throw new InvalidOperationException("TopoJsonWriter: polyline has multiple contours");
                     }
                     foreach(var vl in p.contour)
                     {
-                        WriteArc(sw, vl, t, an==0, p.kind==4);
+                        WriteArc(sw, vl, t, an==0, p.kind==MpwObject.POLYGON_INT);
                         vlmap.Add(vl, an++);
                     }
                 }
@@ -250,9 +250,9 @@ namespace mp.wiz
                     sw.Write("{\"type\":\"");
                     switch (o.kind)
                     {
-                        case 1: sw.Write("Point"); break;
-                        case 2: sw.Write("LineString"); break;
-                        case 4: sw.Write("Polygon"); break;
+                        case MpwObject.POI_INT: sw.Write("Point"); break;
+                        case MpwObject.POLYLINE_INT: sw.Write("LineString"); break;
+                        case MpwObject.POLYGON_INT: sw.Write("Polygon"); break;
                     }
                     sw.Write("\",");
                     WriteProperties(sw, o);
@@ -268,7 +268,7 @@ namespace mp.wiz
                             {
                                 sw.Write(",");
                             }
-                            if (p.kind == 2)
+                            if (p.kind == MpwObject.POLYLINE_INT)
                             {
                                 sw.Write(an2);
                             }

@@ -465,9 +465,9 @@ namespace mp.wiz
                     // leaves 0, which is treated as an error. The field keeps -1 when this switch
                     // is never given.
                     int seint = 0;
-                    if (arg != null && arg.Equals("POI")) seint = 1;
-                    else if (arg != null && arg.Equals("POLYLINE")) seint = 2;
-                    else if (arg != null && arg.Equals("POLYGON")) seint = 4;
+                    if (arg != null && arg.Equals("POI")) seint = MpwObject.POI_INT;
+                    else if (arg != null && arg.Equals("POLYLINE")) seint = MpwObject.POLYLINE_INT;
+                    else if (arg != null && arg.Equals("POLYGON")) seint = MpwObject.POLYGON_INT;
                     if (seint == 0)
                         throw (new Exception("outputter: -shp_writeempty requires one of the kind names (POI,POLYLINE or POLYGON)"));
                     ret = 3;
