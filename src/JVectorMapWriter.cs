@@ -115,8 +115,7 @@ namespace mp.wiz
         static void transform(Vertex v, Bounds b, double width, double height, out double x, out double y)
         {
             // untransformed coordinates are in range [minx, xdiff], [miny, ydiff]
-            double xnew = (v.x - b.min.x) * width / b.XDiff;
-            x = xnew;
+            x = (v.x - b.min.x) * width / b.XDiff;
             double ynew = (v.y - b.min.y) * height / b.YDiff;
             // also turn the y axis
             y = height - ynew;

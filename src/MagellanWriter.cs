@@ -66,7 +66,7 @@ namespace mp.wiz
                                     // header.
                                     if (wrote_pois != 1)
                                         stw.Write("\n");
-                                    stw.Write("[" + list[i].ToString() + "]\n");
+                                    stw.Write("[" + list[i] + "]\n");
                                     was = true;
                                 }
                                 stw.Write(label + "; ");

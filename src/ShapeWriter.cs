@@ -80,7 +80,7 @@ namespace mp.wiz
         {
             var save = file.Position;
             file.Position = 24; // seek to length field in header
-            WriteIntegerBig(file, (int)(length / 2));
+            WriteIntegerBig(file, length / 2);
             file.Position = save;
         }
 
@@ -478,7 +478,7 @@ namespace mp.wiz
                     continue;
                 }
                 int shptype = Shape.kindmap[kind];
-                Bounds b = s.bounds((int)kind);
+                Bounds b = s.bounds(kind);
                 // Empty or invalid bounds are written as zeros, so the header does not hold unset
                 // extremes.
                 if(!b.IsValid())

@@ -206,9 +206,8 @@ namespace mp.wiz
             int an = 0; // arc number
             WriteArcsHeader(sw);
             // write polygons and polylines to arcs structure
-            foreach(var k in new[] { MpwObject.POLYLINE_INT, MpwObject.POLYGON_INT })
+            foreach(var kind in new[] { MpwObject.POLYLINE_INT, MpwObject.POLYGON_INT })
             {
-                sbyte kind = k;
                 int n = s.mpw_object_get_kind_number(kind);
                 if (n == 0)
                 {

@@ -180,9 +180,7 @@ namespace mp.wiz
 
                     // The names are split on commas only, so surrounding spaces stay part of each
                     // name.
-                    String[] exts = arg.Split(new char[] { ',' });
-
-                    routeextras = exts;
+                    routeextras = arg.Split(new char[] { ',' });
                     ret = 3;
                     break;
 
@@ -191,9 +189,7 @@ namespace mp.wiz
                     if (arg == null)
                         throw (new Exception("outputter: -D requires an extra name"));
 
-                    String[] exts2 = arg.Split(new char[] { ',' });
-
-                    speed_routeextras = exts2;
+                    speed_routeextras = arg.Split(new char[] { ',' });
                     ret = 3;
                     break;
 
@@ -201,9 +197,7 @@ namespace mp.wiz
                     if (arg == null)
                         throw (new Exception("outputter: -bit_extras requires an extra name"));
 
-                    String[] exts3 = arg.Split(new char[] { ',' });
-
-                    bits_routeextras = exts3;
+                    bits_routeextras = arg.Split(new char[] { ',' });
                     ret = 3;
                     break;
 

@@ -359,8 +359,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
             // write points
             int pointctr = -1;
             // UTF8Encoding(false) writes no byte order mark before the XML declaration.
-            UTF8Encoding utf8 = new UTF8Encoding( false );
-            sw = new StreamWriter( os, utf8 );
+            sw = new StreamWriter( os, new UTF8Encoding( false ) );
             sw.WriteLine( "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" );
             sw.WriteLine( "<osm version=\"0." + version + "\" generator=\"" + Version.getSignature() + "\">" );
             // write bound
