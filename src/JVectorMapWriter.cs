@@ -72,15 +72,15 @@ namespace mp.wiz
                             // own M move.
                             foreach (VertexList vl in pp.contour)
                             {
-                                double x1, y2;
-                                transform(vl[0], bounds, width, maxheight, out x1, out y2);
+                                double x, y;
+                                transform(vl[0], bounds, width, maxheight, out x, out y);
 
-                                stw.Write("M{0},{1} ", x1.ToString("F2"), y2.ToString("F2"));
+                                stw.Write("M{0},{1} ", x.ToString("F2"), y.ToString("F2"));
 
                                 for (j = 1; j < vl.num_vertices; j++)
                                 {
-                                    transform(vl[j], bounds, width, maxheight, out x1, out y2);
-                                    stw.Write("L{0},{1} ", x1.ToString("F2"), y2.ToString("F2"));
+                                    transform(vl[j], bounds, width, maxheight, out x, out y);
+                                    stw.Write("L{0},{1} ", x.ToString("F2"), y.ToString("F2"));
                                 }
                             }
 

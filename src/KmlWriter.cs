@@ -267,9 +267,9 @@ namespace mp.wiz
                     // print only once in the innermost level of the stack, if Region/LOD attributes are in use
                     if (i == (nf.Length - 1))
                     {
-                        string lod = ob.GetExtra(minlod);
-                        string hid = ob.GetExtra(maxlod);
-                        if (lod != null || hid != null)
+                        string minpixels = ob.GetExtra(minlod);
+                        string maxpixels = ob.GetExtra(maxlod);
+                        if (minpixels != null || maxpixels != null)
                         {
                             sw.Write("<Region>");
                             if (b.IsValid())
@@ -283,16 +283,16 @@ namespace mp.wiz
                             }
 
                             sw.Write("<Lod>");
-                            if (lod != null)
+                            if (minpixels != null)
                             {
                                 sw.Write("<minLodPixels>");
-                                sw.Write(lod);
+                                sw.Write(minpixels);
                                 sw.Write("</minLodPixels>");
                             }
-                            if (hid != null)
+                            if (maxpixels != null)
                             {
                                 sw.Write("<maxLodPixels>");
-                                sw.Write(hid);
+                                sw.Write(maxpixels);
                                 sw.Write("</maxLodPixels>");
                             }
                             sw.WriteLine("</Lod></Region>");

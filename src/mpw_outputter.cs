@@ -596,12 +596,12 @@ namespace mp.wiz
         /// </summary>
         override public int Exec(mpw_store s, run_result rr)
         {
-            int la = 0;
+            int count = 0;
             bool op = this.operation;
             bool rp = this.repository;
             String ex = this.extra;
             bool bn = this.binary;
-            bool first = false;
+            bool wrote_any = false;
             int i;
             String[] pex = null;
             String[] pexvs = null;
@@ -675,19 +675,19 @@ namespace mp.wiz
                 {
                     if (this.gpx)
                     {
-                        la = GpxWriter.WriteStore(sout, s, gpx_writepolygons);
+                        count = GpxWriter.WriteStore(sout, s, gpx_writepolygons);
                     }
                     else
                         if (this.shp)
                     {
-                        la = ShapeWriter.WriteStore(file, s, shp_writeempty, shp_createprj, shp_writeemptyatt,
+                        count = ShapeWriter.WriteStore(file, s, shp_writeempty, shp_createprj, shp_writeemptyatt,
                             shp_mand_att, shp_upperfieldnames, shp_emptyatt_nozerolength, shp_ens);
                     }
                     else
                         if (bn == false)
-                        la = mpw_mpio.mpw_write_store(s, sout, op, rp, decimals, Control.force_header, Control.suppress_header, null);
+                        count = mpw_mpio.mpw_write_store(s, sout, op, rp, decimals, Control.force_header, Control.suppress_header, null);
                     else
-                        la = mpw_binio.mpw_binwrite_store(s, sout, op, rp);
+                        count = mpw_binio.mpw_binwrite_store(s, sout, op, rp);
                 }
                 else
                 {
@@ -695,7 +695,7 @@ namespace mp.wiz
 
                     StreamWriter sw = new StreamWriter(sout, Control.GetEncoding());
 
-                    la = 0;
+                    count = 0;
 
                     // The special name <mapbounds> writes one line, minlat,minlon,maxlat,maxlon,
                     // taken from the bounds of the selected sets. Clearing op and rp afterwards
@@ -779,13 +779,13 @@ namespace mp.wiz
                                     exta = o.GetExtra(ex);
 
                                 // The object separator goes before every written value except the
-                                // first. The first flag is shared by both sets, so the store-set
+                                // first. The wrote_any flag is shared by both sets, so the store-set
                                 // values continue the same list without a leading separator.
                                 if (exta != null)
                                 {
-                                    la++;
-                                    sw.Write((first ? oseparator : "") + exta);
-                                    first = true;
+                                    count++;
+                                    sw.Write((wrote_any ? oseparator : "") + exta);
+                                    wrote_any = true;
                                 }
                             }
                         }
@@ -834,9 +834,9 @@ namespace mp.wiz
 
                             if (exta != null)
                             {
-                                la++;
-                                sw.Write((first ? oseparator : "") + exta);
-                                first = true;
+                                count++;
+                                sw.Write((wrote_any ? oseparator : "") + exta);
+                                wrote_any = true;
                             }
                         }
                     }
@@ -848,9 +848,9 @@ namespace mp.wiz
             if (sout != null)
                 sout.Close();
 
-            mpw_msgs.msg("done, " + la + " objects has been written out\n");
+            mpw_msgs.msg("done, " + count + " objects has been written out\n");
 
-            return la;
+            return count;
         }
     }
 }

@@ -80,12 +80,12 @@ namespace mp.wiz
 						// Objects without the extra are grouped with those whose value is empty.
 						v=String.Empty;
 					}
-					mpw_store dx=null;
-					if( !data.TryGetValue(v,out dx) ){
-						dx=new mpw_store();
-						data.Add(v,dx);
+					mpw_store part=null;
+					if( !data.TryGetValue(v,out part) ){
+						part=new mpw_store();
+						data.Add(v,part);
 					}
-					dx.mpw_store_add(mo);
+					part.mpw_store_add(mo);
 				}
 			}
 			foreach( KeyValuePair<String,mpw_store> kvp in data ){

@@ -521,7 +521,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
             HashSet< wayid_hole > ways = new HashSet< wayid_hole >();
             node dummy = new node();
             dummy.objid = 0;
-            int multid = 0;
+            int firstnodeid = 0;
             write_way( wayctr );
             // The first way is opened before the loop because the loop only opens new ways when
             // objid or contour changes.
@@ -531,7 +531,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                 wh.wayid = wayctr;
                 wh.hole = ns[0].o.contour[ns[0].element].hole;
                 ways.Add( wh );
-                multid = ns[0].id;
+                firstnodeid = ns[0].id;
             }
             wayctr--;
             // The loop runs one step past the last node so the dummy (objid 0) closes the final
@@ -546,15 +546,15 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                     // way; only polygons that collected more than one contour become a
                     // multipolygon relation.
                     if( ways.Count == 1 || curp.o.kind == MpwObject.POLYLINE_INT ) {
-                        // multid holds the node id of the contour's first vertex, so writing it
+                        // firstnodeid holds the node id of the contour's first vertex, so writing it
                         // again closes the ring, as OSM requires for areas.
                         if( curp.o.kind == MpwObject.POLYGON_INT )
-                            write_nd( multid );
+                            write_nd( firstnodeid );
                         write_type_param( curp.o );
                         write_params( curp.o );
                         write_way_end();
                     } else {
-                        write_nd( multid );
+                        write_nd( firstnodeid );
                         bool hole = curp.o.contour[curp.element].hole;
                         // The bits of multipolygon_tagging choose where the type tags go: inner
                         // ways, outer ways, the relation, or any mix; with value 0 only the
@@ -593,7 +593,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                         wh.wayid = wayctr;
                         wh.hole = p.o.contour[p.element].hole;
                         ways.Add( wh );
-                        multid = p.id;
+                        firstnodeid = p.id;
                     }
                     wayctr--;
                 }
@@ -605,7 +605,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                     }
                     if( curp.o.kind == MpwObject.POLYGON_INT )
                     {
-                        write_nd( multid );
+                        write_nd( firstnodeid );
                         bool hole = curp.o.contour[curp.element].hole;
                         if( hole && ( multipolygon_tagging & MultipolgonTagInner ) != 0
                          || !hole && ( multipolygon_tagging & MultipolgonTagOuter ) != 0 )
@@ -622,7 +622,7 @@ public OSMWriter(Stream s, string tn, string mf, bool wr, ushort multipolygon_ta
                         wh.wayid = wayctr;
                         wh.hole = p.o.contour[p.element].hole;
                         ways.Add( wh );
-                        multid = p.id;
+                        firstnodeid = p.id;
                     }
                     wayctr--;
                 }
