@@ -30,7 +30,7 @@ namespace mp.wiz
 		/// Indexed by [OSM element, object kind]; the last digit of the database id encodes both,
 		/// eg. way 123 as polyline gives 123*10+5 = 1235.
 		/// </summary>
-		public readonly int[,] kindness = new int[,] {{1,2,3},{4,5,6},{7,8,9}};
+		public readonly int[,] osmid_digits = new int[,] {{1,2,3},{4,5,6},{7,8,9}};
 
 		public mpw_osminsert(bool add) : base(add) {}
 		public mpw_osminsert() : base() {}
@@ -123,7 +123,7 @@ namespace mp.wiz
 			}
 
 			// id*10 overflows without a check for ids above long.MaxValue/10.
-			return id * 10 + kindness[osm,kind];
+			return id * 10 + osmid_digits[osm,kind];
 		}
 
 		int ExecuteNonQuery(MySqlCommand cmd)
@@ -176,7 +176,7 @@ namespace mp.wiz
 				return;
 			}
 			
-			int first = 0;
+			int rows = 0;
 			StringBuilder qs = new StringBuilder("insert into props(object_id,propkey_id,`value`) values ");
 			foreach (KeyValuePair<string,string> p in o) {
 				// Extras with no key in propkeys for this kind are skipped, so the optional flags
@@ -191,11 +191,11 @@ namespace mp.wiz
 				}
 				qs.Append('(');qs.Append(objectid);qs.Append(',');qs.Append(extraids[o.kind][p.Key]);qs.Append(",'");
 				qs.Append(EncodeMySqlString(tmpvalue));qs.Append("'),");
-				first++;
+				rows++;
 			}
 			// The trailing comma is removed and the query is run only when at least one row was
 			// added; an empty VALUES list would be a syntax error.
-			if (first > 0) {
+			if (rows > 0) {
 				qs.Remove(qs.Length-1,1);
 				MySqlCommand cmd = new MySqlCommand();
 				cmd.Connection = conn;
@@ -216,9 +216,9 @@ namespace mp.wiz
 
 			int all=0;
 			HashSet<long> hset = new HashSet<long>();
-			int dumb=0;
+			int idchars=0;
 			// The ids are collected in a set, so objects that share an id are sent to the
-			// temporary table only once; dumb sums the id string lengths to presize the buffer.
+			// temporary table only once; idchars sums the id string lengths to presize the buffer.
 			foreach (sbyte kind in MpwObject.REAL_KINDS) {
 				int n = s.mpw_object_get_kind_number(kind);
 				for (int i = 0; i < n; i++) {
@@ -226,7 +226,7 @@ namespace mp.wiz
 					int osmidstringlen=0;
 					long realosmid = makeosmid(o,ref osmidstringlen);
 					if (realosmid != long.MinValue) {
-						dumb += osmidstringlen;
+						idchars += osmidstringlen;
 						hset.Add(realosmid);
 						all++;
 					}
@@ -257,22 +257,22 @@ namespace mp.wiz
 			ExecuteNonQuery(cmd);
 
 			//generate insert query
-			StringBuilder qs = new StringBuilder(dumb+200);
-			int first = 0;
+			StringBuilder qs = new StringBuilder(idchars+200);
+			int inblock = 0;
 			int blocksize = 8192;
 			// Rows are sent in blocks; a block holds blocksize+1 ids, because the id that closes a
 			// block is appended before sending.
 			foreach (long osmid in hset) {
-				if (first == 0) {
+				if (inblock == 0) {
 					qs.Append("insert into osmids values (");qs.Append(osmid);qs.Append(')');
-					first++;
+					inblock++;
 				}
-				else if (first < blocksize) {
+				else if (inblock < blocksize) {
 					qs.Append(",(");qs.Append(osmid);qs.Append(')');
-					first++;
+					inblock++;
 				}
 				else {
-					first = 0;
+					inblock = 0;
 					qs.Append(",(");qs.Append(osmid);qs.Append(')');
 					//execute!
 					cmd = new MySqlCommand();
@@ -282,7 +282,7 @@ namespace mp.wiz
 					qs = new StringBuilder();
 				}
 			}
-			if (first > 0) {
+			if (inblock > 0) {
 				cmd = new MySqlCommand();
 				cmd.Connection = conn;
 				cmd.CommandText = qs.ToString();
@@ -314,7 +314,7 @@ namespace mp.wiz
 			MySqlTransaction tr = conn.BeginTransaction();
 			sw = new Stopwatch();
 			sw.Start();
-			first = 0;
+			inblock = 0;
 			int deleted=0;
 			HashSet<MpwObject> todelete = new HashSet<MpwObject>();
 			foreach (sbyte kind in MpwObject.REAL_KINDS) {
@@ -324,19 +324,19 @@ namespace mp.wiz
 					int osmidstringlen=0;
 					long realosmid = makeosmid(o,ref osmidstringlen);
 					if (realosmid != long.MinValue && !ignorable.Contains(realosmid)) {
-						if (first == 0) {
+						if (inblock == 0) {
 							// Each delete is one multi-table statement, so props and nodes rows
 							// leave together with their object; the left joins keep objects that
 							// have no props or nodes.
 							qs = new StringBuilder("delete from objects,props,nodes using objects left join props on objects.object_id=props.object_id left join nodes on objects.object_id = nodes.object_id where country_id="+country_id.ToString()+" and osmid in(");
 							qs.Append(realosmid);
 							todelete.Add(o);
-							first++;
+							inblock++;
 						}
-						else if (first < blocksize) {
+						else if (inblock < blocksize) {
 							qs.Append(',');qs.Append(realosmid);
 							todelete.Add(o);
-							first++;
+							inblock++;
 						}
 						else {
 							// As with the temporary table, one block holds blocksize+1 ids.
@@ -347,12 +347,12 @@ namespace mp.wiz
 							cmd.CommandText = qs.ToString();
 							deleted += ExecuteNonQuery(cmd);
 							qs = new StringBuilder();
-							first = 0;
+							inblock = 0;
 						}
 					}
 				}
 			}
-			if (first > 0) {
+			if (inblock > 0) {
 				qs.Append(')');
 				cmd = new MySqlCommand();
 				cmd.Connection = conn;
@@ -435,7 +435,7 @@ namespace mp.wiz
 						insertExtras(objectid,o,conn);
 						insertedobj++;
 						
-						int nodenum=0;
+						int element=0;
 						Polynode p = (Polynode)o;
 						// element numbers the contours from 0 and order numbers the vertices
 						// within each; a contour with no vertices sends no query, as its empty
@@ -444,7 +444,7 @@ namespace mp.wiz
 							int order=0;
 							qs = new StringBuilder("insert into nodes (object_id,element,`order`,pos_lat,pos_lon) values ");
 							for (int j=0; j < l.num_vertices; j++) {
-								qs.Append('(');qs.Append(objectid);qs.Append(',');qs.Append(nodenum);qs.Append(',');qs.Append(order);qs.Append(',');
+								qs.Append('(');qs.Append(objectid);qs.Append(',');qs.Append(element);qs.Append(',');qs.Append(order);qs.Append(',');
 								minlat = (int)Math.Round(l.vertex[j].y*1000000);
 								minlon = (int)Math.Round(l.vertex[j].x*1000000);
 								qs.Append(minlat);qs.Append(',');qs.Append(minlon);qs.Append("),");
@@ -455,7 +455,7 @@ namespace mp.wiz
 								cmd = new MySqlCommand(qs.ToString(),conn);
 								ExecuteNonQuery(cmd);
 							}
-							nodenum++;
+							element++;
 						}
 						break;
 				}
