@@ -80,7 +80,7 @@ namespace mp.wiz
         {
             var save = file.Position;
             file.Position = 24; // seek to length field in header
-            WriteIntegerBig(file, (int)(length / 2));
+            WriteIntegerBig(file, length / 2);
             file.Position = save;
         }
 
@@ -478,7 +478,7 @@ namespace mp.wiz
                     continue;
                 }
                 int shptype = Shape.kindmap[kind];
-                Bounds b = s.bounds((int)kind);
+                Bounds b = s.bounds(kind);
                 // Empty or invalid bounds are written as zeros, so the header does not hold unset
                 // extremes.
                 if(!b.IsValid())
@@ -520,11 +520,11 @@ namespace mp.wiz
                 // create dbf
                 ASCIIEncoding ae = new ASCIIEncoding();
                 Dictionary<string, Shape.fieldtype> flds;
-                if(kind == 1)
+                if(kind == MpwObject.POI_INT)
                 {
                     flds = CreateFields(s.pois, useemptyatt, mand_atts, upper_fieldnames, 
                         emptyatt_nozerolength, shp_ens);
-                } else if(kind == 2)
+                } else if(kind == MpwObject.POLYLINE_INT)
                 {
                     flds = CreateFields(s.polylines, useemptyatt, mand_atts, upper_fieldnames,
                         emptyatt_nozerolength, shp_ens);

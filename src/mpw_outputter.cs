@@ -180,9 +180,7 @@ namespace mp.wiz
 
                     // The names are split on commas only, so surrounding spaces stay part of each
                     // name.
-                    String[] exts = arg.Split(new char[] { ',' });
-
-                    routeextras = exts;
+                    routeextras = arg.Split(new char[] { ',' });
                     ret = 3;
                     break;
 
@@ -191,9 +189,7 @@ namespace mp.wiz
                     if (arg == null)
                         throw (new Exception("outputter: -D requires an extra name"));
 
-                    String[] exts2 = arg.Split(new char[] { ',' });
-
-                    speed_routeextras = exts2;
+                    speed_routeextras = arg.Split(new char[] { ',' });
                     ret = 3;
                     break;
 
@@ -201,9 +197,7 @@ namespace mp.wiz
                     if (arg == null)
                         throw (new Exception("outputter: -bit_extras requires an extra name"));
 
-                    String[] exts3 = arg.Split(new char[] { ',' });
-
-                    bits_routeextras = exts3;
+                    bits_routeextras = arg.Split(new char[] { ',' });
                     ret = 3;
                     break;
 
@@ -465,9 +459,9 @@ namespace mp.wiz
                     // leaves 0, which is treated as an error. The field keeps -1 when this switch
                     // is never given.
                     int seint = 0;
-                    if (arg != null && arg.Equals("POI")) seint = 1;
-                    else if (arg != null && arg.Equals("POLYLINE")) seint = 2;
-                    else if (arg != null && arg.Equals("POLYGON")) seint = 4;
+                    if (arg != null && arg.Equals("POI")) seint = MpwObject.POI_INT;
+                    else if (arg != null && arg.Equals("POLYLINE")) seint = MpwObject.POLYLINE_INT;
+                    else if (arg != null && arg.Equals("POLYGON")) seint = MpwObject.POLYGON_INT;
                     if (seint == 0)
                         throw (new Exception("outputter: -shp_writeempty requires one of the kind names (POI,POLYLINE or POLYGON)"));
                     ret = 3;
@@ -602,12 +596,12 @@ namespace mp.wiz
         /// </summary>
         override public int Exec(mpw_store s, run_result rr)
         {
-            int la = 0;
+            int count = 0;
             bool op = this.operation;
             bool rp = this.repository;
             String ex = this.extra;
             bool bn = this.binary;
-            bool first = false;
+            bool wrote_any = false;
             int i;
             String[] pex = null;
             String[] pexvs = null;
@@ -681,19 +675,19 @@ namespace mp.wiz
                 {
                     if (this.gpx)
                     {
-                        la = GpxWriter.WriteStore(sout, s, gpx_writepolygons);
+                        count = GpxWriter.WriteStore(sout, s, gpx_writepolygons);
                     }
                     else
                         if (this.shp)
                     {
-                        la = ShapeWriter.WriteStore(file, s, shp_writeempty, shp_createprj, shp_writeemptyatt,
+                        count = ShapeWriter.WriteStore(file, s, shp_writeempty, shp_createprj, shp_writeemptyatt,
                             shp_mand_att, shp_upperfieldnames, shp_emptyatt_nozerolength, shp_ens);
                     }
                     else
                         if (bn == false)
-                        la = mpw_mpio.mpw_write_store(s, sout, op, rp, decimals, Control.force_header, Control.suppress_header, null);
+                        count = mpw_mpio.mpw_write_store(s, sout, op, rp, decimals, Control.force_header, Control.suppress_header, null);
                     else
-                        la = mpw_binio.mpw_binwrite_store(s, sout, op, rp);
+                        count = mpw_binio.mpw_binwrite_store(s, sout, op, rp);
                 }
                 else
                 {
@@ -701,7 +695,7 @@ namespace mp.wiz
 
                     StreamWriter sw = new StreamWriter(sout, Control.GetEncoding());
 
-                    la = 0;
+                    count = 0;
 
                     // The special name <mapbounds> writes one line, minlat,minlon,maxlat,maxlon,
                     // taken from the bounds of the selected sets. Clearing op and rp afterwards
@@ -785,13 +779,13 @@ namespace mp.wiz
                                     exta = o.GetExtra(ex);
 
                                 // The object separator goes before every written value except the
-                                // first. The first flag is shared by both sets, so the store-set
+                                // first. The wrote_any flag is shared by both sets, so the store-set
                                 // values continue the same list without a leading separator.
                                 if (exta != null)
                                 {
-                                    la++;
-                                    sw.Write((first ? oseparator : "") + exta);
-                                    first = true;
+                                    count++;
+                                    sw.Write((wrote_any ? oseparator : "") + exta);
+                                    wrote_any = true;
                                 }
                             }
                         }
@@ -840,9 +834,9 @@ namespace mp.wiz
 
                             if (exta != null)
                             {
-                                la++;
-                                sw.Write((first ? oseparator : "") + exta);
-                                first = true;
+                                count++;
+                                sw.Write((wrote_any ? oseparator : "") + exta);
+                                wrote_any = true;
                             }
                         }
                     }
@@ -854,9 +848,9 @@ namespace mp.wiz
             if (sout != null)
                 sout.Close();
 
-            mpw_msgs.msg("done, " + la + " objects has been written out\n");
+            mpw_msgs.msg("done, " + count + " objects has been written out\n");
 
-            return la;
+            return count;
         }
     }
 }
