@@ -932,7 +932,7 @@ internal class mpw_calculate: mpw_function
 	void gauss(MpwObject o)
 	{
 		// polylines only
-		if(o.kind != 2) return;
+		if(o.kind != MpwObject.POLYLINE_INT) return;
 		
 		for(int c = 0; c < o.num_contours; c++)
 		{

@@ -87,7 +87,7 @@ namespace mp.wiz
         // An existing header is kept unchanged, so running the step twice has no further effect.
         s.header = new MpwObject();
         // Kind 32 marks the object as the header.
-        s.header.kind = 32;
+        s.header.kind = MpwObject.HEADER_INT;
       }
       // Reports done whether or not a header was created.
       mpw_msgs.msg(COMNAME + " done\n");

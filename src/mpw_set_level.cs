@@ -45,8 +45,8 @@ namespace mp.wiz
             mpw_set_level mslev=new mpw_set_level();
             long level;
             // Only levels 0 through 9 are accepted.
-            if (arg==null || !ParseHelper.test_long(arg,out level) || level<0 || level>9)
-                throw new Exception("set level: required an integer between 0 and "+((sbyte)9).ToString()+" (inclusive)");
+            if (arg==null || !ParseHelper.test_long(arg,out level) || level<MpwObject.MINLEVELS || level>MpwObject.MAXLEVELS)
+                throw new Exception("set level: required an integer between 0 and "+MpwObject.MAXLEVELS.ToString()+" (inclusive)");
             mslev.level=(sbyte)level;
             parsed=3;
             return mslev;

@@ -110,7 +110,7 @@ namespace mp.wiz
 
             mpw_msgs.msg("concat string-parts: concating extra parameters... ");
             // k takes the values 1, 2 and 4, which are the point, line and area kinds.
-            for (k = 1; k <= 4; k *= 2)
+            for (k = MpwObject.POI_INT; k <= MpwObject.POLYGON_INT; k *= 2)
             {
                 for (i = 0; i < s.mpw_object_get_kind_number(k); i++)
                 {

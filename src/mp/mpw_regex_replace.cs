@@ -102,7 +102,7 @@ namespace mp
       {
         mpw_msgs.msg("regex replace: replacing regex... ");
         // The kind runs 1, 2, 4 by doubling and then stops at 8.
-        for (sbyte kind = 1; kind <= 4; kind *= 2)
+        for (sbyte kind = MpwObject.POI_INT; kind <= MpwObject.POLYGON_INT; kind *= 2)
         {
           for (int i = 0; i < s.mpw_object_get_kind_number(kind); i++)
           {

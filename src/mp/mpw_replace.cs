@@ -168,7 +168,7 @@ namespace mp
             }
             if (STATE == S_LITERAL) {
               if (sr[j] == '<') {
-                add_to_replace_array(fstring.ToString(), 0, 0, 0);
+                add_to_replace_array(fstring.ToString(), S_LITERAL, 0, 0);
                 fstring = new StringBuilder();
                 STATE = S_PARAMETER;
               } else {
@@ -197,7 +197,7 @@ namespace mp
                     break;
                   }
                 }
-                add_to_replace_array(fstring.ToString(), 1, (int)nfrom, (int)nlen);
+                add_to_replace_array(fstring.ToString(), S_PARAMETER, (int)nfrom, (int)nlen);
                 fstring = new StringBuilder();
                 STATE = S_LITERAL;
               } else {
