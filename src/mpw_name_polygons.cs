@@ -22,9 +22,10 @@ namespace mp.wiz
 		string namebytype,tobenamedtype,delimiter;
 		string[] extraname;
 		/// <summary>
-		/// Exec switches on the literal values 0 to 3, so these must keep these numbers.
+		/// Naming modes: polygons by POIs, polylines by polygons with all or any vertex inside,
+		/// and POIs by polygons.
 		/// </summary>
-		static readonly int G_MODE=0,L_ALL=1,L_ANY=2,P_MODE=3;
+		const int G_MODE=0,L_ALL=1,L_ANY=2,P_MODE=3;
 
 		bool only_nameless,resetextra;
 		int by_mode;
@@ -124,22 +125,22 @@ namespace mp.wiz
 			switch (by_mode) {
 				// Modes 1 and 2 both name polylines by polygons; they differ only in whether all
 				// vertices or any vertex must lie inside.
-				case 1:
+				case L_ALL:
 					smallkind = MpwObject.POLYLINE_INT; bigkind = MpwObject.POLYGON_INT;
 					arsize = s.num_polylines; atsize = s.num_polygons;
 					arname = "polylines"; atname = "polygons";
 					break;
-				case 2:
+				case L_ANY:
 					smallkind = MpwObject.POLYLINE_INT; bigkind = MpwObject.POLYGON_INT;
 					arsize = s.num_polylines; atsize = s.num_polygons;
 					arname = "polylines"; atname = "polygons";
 					break;
-				case 0:
+				case G_MODE:
 					smallkind = MpwObject.POLYGON_INT; bigkind = MpwObject.POI_INT;
 					arsize = s.num_polygons; atsize = s.num_pois;
 					arname = "polygons"; atname = "pois";
 					break;
-				case 3:
+				case P_MODE:
 					smallkind = MpwObject.POI_INT; bigkind = MpwObject.POLYGON_INT;
 					arsize = s.num_pois; atsize = s.num_polygons;
 					arname = "pois"; atname = "polygons";
@@ -157,11 +158,11 @@ namespace mp.wiz
 						!tobenamedtype.Equals(type)) continue;
 
 					// test 'em with the bigger objects
-					if (by_mode == 0) mpw_pip.gpc_polygon2array(s.polygons[i],ref x,ref y,true);
+					if (by_mode == G_MODE) mpw_pip.gpc_polygon2array(s.polygons[i],ref x,ref y,true);
 					for (j = 0; j < atsize; j++) {
 
 						MpwObject mpw = s.mpw_object_get_object(bigkind,j);
-						if (by_mode == 0) {
+						if (by_mode == G_MODE) {
 							// In mode 0 the POI must lie inside the polygon's bounds; other modes
 							// only discard pairs whose bounds do not overlap.
 							if (!mpwi.bounds.Contains(mpw.bounds)) continue;
@@ -176,10 +177,10 @@ namespace mp.wiz
 								: 
 								!type.Equals(namebytype)) continue;
 							bool isin;
-							if (by_mode !=0) mpw_pip.gpc_polygon2array(s.polygons[j],ref x,ref y,true);
-							if (by_mode == 0)
+							if (by_mode != G_MODE) mpw_pip.gpc_polygon2array(s.polygons[j],ref x,ref y,true);
+							if (by_mode == G_MODE)
 								isin = (1 == mpw_pip.is_in_polygon_x(s.pois[j].position,x,y));
-							else if (by_mode == 3) {
+							else if (by_mode == P_MODE) {
 								isin = (1 == mpw_pip.is_in_polygon_x(s.pois[i].position,x,y));	
 							}
 							else {
