@@ -316,9 +316,9 @@ namespace mp.wiz
             // compute overal # of nodes
             sbyte i;
             // The kind index doubles each step, so it visits polylines and then polygons only.
-            // This relies on TLIND_POLYGONS being twice TLIND_POLYLINES.
-            for (i=(sbyte)MpwObject.POLYLINE_INT;i<=(sbyte)MpwObject.POLYGON_INT;i*=2)
-                foreach (Polynode f in (i==(sbyte)MpwObject.POLYLINE_INT?s.polylines:s.polygons))
+            // This relies on POLYGON_INT being twice POLYLINE_INT.
+            for (i=MpwObject.POLYLINE_INT;i<=MpwObject.POLYGON_INT;i*=2)
+                foreach (Polynode f in (i==MpwObject.POLYLINE_INT?s.polylines:s.polygons))
                     for (int c=0;c<f.num_contours;c++)
                     {
                         VertexList n1=f.contour[c];
@@ -330,8 +330,8 @@ namespace mp.wiz
 
             // store list of all control points of all objects ... could be done above, but lets be readable
             p=0;
-            for (i=(sbyte)MpwObject.POLYLINE_INT;i<=(sbyte)MpwObject.POLYGON_INT;i*=2)
-                foreach (Polynode f in (i==(sbyte)MpwObject.POLYLINE_INT?s.polylines:s.polygons))
+            for (i=MpwObject.POLYLINE_INT;i<=MpwObject.POLYGON_INT;i*=2)
+                foreach (Polynode f in (i==MpwObject.POLYLINE_INT?s.polylines:s.polygons))
                     for (int c=0;c<f.num_contours;c++)
                     {
                         VertexList n1=f.contour[c];
@@ -601,8 +601,8 @@ namespace mp.wiz
                     }
                 }
                 // recompute deleted fields to false for all 
-                for (i=(sbyte)MpwObject.POLYLINE_INT;i<=(sbyte)MpwObject.POLYGON_INT;i*=2)
-                    foreach (Polynode f in (i==(sbyte)MpwObject.POLYLINE_INT?s.polylines:s.polygons))
+                for (i=MpwObject.POLYLINE_INT;i<=MpwObject.POLYGON_INT;i*=2)
+                    foreach (Polynode f in (i==MpwObject.POLYLINE_INT?s.polylines:s.polygons))
                         f.deleted=false;
             }
             

@@ -196,7 +196,7 @@ namespace mp
               default:
                 break;
             }
-            o.SetExtra(extra, ((ulong)ev).ToString());
+            o.SetExtra(extra, ev.ToString());
           }
         }
         mpw_msgs.msg("set bit done\n");
