@@ -613,9 +613,9 @@ internal class mpw_add_bound_extra		: mpw_function
 		foreach (sbyte curr_type in MpwObject.REAL_KINDS)
 		{
 			// how many objects of this kind are there
-			int nlps=s.mpw_object_get_kind_number(curr_type);
+			int nobjects=s.mpw_object_get_kind_number(curr_type);
 			
-			for(i=0; i<nlps; i++)
+			for(i=0; i<nobjects; i++)
 			{
 				MpwObject curr=s.mpw_object_get_object(curr_type, i);
 				// The bounds text is formatted with the command's decimals and the chosen
@@ -941,26 +941,26 @@ internal class mpw_calculate: mpw_function
 			
 			// spread distance
 			double Dist=70.0f; //meters!
-			string acols="ele" + c.ToString();
-			string asts = o.GetExtra(acols);
+			string ele_name="ele" + c.ToString();
+			string ele_list = o.GetExtra(ele_name);
 			// These checks return rather than continue, so one bad contour stops processing of the
 			// later contours too.
-			if(asts==null) return; //no ele. attribute: skipping
+			if(ele_list==null) return; //no ele. attribute: skipping
 			
-			string[] acols_vs=asts.Split(
+			string[] ele_strs=ele_list.Split(
 				new char[]{','}
 				);
 			
 			// The comma list must hold exactly one value per vertex.
-			if(acols_vs.Length != o.contour[c].num_vertices)
+			if(ele_strs.Length != o.contour[c].num_vertices)
 				return;
 			
 			// line elevation numbers!!
-			double[] ele=new double[acols_vs.Length];
-			double[] out_ele=new double[acols_vs.Length];
+			double[] ele=new double[ele_strs.Length];
+			double[] out_ele=new double[ele_strs.Length];
 			
 			int eles_i=0;
-			foreach(string ss in acols_vs)
+			foreach(string ss in ele_strs)
 			{
 				if(!ParseHelper.test_double(ss, out ele[eles_i++]))
 					return;
@@ -1037,7 +1037,7 @@ internal class mpw_calculate: mpw_function
 			for(int i=0; i<out_ele.Length-1; i++)
 				sb.Append(out_ele[i].ToString() + ",");
 			sb.Append(out_ele[out_ele.Length-1].ToString());
-			o.SetExtra(acols, sb.ToString());
+			o.SetExtra(ele_name, sb.ToString());
 			
 			if(c==0) ssw.Close();
 		}

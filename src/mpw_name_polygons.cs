@@ -118,8 +118,8 @@ namespace mp.wiz
 			sbyte smallkind=0,bigkind=0;
 
 			// sizes
-			int arsize=0,atsize=0;
-			string arname = "-",atname="-";
+			int smallsize=0,bigsize=0;
+			string smallname = "-",bigname="-";
 
 			// by what mode?
 			switch (by_mode) {
@@ -127,29 +127,29 @@ namespace mp.wiz
 				// vertices or any vertex must lie inside.
 				case L_ALL:
 					smallkind = MpwObject.POLYLINE_INT; bigkind = MpwObject.POLYGON_INT;
-					arsize = s.num_polylines; atsize = s.num_polygons;
-					arname = "polylines"; atname = "polygons";
+					smallsize = s.num_polylines; bigsize = s.num_polygons;
+					smallname = "polylines"; bigname = "polygons";
 					break;
 				case L_ANY:
 					smallkind = MpwObject.POLYLINE_INT; bigkind = MpwObject.POLYGON_INT;
-					arsize = s.num_polylines; atsize = s.num_polygons;
-					arname = "polylines"; atname = "polygons";
+					smallsize = s.num_polylines; bigsize = s.num_polygons;
+					smallname = "polylines"; bigname = "polygons";
 					break;
 				case G_MODE:
 					smallkind = MpwObject.POLYGON_INT; bigkind = MpwObject.POI_INT;
-					arsize = s.num_polygons; atsize = s.num_pois;
-					arname = "polygons"; atname = "pois";
+					smallsize = s.num_polygons; bigsize = s.num_pois;
+					smallname = "polygons"; bigname = "pois";
 					break;
 				case P_MODE:
 					smallkind = MpwObject.POI_INT; bigkind = MpwObject.POLYGON_INT;
-					arsize = s.num_pois; atsize = s.num_polygons;
-					arname = "pois"; atname = "polygons";
+					smallsize = s.num_pois; bigsize = s.num_polygons;
+					smallname = "pois"; bigname = "polygons";
 					break;
 			}
 			
-			mpw_msgs.msg("name object: naming "+arname+" by "+atname+"... ");
+			mpw_msgs.msg("name object: naming "+smallname+" by "+bigname+"... ");
 			// firstly walk through small objects and check them if they match the arg. type
-			for (i = 0; i < arsize; i++) {
+			for (i = 0; i < smallsize; i++) {
 				MpwObject mpwi = s.mpw_object_get_object(smallkind,i);
 				if ((type = mpwi.GetExtra("Type")) != null) {
 					if (use_regex ? 
@@ -159,7 +159,7 @@ namespace mp.wiz
 
 					// test 'em with the bigger objects
 					if (by_mode == G_MODE) mpw_pip.gpc_polygon2array(s.polygons[i],ref x,ref y,true);
-					for (j = 0; j < atsize; j++) {
+					for (j = 0; j < bigsize; j++) {
 
 						MpwObject mpw = s.mpw_object_get_object(bigkind,j);
 						if (by_mode == G_MODE) {
@@ -255,10 +255,10 @@ namespace mp.wiz
 				}
 			}
 			// remove the flag added (if any)
-			for (i = 0; i < arsize; i++) 
+			for (i = 0; i < smallsize; i++) 
 				s.mpw_object_get_object(smallkind,i).RemoveExtra(TOUCHED_FLAG);
 			
-			mpw_msgs.msg("done, # of named " + arname + ": " + count.ToString() + "\n");
+			mpw_msgs.msg("done, # of named " + smallname + ": " + count.ToString() + "\n");
 			
 			return 0;
 		}

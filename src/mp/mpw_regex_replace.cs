@@ -18,7 +18,7 @@ namespace mp
       string extraname_target;
       
       string needle_regex = null;
-      string to_be_replaced = null;
+      string replacement = null;
       
       /// <summary>
       /// COnstructor with possibility to set add status
@@ -83,14 +83,14 @@ namespace mp
             if (arg == null) {
               throw new Exception("regex replace: -replacement : requires a replacement string (possibly with backreferences)");
             } else {
-              to_be_replaced = arg;
+              replacement = arg;
               parsed = 3;
             }
             break;
           // Any other switch is where the check is made that both -regex and -replacement were
           // already given.
           default:
-            if ((needle_regex == null) || (to_be_replaced == null)) {
+            if ((needle_regex == null) || (replacement == null)) {
               throw new Exception("regex replace: requires these additional options : -regex, -replacement"); 
             }
             break;
@@ -114,7 +114,7 @@ namespace mp
             {
               // The pattern is parsed on each call, so a malformed -regex throws here at run time
               // rather than while parsing switches.
-              string replaced_value = Regex.Replace(extra_value, this.needle_regex, this.to_be_replaced);
+              string replaced_value = Regex.Replace(extra_value, this.needle_regex, this.replacement);
               m.SetExtra(this.extraname_target, replaced_value);
             }
           }

@@ -115,7 +115,7 @@ namespace mp
         int i;
         byte STATE;
         int j;
-        string[] bothints;
+        string[] name_value;
         string sr;
 
         verror = false;
@@ -125,13 +125,13 @@ namespace mp
           return;
         }
         // The split is limited to two parts, so the template itself may contain '='.
-        bothints = s.Split("=".ToCharArray(), 2);   // split "name=value"
-        if (bothints.Length != 2) {                 // make sure that the final array has 2 entries
+        name_value = s.Split("=".ToCharArray(), 2); // split "name=value"
+        if (name_value.Length != 2) {               // make sure that the final array has 2 entries
           verror = true;
           return;
         }
-        s = bothints[0];
-        sr = bothints[1];
+        s = name_value[0];
+        sr = name_value[1];
         if (s.Length == 0) {                        // make sure the name is not empty
           verror = true;
           return;
