@@ -574,14 +574,14 @@ internal class mpw_add_bound_extra		: mpw_function
 		
 		
 		// lepesszam/vagy jelzes hogy nem errol van szo
-		parsed=1;
+		parsed=PARSE_OK;
 		
 		return re;
 	}
 	
 	public override int Parse(string sw, string arg)
 	{
-		int parsed=0;
+		int parsed=PARSE_NOPE;
 		
 		switch(sw)
 		{
@@ -589,14 +589,14 @@ internal class mpw_add_bound_extra		: mpw_function
 				if(arg == null || arg.Equals(""))
 					throw new Exception(COMNAME + ": -extra_name requires an extra name");
 				extraname=arg;
-				parsed=3;
+				parsed=PARSE_ARG_CONSUMED | PARSE_OK;
 			break;
 			
 			case "-separator":
 				if(arg == null || arg.Equals(""))
 					throw new Exception(COMNAME + ": -separator requires an extra name");
 				separator=arg;
-				parsed=3;
+				parsed=PARSE_ARG_CONSUMED | PARSE_OK;
 				break;
 			
 		}
@@ -671,14 +671,14 @@ internal class mpw_boundary_mark: mpw_function
 		mpw_boundary_mark re=new mpw_boundary_mark();
 		re.pgonfilename=arg;
 		
-		parsed=3;
+		parsed=PARSE_ARG_CONSUMED | PARSE_OK;
 		
 		return re;
 	}
 	
 	public override int Parse(string sw, string arg)
 	{
-		int parsed=0;
+		int parsed=PARSE_NOPE;
 		
 		switch(sw)
 		{
@@ -686,7 +686,7 @@ internal class mpw_boundary_mark: mpw_function
 			case "-polygon_name":
 				if(arg == null) throw new Exception(COMNAME + "requires an extra name - extra value pair");
 				pgonextra=arg;
-				parsed=3;
+				parsed=PARSE_ARG_CONSUMED | PARSE_OK;
 			break;
 			
 			
@@ -694,7 +694,7 @@ internal class mpw_boundary_mark: mpw_function
 			case "-closeness_limit":
 				if(arg == null || !ParseHelper.test_double(arg, out closeval) || closeval <= 0) 
 					throw new Exception(COMNAME + ": -l requires a positive real number argument");
-				parsed=3;
+				parsed=PARSE_ARG_CONSUMED | PARSE_OK;
 			break;
 			
 		}
@@ -813,13 +813,13 @@ internal class mpw_calculate: mpw_function
 			throw new Exception(COMNAME + ": requires a real number value");
 		
 		
-		parsed=3;
+		parsed=PARSE_ARG_CONSUMED | PARSE_OK;
 		return re;
 	}
 	
 	public override int Parse(string sw, string arg)
 	{
-		int parsed=0;
+		int parsed=PARSE_NOPE;
 		
 		switch(sw)
 		{
@@ -832,19 +832,19 @@ internal class mpw_calculate: mpw_function
 				oper=opr.gauss;
 			else
 				throw new Exception(COMNAME + ": -operation: requires either 'add', 'multiply' or 'gauss'");
-			parsed=3;
+			parsed=PARSE_ARG_CONSUMED | PARSE_OK;
 			break;
 			
 		case "-extra":
 			if(arg==null) throw new Exception(COMNAME+": -extra: requires an extra name");
 			extra=arg;
-			parsed=3;
+			parsed=PARSE_ARG_CONSUMED | PARSE_OK;
 			break;
 			
 		case "-round":
 			if(arg==null || !ParseHelper.test_int(arg, out round) || round > 15 || round < -15)
 				throw new Exception(COMNAME+": -round: requires an integer value between -15 and 15 (inclusive)");
-			parsed=3;
+			parsed=PARSE_ARG_CONSUMED | PARSE_OK;
 			break;
 		}
 		

@@ -95,7 +95,7 @@ namespace mp.wiz
       }
 
       // arg was used
-      parsed = 3;
+      parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 
       // return new function
       return func;
@@ -107,7 +107,7 @@ namespace mp.wiz
     public override int Parse(String sw, String arg)
     {
       // length
-      int parsed = 0;
+      int parsed = PARSE_NOPE;
 
       // long version
       switch (sw)
@@ -121,7 +121,7 @@ namespace mp.wiz
 
           // save type
           this.poitype = arg;
-          parsed = 3;
+          parsed = PARSE_ARG_CONSUMED | PARSE_OK;
           break;
 
         // extranames
@@ -134,7 +134,7 @@ namespace mp.wiz
 
           // split to array
           this.matcharray = arg.Split(new char[] { ',' });
-          parsed = 3;
+          parsed = PARSE_ARG_CONSUMED | PARSE_OK;
           break;
       }
 

@@ -67,7 +67,7 @@ namespace mp.wiz
       mpw_create_header func = new mpw_create_header();
 
       // only the switch was used
-      parsed = 1;
+      parsed = PARSE_OK;
 
       // return new function
       return func;

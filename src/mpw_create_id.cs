@@ -76,7 +76,7 @@ namespace mp.wiz
       func.extraname = arg;
 
       // arg was used
-      parsed = 3;
+      parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 
       // return new function
       return func;

@@ -108,7 +108,7 @@ namespace mp.wiz
 
         public override int Parse(String sw, String arg)
         {
-            int parsed = 0;
+            int parsed = PARSE_NOPE;
             switch (sw)
             {
                 case "-remove":

@@ -46,12 +46,12 @@ namespace mp.wiz{
 				da.addextrakey=args[0];
 				da.addextravalue=args[1];
 			}
-			parsed=3;
+			parsed=PARSE_ARG_CONSUMED | PARSE_OK;
 			return da;
 		}	
 			
 		public override int Parse(String sw, String arg){
-			return 0;
+			return PARSE_NOPE;
 		}
 		public override int Exec(mpw_store s, run_result rr){
 			mpw_msgs.msg("duplicate object: duplicating objects... ");

@@ -55,7 +55,7 @@ namespace mp.wiz
 		}	
 			
 		public override int Parse(String sw, String arg){
-			int parsed=0;
+			int parsed=PARSE_NOPE;
 			if(sw=="-T" || sw=="-traverse_extra_filter" || sw=="-t" || sw=="-negate"){
 				this.negate=true;
 				parsed = PARSE_OK;

@@ -157,7 +157,7 @@ namespace mp.wiz
 		{
 			mpw_filter_object mff = new mpw_filter_object();
 
-			parsed = 0;
+			parsed = PARSE_NOPE;
 			
 			// 7 selects POI, polyline and polygon together (1 | 2 | 4), but not the header (32).
 			mff.kind = 7;
@@ -355,7 +355,7 @@ namespace mp.wiz
 
 		public override int Parse(String sw, String arg)
 		{
-			int result = 0;
+			int result = PARSE_NOPE;
 
 			switch(sw)
 			{

@@ -50,7 +50,7 @@ namespace mp.wiz
 
 		public override int Parse(String sw, String arg)
 		{
-			int result = 0;
+			int result = PARSE_NOPE;
             switch (sw)
             {
                 case "-pos":

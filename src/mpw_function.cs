@@ -55,7 +55,7 @@ namespace mp.wiz
                 throw new Exception("mpw_function: must override Create()");
 
             decimals = decs;
-            parsed = 0;
+            parsed = PARSE_NOPE;
             return null;
         }
 

@@ -38,7 +38,7 @@ class mpw_generate_rnode : mpw_function
     {
         base.Create(sw, arg, out parsed, decs);
         mpw_generate_rnode func = new mpw_generate_rnode();
-        parsed = 1;     // no parameters by default
+        parsed = PARSE_OK;     // no parameters by default
         return func;
     }
     /// <summary>
@@ -47,7 +47,7 @@ class mpw_generate_rnode : mpw_function
     /// </summary>
     public override int Parse(string sw, string arg) /* разбор очередного параметра при конструировании функции */
     {
-        int parsed = 0;
+        int parsed = PARSE_NOPE;
 
         switch (sw)
         {
@@ -56,26 +56,26 @@ class mpw_generate_rnode : mpw_function
                 if (arg == null)
                     throw new Exception(COMNAME + ": requires poi type argument");
                 this.markclosertyp = arg;
-                parsed = 3;     // there are 2 arguments
+                parsed = PARSE_ARG_CONSUMED | PARSE_OK;     // there are 2 arguments
                 break;
             case "-process_turn_restriction_lines":
             case "-R":
                 if (arg == null)
                     throw new Exception(COMNAME + ": -R requires turn-restriction polyline-type argument");
                 this.tr_typ = arg;
-                parsed = 3;     // there are 2 arguments
+                parsed = PARSE_ARG_CONSUMED | PARSE_OK;     // there are 2 arguments
                 break;
             case "-D":
             case "-delete turn restriction lines":
                 this.tr_del = true;
-                parsed = 1;     // no parameter
+                parsed = PARSE_OK;     // no parameter
                 break;
             case "-insert_pois_onto_invalid_turn_restrictions":
             case "-i":
                 if (arg == null)
                     throw new Exception(COMNAME + ": -i requires poi type argument");
                 this.markmissingtr = arg;
-                parsed = 3;     // there are 2 arguments
+                parsed = PARSE_ARG_CONSUMED | PARSE_OK;     // there are 2 arguments
                 break;
             case "-cut_too_long_lines":
             case "-C":
@@ -85,23 +85,23 @@ class mpw_generate_rnode : mpw_function
                 if (arg == null || !ParseHelper.test_long(arg, out l1) || l1 < 2)
                     throw new Exception(COMNAME + ": -C requires an integer greater than 1");
                 this.maxrnodes = (int)(l1);
-                parsed = 3; // there are 2 arguments
+                parsed = PARSE_ARG_CONSUMED | PARSE_OK; // there are 2 arguments
                 break;
             case "-start_with_zero_node_id":
             case "-O":
                 this.swithzero = true;
-                parsed = 1;     // no parameter
+                parsed = PARSE_OK;     // no parameter
                 break;
             case "-start_roadid_with":
                 ulong l;
                 if (arg == null || !ParseHelper.test_ulong(arg, out l))
                     throw new Exception(COMNAME + ": -start_roadid_with requires an integer greater than -1");
                 this.roadid_start = (int)l;
-                parsed = 3; // there are 2 arguments
+                parsed = PARSE_ARG_CONSUMED | PARSE_OK; // there are 2 arguments
                 break;
             case "-destroy":
                 this.destroy = true;
-                parsed = 1;     // no parameter
+                parsed = PARSE_OK;     // no parameter
                 break;
             case "-put_to_extras":
                 if (arg == null)
@@ -112,7 +112,7 @@ class mpw_generate_rnode : mpw_function
                 this.put_to_extras = arg.Split(',');
                 if (this.put_to_extras.Length != 4)
                     throw new Exception(COMNAME + ": -put_to_extras requires 4 extra name separated by commas");
-                parsed = 3; // there are 2 arguments
+                parsed = PARSE_ARG_CONSUMED | PARSE_OK; // there are 2 arguments
                 break;
         }
         return parsed;

@@ -111,69 +111,69 @@ namespace mp.wiz
                 throw new Exception("routing_graph_generation_slice: parameter is not a bounding box (four coordinates separated by commas)");
             }
 
-            parsed = 3;
+            parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             return cres;
         }
 
         public override int Parse(string sw, string arg)
         {
-            int parsed = 0;
+            int parsed = PARSE_NOPE;
             switch (sw)
             {
                 case "-process_turn_restriction_lines":
                     if (arg == null)
                     { throw new Exception("routing graph generation by slices: -process_turn_restriction_lines requires turn-restriction polyline-type argument"); }
                     tr_typ = arg;
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 case "-delete_turn_restriction_lines":
                     tr_del = true;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
                 case "-O":
                 case "-start_with_zero_node_id":
                     swithzero = true;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
                 case "-add_coordinates_too":
                     output_coos = true;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
                 case "-speed_extras":
                     if (arg == null)
                     { throw new Exception("routing graph generation by slices: -speed_extras requires an extra name"); }
                     speed_routeextras = arg.Split(',');
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 case "-attribute_extras":
                     if (arg == null)
                     { throw new Exception("routing graph generation by slices: -attribute_extras requires an extra name"); }
                     routeextras = arg.Split(',');
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 case "-bit_extras":
                     if (arg == null)
                     { throw new Exception("routing graph generation by slices: -bit_extras requires an extra name"); }
                     bits_routeextras = arg.Split(',');
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 case "-write_type_too":
                     if (arg == null)
                     { throw new Exception("routing graph generation by slices: -write_type_too requires an extra name parameter"); }
                     write_type_too = arg;
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 case "-set_edge_id":
                     if (arg == null)
                     { throw new Exception("routing graph generation by slices: -i requires an extra name"); }
                     edgeid = arg;
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 case "-debugmp":
                     if (arg == null)
                     { throw new Exception("routing graph generation by slices: -debugmp requires a filename"); }
                     debugmp = arg;
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
             }
             return parsed;

@@ -64,7 +64,7 @@ namespace mp.wiz
 			a.operation=true;
 			// Reports how much of the command line was consumed, on the same scale Parse uses for
 			// its return values.
-			parsed=11;
+			parsed=PARSE_ARG_LOAD | PARSE_ARG_CONSUMED | PARSE_OK;
 			return a;
 		}
 

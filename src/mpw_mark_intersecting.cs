@@ -42,7 +42,7 @@ namespace mp.wiz
 			if (arg == null) throw new System.Exception ("mark intersecting lines: requires a parameter with a Point Type, eg. 0x400");
 			mpw_mark_intersecting a = new mpw_mark_intersecting();
 			a.poitype = arg;
-			parsed = 3;
+			parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 			return a;
 		}
 

@@ -39,13 +39,13 @@ namespace mp.wiz
 			if (arg == null) throw new System.Exception ("multi-node mark: requires a parameter with a Point Type, eg. 0x400");
 			mpw_mark_multiple_nodes a = new mpw_mark_multiple_nodes();
 			a.poitype = arg;
-			parsed = 3;
+			parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 			return a;
 		}
 
 		public override int Parse(string sw, string arg)
 		{
-			return 0;
+			return PARSE_NOPE;
 		}
 
 		public override int Exec(mpw_store s, run_result rr)

@@ -133,7 +133,7 @@ namespace mp.wiz
 					throw new System.Exception ("mark polyline with poi: error: bad argument");
 				}
 			}
-			parsed = 3;
+			parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 			return a;
 		}
 

@@ -40,13 +40,13 @@ namespace mp.wiz
 			if (arg == null) throw new System.Exception ("unconnected endpoint mark: requires a parameter with a Point Type, eg. 0x400");
 			mpw_mark_unconnected a = new mpw_mark_unconnected();
 			a.poitype = arg;
-			parsed = 3;
+			parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 			return a;
 		}
 
 		public override int Parse(string sw, string arg)
 		{
-			return 0;
+			return PARSE_NOPE;
 		}
 
 		struct unconnected_endpoint

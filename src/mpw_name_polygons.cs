@@ -63,7 +63,7 @@ namespace mp.wiz
 			f.extraname = parts[2].Split('=');
 			f.delimiter = parts[3];
 
-			parsed = 3;
+			parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 			
 			return f;
 		}

@@ -54,7 +54,7 @@ namespace mp.wiz
 			if (arg == null) throw new Exception("osminsert: requires a connection string");
 			
 			mpw_osminsert f = new mpw_osminsert();
-			parsed = 3;
+			parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 			
 			f.connstr = arg;
 			

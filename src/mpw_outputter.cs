@@ -120,7 +120,7 @@ namespace mp.wiz
             mpw_outputter r = new mpw_outputter();
 
             r.file = arg;
-            parsed = 3;
+            parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             return r;
         }
 
@@ -131,7 +131,7 @@ namespace mp.wiz
         /// </summary>
         override public int Parse(String sw, String arg)
         {
-            int ret = 0;
+            int ret = PARSE_NOPE;
 
             switch (sw)
             {
@@ -143,13 +143,13 @@ namespace mp.wiz
                     if (operation == true)
                         operation = false;
                     repository = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-O":
                 case "-write_operation_set_as_well":
                     operation = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-p":
@@ -158,19 +158,19 @@ namespace mp.wiz
                         throw (new Exception("outputter: -p requires an extra name"));
 
                     extra = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-a":
                 case "-append":
                     append = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-x":
                 case "-routing_xml_format":
                     routing = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-A":
@@ -181,7 +181,7 @@ namespace mp.wiz
                     // The names are split on commas only, so surrounding spaces stay part of each
                     // name.
                     routeextras = arg.Split(new char[] { ',' });
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-D":
@@ -190,7 +190,7 @@ namespace mp.wiz
                         throw (new Exception("outputter: -D requires an extra name"));
 
                     speed_routeextras = arg.Split(new char[] { ',' });
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-bit_extras":
@@ -198,19 +198,19 @@ namespace mp.wiz
                         throw (new Exception("outputter: -bit_extras requires an extra name"));
 
                     bits_routeextras = arg.Split(new char[] { ',' });
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-C":
                 case "-add_coordinates_too":
                     coos = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-!":
                 case "-magellan_format":
                     magellan = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-i":
@@ -219,7 +219,7 @@ namespace mp.wiz
                         throw (new Exception("outputter: -i requires an extra name"));
 
                     edgeid = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-xml_addition":
@@ -232,7 +232,7 @@ namespace mp.wiz
                     else
                         xml_addition = arg;
 
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-write_type_too":
@@ -240,54 +240,54 @@ namespace mp.wiz
                         throw (new Exception("outputter: -write_type_too requires an extra name parameter"));
                     write_type_too = arg;
 
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-B":
                 case "-binary":
                     binary = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-shp":
                     shp = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-gpx":
                     gpx = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-topojson":
                     tjs = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-jvectormap":
                     jvectormap = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-jvm_key":
                     if (String.IsNullOrWhiteSpace(arg))
                         throw (new Exception("outputter: -jvm_key requires an extra name"));
                     jvm_key = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-jvm_name":
                     if (String.IsNullOrWhiteSpace(arg))
                         throw (new Exception("outputter: -jvm_name requires an extra name"));
                     jvm_name = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-jvm_proj":
                     if (String.IsNullOrWhiteSpace(arg))
                         throw (new Exception("outputter: -jvm_proj requires a projection name"));
                     jvm_proj = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-jvm_width":
@@ -297,12 +297,12 @@ namespace mp.wiz
                     // but the throw stops the run before that value is used.
                     if (!Int32.TryParse(arg, out jvm_width) || jvm_width <= 0)
                         throw (new Exception("outputter: -jvm_width requires a positive integer"));
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-jvm_insets":
                     jvm_insets = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-param_separator": // mp writer -p param separator parameter
@@ -314,7 +314,7 @@ namespace mp.wiz
                     pseparator = arg.Replace("\\n", "\n").
 						 Replace("\\r", "\r").
 						 Replace("\\t", "\t");
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-object_separator": // mp writer -p data object separator parameter
@@ -324,33 +324,33 @@ namespace mp.wiz
                     oseparator = arg.Replace("\\n", "\n").
 						 Replace("\\r", "\r").
 						 Replace("\\t", "\t");
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-osm":
                     binary_osm = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-osm_typename":
                     if (arg == null)
                         throw (new Exception("outputter: -osm_typename requires an extra name"));
                     osm_typename = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-osm_typemapfile":
                     if (arg == null)
                         throw (new Exception("outputter: -osm_typemapfile requires a filename"));
                     osm_typemapfile = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-osm_writerole":
                     if (arg == null || (!arg.Equals("yes") && !arg.Equals("no")))
                         throw (new Exception("outputter: -osm_writerole requires 'yes' or 'no'"));
                     osm_writerole = arg.Equals("yes");
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-osm_write_params_to_every_ways":
@@ -360,7 +360,7 @@ namespace mp.wiz
                     // "no", the mask is left as it is; nothing is cleared.
                     if (arg.Equals("yes"))
                         osm_multipolygon_tagging |= (ushort)(OSMWriter.MultipolgonTagInner | OSMWriter.MultipolgonTagOuter);
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-osm_multipolygon_tagging":
@@ -394,14 +394,14 @@ namespace mp.wiz
                         else
                             throw (new Exception("outputter: -osm_multipolygon_tagging requires a parameter, eg. 'R+O+I-' ( default is R+O-I- )"));
                     }
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-osm_ignorecase":
                     if (arg == null || (!arg.Equals("yes") && !arg.Equals("no")))
                         throw (new Exception("outputter: -osm_ignorecase requires 'yes' or 'no'"));
                     osm_ignorecase = arg.Equals("yes");
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-osm_version":
@@ -411,47 +411,47 @@ namespace mp.wiz
                         throw (new Exception("outputter: -osm_version requires '0.5' or '0.6'"));
                     if (arg.Equals("0.6"))
                         osm_version = 6;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-osm_allowedkeys":
                     if (arg == null)
                         throw (new Exception("outputter: -osm_allowedkeys requires a regex argument"));
                     osm_allowedkeys = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-osm_tagmap_file":
                     if (arg == null)
                         throw (new Exception("outputter: -osm_tagmap_file requires a file name"));
                     osm_tagmap_file = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-osm_tagmap_excludetags":
                     if (arg == null)
                         throw (new Exception("outputter: -osm_tagmap_exludetags requires tag name(s) regex"));
                     osm_tagmap_exludetags = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-osm_tagmap_zoom-appear_tags":
                     if (arg == null)
                         throw (new Exception("outputter: -osm_tagmap_zoom-appear_tags requires tag name(s) regex"));
                     osm_tagmap_zoom_appear_tags = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-osm_tagmap_zoom-appear_value":
                     if (arg == null)
                         throw (new Exception("outputter: -osm_tagmap_zoom-appear_value requires a tag name"));
                     osm_tagmap_zoom_appear_value = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-osm_positiveids":
                     osm_positiveids = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-shp_writeempty":
@@ -464,31 +464,31 @@ namespace mp.wiz
                     else if (arg != null && arg.Equals("POLYGON")) seint = MpwObject.POLYGON_INT;
                     if (seint == 0)
                         throw (new Exception("outputter: -shp_writeempty requires one of the kind names (POI,POLYLINE or POLYGON)"));
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     shp_writeempty = seint;
                     break;
 
                 case "-shp_writeempty_att":
                     shp_writeemptyatt = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-shp_emptyatt_nozerolength":
                     shp_emptyatt_nozerolength = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-shp_textfields":
                     if (arg == null || arg.Length == 0)
                         throw (new Exception("outputter: -shp_textfields requires attribute (extra) name(s) regex"));
                     shp_ens = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-shp_createprj":
                     if (arg == null || (!arg.Equals("yes") && !arg.Equals("no")))
                         throw (new Exception("outputter: -shp_createprj requires 'yes' or 'no'"));
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     shp_createprj = arg.Equals("yes");
                     break;
 
@@ -496,92 +496,92 @@ namespace mp.wiz
                     if (arg == null)
                         throw (new Exception("outputter: -shp_mandatory_atts requires extra name(s separated by comma)"));
                     shp_mand_att = arg.Split(new char[] { ',' });
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-shp_upper_fieldnames":
                     if (arg == null || (!arg.Equals("yes") && !arg.Equals("no")))
                         throw (new Exception("outputter: -shp_upper_fieldnames requires 'yes' or 'no'"));
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     shp_upperfieldnames = arg.Equals("yes");
                     break;
 
                 case "-gpx_polygons":
                     gpx_writepolygons = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-kml":
                     kml = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-kml_name":
                     if (arg == null)
                         throw (new Exception("outputter: -kml_name requires extra name"));
                     kml_name = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-kml_description":
                     if (arg == null)
                         throw (new Exception("outputter: -kml_name requires extra name"));
                     kml_description = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-kml_styleurl":
                     if (arg == null)
                         throw (new Exception("outputter: -kml_styleurl requires extra name"));
                     kml_styleurl = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-kml_altitude":
                     if (arg == null)
                         throw (new Exception("outputter: -kml_altitude requires extra name"));
                     kml_altitude = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-kml_folder":
                     if (arg == null)
                         throw (new Exception("outputter: -kml_folder requires the root folder name"));
                     kml_folder = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-kml_folder_extra":
                     if (arg == null)
                         throw (new Exception("outputter: -kml_folder_extra requires an extra name"));
                     kml_folder_extra = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-kml_dont_write_header":
                     kml_dont_write_header = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
 
                 case "-kml_include_style":
                     if (arg == null)
                         throw (new Exception("outputter: -kml_include_style requires a filename"));
                     kml_include_style = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-kml_minlodpixels":
                     if (arg == null)
                         throw (new Exception("outputter: -kml_minlodpixels requires an extra name"));
                     kml_minlodextra = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-kml_maxlodpixels":
                     if (arg == null)
                         throw (new Exception("outputter: -kml_maxlodpixels requires an extraname"));
                     kml_maxlodextra = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
             }
             return ret;

@@ -126,7 +126,7 @@ namespace mp.wiz
 
         override public int Parse(String sw, String arg)
         {
-            int ret = 0;
+            int ret = PARSE_NOPE;
 
             switch (sw)
             {

@@ -71,7 +71,7 @@ namespace mp.wiz
             f.extras.Add(args[0]);
             // Reports the switch and its argument as consumed, the same value the other options
             // use when they take an argument.
-            parsed=3;
+            parsed=PARSE_ARG_CONSUMED | PARSE_OK;
             return f;
         }
  
@@ -109,7 +109,7 @@ namespace mp.wiz
                 // A missing argument returns 4 here instead of throwing, so the caller sees a
                 // result distinct from 1 and 3.
                 if (arg==null)
-                    return 4;
+                    return PARSE_ARG_ERROR;
                 string[] strs=arg.Split(new char[] {','});
                 // -extras replaces the whole list, including the filter name added in Create, so
                 // its first item becomes the comparison key.

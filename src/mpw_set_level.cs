@@ -48,13 +48,13 @@ namespace mp.wiz
             if (arg==null || !ParseHelper.test_long(arg,out level) || level<MpwObject.MINLEVELS || level>MpwObject.MAXLEVELS)
                 throw new Exception("set level: required an integer between 0 and "+MpwObject.MAXLEVELS.ToString()+" (inclusive)");
             mslev.level=(sbyte)level;
-            parsed=3;
+            parsed=PARSE_ARG_CONSUMED | PARSE_OK;
             return mslev;
         }
  
         public override int Parse(string sw,string arg)
         {
-            return 0;
+            return PARSE_NOPE;
         }
 
         public override int Exec(mpw_store s,run_result rr)

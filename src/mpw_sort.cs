@@ -76,7 +76,7 @@ namespace mp.wiz
         }
         public override int Parse(string sw, string arg)
         {
-            int parsed = 0;
+            int parsed = PARSE_NOPE;
             // Modifier switches such as -desc and -as_hex always change the most recently added
             // key, so their order relative to -additional_sort matters.
             LinkedListNode<sortparam> last = sortparams.Last;

@@ -35,12 +35,12 @@ namespace mp.wiz
 				throw new Exception(COMNAME+": requires an extra name argument");
 			}
 			s.extraname=arg;
-			parsed=3;
+			parsed=PARSE_ARG_CONSUMED | PARSE_OK;
 			return s;
 		}
 		
 		public override int Parse(String sw, String arg){
-			int parsed=0;
+			int parsed=PARSE_NOPE;
 			switch( sw ){
 			case "-postfix":
 				if( String.IsNullOrWhiteSpace(arg) ){
@@ -48,7 +48,7 @@ namespace mp.wiz
 				}else{
 					this.postfix=arg;
 				}
-				parsed=3;
+				parsed=PARSE_ARG_CONSUMED | PARSE_OK;
 				break;
 			case "-prefix":
 				if( String.IsNullOrWhiteSpace(arg) ){
@@ -56,7 +56,7 @@ namespace mp.wiz
 				}else{
 					this.prefix=arg;
 				}
-				parsed=3;
+				parsed=PARSE_ARG_CONSUMED | PARSE_OK;
 				break;
 			default:
 				break;

@@ -78,7 +78,7 @@ namespace mp.wiz
         }
         public override int Parse(string sw, string arg)
         {
-            int parsed = 0;
+            int parsed = PARSE_NOPE;
             switch (sw)
             {
                 case "-nodes": mathstat = true; parsed = PARSE_OK; break;

@@ -57,14 +57,14 @@ namespace mp.wiz
             f.extras = new string[args.Length - 1];
             Array.Copy(args, 1, f.extras, 0, args.Length - 1);
 
-            parsed = 3;
+            parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             return f;
         }
 
 
         public override int Parse(string sw, string arg)
         {
-            int parsed = 0;
+            int parsed = PARSE_NOPE;
             switch (sw)
             {
                 case "-D":
@@ -73,17 +73,17 @@ namespace mp.wiz
                     orig_delim = arg[0];
                     new_delim = arg[1];
                     group_delim = arg[2];
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 case "-B":
                 case "-set_blank":
                     set_blank = true;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
                 case "-i":
                 case "-ignore_delimiter":
                     ignore_delimiter = true;
-        			parsed = 1;
+        			parsed = PARSE_OK;
         			break;
             }
             return parsed;

@@ -46,30 +46,30 @@ namespace mp.wiz
             mpw_str_replace f = new mpw_str_replace();
             if (arg == null) throw new Exception("yank off string and replace: requires an argument: the string to be found");
             f.find = arg;
-            parsed = 3;
+            parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             return f;
         }
         public override int Parse(string sw, string arg)
         {
-            int parsed = 0;
+            int parsed = PARSE_NOPE;
             switch (sw)
             {
                 case "-R":
                 case "-to_be_replaced":
                     if (arg == null) throw new Exception("yank off string and replace: requires an argument: the string to be replaced");
                     replace = arg;
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 case "-N":
                 case "-name_of_extra":
                     if (arg == null) throw new Exception("yank off string and replace: requires an argument: the extra name of string to be searched for");
                     extraname = arg;
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 case "-A":
                 case "-all":
                     all = true;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
             }
             return parsed;

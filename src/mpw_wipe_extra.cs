@@ -37,14 +37,14 @@ namespace mp.wiz
 				throw new Exception(COMNAME + ": give the names of the extras to remove: NAME[,NAME...]");
 			mpw_wipe_extra f = new mpw_wipe_extra();
 			f.names = arg.Split(',');
-			parsed = 3;
+			parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 
 			return f;
 		}
 
 		public override int Parse(string sw, string arg)
 		{
-			return 0;
+			return PARSE_NOPE;
 		}
 
 		public override int Exec(mpw_store s, run_result rr)

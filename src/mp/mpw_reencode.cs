@@ -76,13 +76,13 @@ namespace mp
         } else {
           mo.to = Encoding.GetEncoding(split[2]);
         }
-        parsed = 3;
+        parsed = PARSE_ARG_CONSUMED | PARSE_OK;
         return mo;
       }
       
       public override int Parse(string sw, string arg)
       {
-        return 0;
+        return PARSE_NOPE;
       }
       
       public override int Exec(mpw_store s, run_result rr)

@@ -63,20 +63,20 @@ namespace mp
         mpw_regex_replace mrr = new mpw_regex_replace();
         mrr.extraname_source = extranames[0];
         mrr.extraname_target = extranames[1];
-        parsed = 3;
+        parsed = PARSE_ARG_CONSUMED | PARSE_OK;
         return mrr;
       }
       
       public override int Parse(string sw, string arg)
       {
-        int parsed = 0;
+        int parsed = PARSE_NOPE;
         switch(sw) {
           case "-regex":
             if (arg == null) {
               throw new Exception("regex replace: -regex : requires a regular expression argument");
             } else {
               needle_regex = arg;
-              parsed = 3;
+              parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             }
             break;
           case "-replacement":
@@ -84,7 +84,7 @@ namespace mp
               throw new Exception("regex replace: -replacement : requires a replacement string (possibly with backreferences)");
             } else {
               replacement = arg;
-              parsed = 3;
+              parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             }
             break;
           // Any other switch is where the check is made that both -regex and -replacement were

@@ -79,19 +79,19 @@ namespace mp
         // The parsed template goes to the returned instance; the list inside it is shared, not
         // copied.
         onerep.a = a;
-        parsed = 3;
+        parsed = PARSE_ARG_CONSUMED | PARSE_OK;
         return onerep;
       }
 
       public override int Parse(string sw, string arg)
       {
-        int parsed = 0;
+        int parsed = PARSE_NOPE;
         if (sw == "-a" || sw == "-append") {
           if (arg == null) {
             throw new Exception("set extra: parameter is mandatory for -a modifier");
           }
           append = arg;
-          parsed = 3;
+          parsed = PARSE_ARG_CONSUMED | PARSE_OK;
         }
         return parsed;
       }

@@ -87,20 +87,20 @@ namespace mp
         }
         msa.bitno = (byte)number;
         msa.bit = rbit[1][0] == '0' ? (byte)0 : (byte)1;
-        parsed = 3;
+        parsed = PARSE_ARG_CONSUMED | PARSE_OK;
         return msa;
       }
       
       public override int Parse(string sw, string arg)
       {
-        int parsed = 0;
+        int parsed = PARSE_NOPE;
         switch(sw) {
           case "-die_on_error":
             if (arg == null || (!arg.Equals("yes") && !arg.Equals("no"))) {
               throw new Exception("set bit: argument of die_on_error must be either \"yes\" or \"no\"");
             } else {
               dieonerror = arg.Equals("yes") ? true : false;
-              parsed = 3;
+              parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             } 
             break;
           case "-initvalue":
@@ -109,7 +109,7 @@ namespace mp
               throw new Exception("set bit: initvalue must have a 'ulong' value");
             } else {
               initvalue = z;
-              parsed = 3;
+              parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             }
             break;
           case "-mode":
@@ -124,7 +124,7 @@ namespace mp
               default   : 
                 throw new Exception("set bit: mode must have one of these arguments: set, and, or, xor");
             }
-            parsed = 3;
+            parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             break;
           default:
             break;
