@@ -57,7 +57,7 @@ namespace mp.wiz
         {
             mpw_msgs.msg("set winding by hole: setting winding (clockwiseness) by hole flag as SHP requires it... ");
             
-            sbyte kind=(sbyte)MpwObject.POLYGON_INT;
+            sbyte kind=MpwObject.POLYGON_INT;
             int num=s.mpw_object_get_kind_number(kind);
             
             for (int i=0;i<num;i++)

@@ -328,7 +328,7 @@ namespace mp.wiz
                                     header=new MpwObject(s.header_filtered);
                                 // The header written to each tile file carries that tile's bounds,
                                 // not the whole map's.
-                                string sp=cutter.bounds.ToString((int)mpw_function.decimals);
+                                string sp=cutter.bounds.ToString(mpw_function.decimals);
                                 header.SetExtra("Bounds",sp);
                                 mpw_mpio.mpw_write_object(header,w,false,num_format);
                                 header=null;
@@ -342,7 +342,7 @@ namespace mp.wiz
                     int num_slized=0;
                     sbyte i;
                     // Visits points, polylines and polygons by doubling the kind index.
-                    for (i=(sbyte)MpwObject.POI_INT;i<=(sbyte)MpwObject.POLYGON_INT;i*=2)
+                    for (i=MpwObject.POI_INT;i<=MpwObject.POLYGON_INT;i*=2)
                     {
                         for (int j=0;j<ws.mpw_object_get_kind_number(i);j++)
                         {
@@ -375,7 +375,7 @@ namespace mp.wiz
                                     ws.mpw_object_set_object(i,j,null);
                                 }
                                 else
-                                    if (i!=(sbyte)MpwObject.POI_INT && !tb.Disjunct(luc.bounds)) // if current object intersects with the cutter, cut it (don't process wpt since that can't be cut that way)
+                                    if (i!=MpwObject.POI_INT && !tb.Disjunct(luc.bounds)) // if current object intersects with the cutter, cut it (don't process wpt since that can't be cut that way)
                                     {
                                         MpwObject obj=mpw_cut_object.cut_object(cutter,luc,false,arr_x,arr_y,false,false,minlength,mpw_function.decimals,use_mapedit_holes,false /* no cut info */ ,0,0,0,0,false,null);
                                         if (obj!=null)

@@ -254,7 +254,7 @@ namespace mp.wiz
                     int num = split_mpw_object(s.polylines[0], newPoly);
                     newPolys.Add(s.polylines[0]);
                     if (num > 1) newPolys.AddRange(newPoly);
-                    s.mpw_store_remove(2, 0);
+                    s.mpw_store_remove(MpwObject.POLYLINE_INT, 0);
                 }
                 s.polylines = newPolys;
                 // Changing the line set marks routing as invalid.
@@ -312,14 +312,14 @@ namespace mp.wiz
                                 throw (new Exception("split: algorithm error: distribute_polygon_3"));
                             }
                             newPolys.AddRange(newPoly);
-                            s.mpw_store_remove(4, 0);
+                            s.mpw_store_remove(MpwObject.POLYGON_INT, 0);
                         }
                         else
                         {
                             newPolys.Add(s.polygons[0]);
                             // A single-contour polygon is always treated as outer.
                             s.polygons[0].contour[0].hole = false;
-                            s.mpw_store_remove(4, 0);
+                            s.mpw_store_remove(MpwObject.POLYGON_INT, 0);
                         }
                     }
                     s.polygons = newPolys;
@@ -350,7 +350,7 @@ namespace mp.wiz
                     {
                         if (s.polygons[i].contour.Count == 0)
                         {
-                            s.mpw_store_remove(4, i);
+                            s.mpw_store_remove(MpwObject.POLYGON_INT, i);
                         }
                         else
                         {

@@ -57,7 +57,7 @@ namespace mp.wiz
         public override int Exec(mpw_store s, run_result rr)
         {
             mpw_msgs.msg(COMNAME + ": splitting polylines at self touching (multiple) nodes ...");
-            sbyte skind = 2;
+            sbyte skind = MpwObject.POLYLINE_INT;
             int n = s.mpw_object_get_kind_number(skind);
             for(int i = 0; i < n; ++i)
             {
