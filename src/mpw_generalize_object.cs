@@ -10,7 +10,7 @@ namespace mp.wiz
         private const string COMNAME = "generalize";
         private double meter;
         private double difflimit = 1.0;
-        private bool Adh, adh;
+        private bool extra_adhesive, adhesive;
         private double maxmeter;
         private int maxnode;
 
@@ -50,12 +50,12 @@ namespace mp.wiz
             {
                 case "-a":
                 case "-adhesive_generalization":
-                    this.adh = true;
+                    this.adhesive = true;
                     parsed = 1;
                     break;
                 case "-A":
                 case "-extra_adhesive_generalization":
-                    this.Adh = true;
+                    this.extra_adhesive = true;
                     parsed = 1;
                     break;
                 case "-x":
@@ -289,8 +289,8 @@ namespace mp.wiz
 
             double m = this.meter;
 
-            bool a = Adh || adh;
-            bool g = Adh;
+            bool a = extra_adhesive || adhesive;
+            bool g = extra_adhesive;
 
             mpw_msgs.msg("generalize: generalizing objects... ");
 

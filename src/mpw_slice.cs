@@ -257,7 +257,7 @@ namespace mp.wiz
             s.pois=new FastRemoveList<Point>();
             s.polylines=new FastRemoveList<Polynode>();
             s.polygons=new FastRemoveList<Polynode>();
-            int num_slices=0;
+            int column=0;
             StreamWriter w=null;
             double[] arr_x=new double[8]; // tracks dynamic growth of the coordinates inside of one object
             double[] arr_y=new double[8];
@@ -265,7 +265,7 @@ namespace mp.wiz
             // Tiles are visited row by row from the start. A tile is processed while its
             // lower-left corner lies more than 1e-6 below the map maximum.
             Vertex onestart=start;
-            int anyway=0;
+            int row=0;
             int num_created=0;
             
             // walk all the tiles, determine if we faced out of bounds and move on
@@ -274,8 +274,8 @@ namespace mp.wiz
                 while (b.max.x-onestart.x>1e-6)
                 {
                     // is this slice indexed in user's list?
-                    string strslicein=anyway+"_"+num_slices;
-                    string filename=output_slices+"_"+anyway+"_"+num_slices+postfix;
+                    string strslicein=row+"_"+column;
+                    string filename=output_slices+"_"+row+"_"+column+postfix;
                     if (indexes!=null && indexes.Length!=0)
                     {
                         // is this index NOT in the list?
@@ -286,7 +286,7 @@ namespace mp.wiz
                             // A tile not in the list still advances the column, so the indexes of
                             // the remaining tiles are unchanged.
                             onestart.x+=unit.x;
-                            num_slices++;
+                            column++;
                             continue;
                         }
                     }
@@ -294,13 +294,13 @@ namespace mp.wiz
                     Polynode cutter = new Polynode();
                 
                     // tile denifition
-                    VertexList oneove=new VertexList(4);
-                    oneove.AddVertex(onestart.x,onestart.y);
-                    oneove.AddVertex(onestart.x+unit.x,onestart.y);
-                    oneove.AddVertex(onestart.x+unit.x,onestart.y+unit.y);
-                    oneove.AddVertex(onestart.x,onestart.y+unit.y);
-                    cutter.AddContour(oneove);
-                    Bounds tb=oneove.bounds;
+                    VertexList tile=new VertexList(4);
+                    tile.AddVertex(onestart.x,onestart.y);
+                    tile.AddVertex(onestart.x+unit.x,onestart.y);
+                    tile.AddVertex(onestart.x+unit.x,onestart.y+unit.y);
+                    tile.AddVertex(onestart.x,onestart.y+unit.y);
+                    cutter.AddContour(tile);
+                    Bounds tb=tile.bounds;
 
                     // slice coordinates
                     string strslicenamed=tb.min.y.ToString()+"_"+tb.min.x.ToString(); // we might need it - y_x coordinates
@@ -346,38 +346,38 @@ namespace mp.wiz
                     {
                         for (int j=0;j<ws.mpw_object_get_kind_number(i);j++)
                         {
-                            MpwObject luc=ws.mpw_object_get_object(i,j);
-                            if (luc!=null)
+                            MpwObject o=ws.mpw_object_get_object(i,j);
+                            if (o!=null)
                             {
                                 // An object fully inside the tile is moved rather than cut, and is
                                 // cleared from the working store so no later tile sees it again.
-                                if (tb.Contains(luc.bounds)) // copy only if the object belongs to the slice completely
+                                if (tb.Contains(o.bounds)) // copy only if the object belongs to the slice completely
                                 {
                                     if (extraname!=null)
                                     {
                                         if (extraindex_by_coo)
-                                            luc.SetExtra(extraname,strslicenamed);
+                                            o.SetExtra(extraname,strslicenamed);
                                         else
-                                            luc.SetExtra(extraname,strslicein);
+                                            o.SetExtra(extraname,strslicein);
                                     }
                                     // add to output map
-                                    s.mpw_store_add(luc);
+                                    s.mpw_store_add(o);
                                     // write object (point,polyline,polygon) to the proper type of output
                                     if (output_slices!=null)
                                     {
                                         if (!binary_out)
-                                            mpw_mpio.mpw_write_object(luc,w,false,num_format);
+                                            mpw_mpio.mpw_write_object(o,w,false,num_format);
                                         else
-                                            bw.mpw_store_add(luc);
+                                            bw.mpw_store_add(o);
                                         num_slized++;
                                     }
                                     // delete from this run loop
                                     ws.mpw_object_set_object(i,j,null);
                                 }
                                 else
-                                    if (i!=MpwObject.POI_INT && !tb.Disjunct(luc.bounds)) // if current object intersects with the cutter, cut it (don't process wpt since that can't be cut that way)
+                                    if (i!=MpwObject.POI_INT && !tb.Disjunct(o.bounds)) // if current object intersects with the cutter, cut it (don't process wpt since that can't be cut that way)
                                     {
-                                        MpwObject obj=mpw_cut_object.cut_object(cutter,luc,false,arr_x,arr_y,false,false,minlength,mpw_function.decimals,use_mapedit_holes,false /* no cut info */ ,0,0,0,0,false,null);
+                                        MpwObject obj=mpw_cut_object.cut_object(cutter,o,false,arr_x,arr_y,false,false,minlength,mpw_function.decimals,use_mapedit_holes,false /* no cut info */ ,0,0,0,0,false,null);
                                         if (obj!=null)
                                         {
                                             // add to output map
@@ -433,13 +433,13 @@ namespace mp.wiz
                     }
                 
                     onestart.x+=unit.x;
-                    num_slices++;
+                    column++;
                 }
                 // Starts the next row at the first column.
                 onestart.x=start.x;
                 onestart.y+=unit.y;
-                anyway++;
-                num_slices=0;
+                row++;
+                column=0;
             }
             
             // Objects never fully placed in a tile, meaning cut or dropped ones, are freed here.

@@ -109,13 +109,13 @@ namespace mp.wiz
         {
             FastRemoveList<Polynode> newpolys;
             int i, j, hi;
-            int num_holes;
-            // holes[i] lists every contour that contains contour i.
-            List<int>[] holes = new List<int>[p.num_contours];
+            int num_outers;
+            // containers[i] lists every contour that contains contour i.
+            List<int>[] containers = new List<int>[p.num_contours];
             List<int>[] polys;
 
             for (i = 0; i < p.num_contours; i++)
-                holes[i] = new List<int>(); // fill for every contour a hash for the holes
+                containers[i] = new List<int>(); // fill for every contour a hash for the containers
 
             for (i = 0; i < p.num_contours; i++)
             {
@@ -125,26 +125,26 @@ namespace mp.wiz
                     // the number of contours.
                     if (i != j && p.contour[j].DumbContains(p.contour[i]))
                     {
-                        holes[i].Add(j);
+                        containers[i].Add(j);
                     }
                 }
             }
 
-            num_holes = 0;
+            num_outers = 0;
             for (i = 0; i < p.num_contours; i++)
             {
                 // Even-odd nesting: a contour inside an odd number of others is a hole. For
                 // example, a ring inside a hole of an outer ring sits at depth 2, so it is outer
                 // again.
-                p.contour[i].hole = ((holes[i].Count % 2) == 1);
-                // Despite its name, num_holes counts the outer contours, and each one becomes a
-                // separate result polygon.
-                if (!p.contour[i].hole) num_holes++;
+                p.contour[i].hole = ((containers[i].Count % 2) == 1);
+                // num_outers counts the outer contours, and each one becomes a separate result
+                // polygon.
+                if (!p.contour[i].hole) num_outers++;
             }
 
-            polys = new List<int>[num_holes];
+            polys = new List<int>[num_outers];
 
-            for (i = 0; i < num_holes; i++) polys[i] = new List<int>();
+            for (i = 0; i < num_outers; i++) polys[i] = new List<int>();
 
             hi = 0;
             for (i = 0; i < p.num_contours; i++)
@@ -163,18 +163,18 @@ namespace mp.wiz
                 {
                     int nh = 0;
                     List<int> withoutholes = new List<int>();
-                    if (holes[i].Count == 0)
+                    if (containers[i].Count == 0)
                     {
                         throw (new Exception("split: algorithm error: distribute_polygon_1"));
                     }
-                    int bestpoly = holes[i][0];
+                    int bestpoly = containers[i][0];
 
-                    for (j = 0; j < holes[i].Count; j++)
+                    for (j = 0; j < containers[i].Count; j++)
                     {
-                        if (!p.contour[holes[i][j]].hole)
+                        if (!p.contour[containers[i][j]].hole)
                         {
-                            // withoutholes stores contour indices, as holes[i] does.
-                            withoutholes.Add(holes[i][j]);
+                            // withoutholes stores contour indices, as containers[i] does.
+                            withoutholes.Add(containers[i][j]);
                         }
                     }
                     nh = withoutholes.Count;
@@ -198,7 +198,7 @@ namespace mp.wiz
                         bestpoly = withoutholes[0];
                         for (j = 1; j < nh; j++)
                         {
-                            if (holes[bestpoly].Count < holes[withoutholes[j]].Count)
+                            if (containers[bestpoly].Count < containers[withoutholes[j]].Count)
                             {
                                 bestpoly = withoutholes[j];
                             }
@@ -216,7 +216,7 @@ namespace mp.wiz
             }
 
             newpolys = new FastRemoveList<Polynode>();
-            for (i = 0; i < num_holes; i++)
+            for (i = 0; i < num_outers; i++)
             {
                 Polynode newpol = new Polynode(p, Polynode.clone_deepness.everything_but_geometry);
                 foreach (int pi in polys[i])
