@@ -28,7 +28,7 @@ namespace mp.wiz
 
             // u and w are the components of a normal to the segment. t equals -w, which gives the
             // direction vector (t,u) used for the perpendicular through q.
-            u = v = (p1y - p2y);
+            u = (p1y - p2y);
             w = -(p1x - p2x);
             t = -w;
             v = -(u * p1x + w * p1y);

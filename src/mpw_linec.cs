@@ -73,8 +73,7 @@ namespace mp.wiz
 			else if (u == 1.0) cp[0] = b2;
 			else
 			{
-				Vertex v = new Vertex(mpw_math.MROUND(a1.x + t * dax, decimals), mpw_math.MROUND(a1.y + t * day, decimals));
-				cp[0] = v;
+				cp[0] = new Vertex(mpw_math.MROUND(a1.x + t * dax, decimals), mpw_math.MROUND(a1.y + t * day, decimals));
 			}
 			return 1;
 		}

@@ -92,8 +92,7 @@ namespace mp.wiz
             for (int ci = 1; ci < num_contours; ci++)
             {
                 Polynode p = new Polynode(o, Polynode.clone_deepness.everything_but_geometry);
-                VertexList vl = o[ci];
-                p.AddContour(vl);
+                p.AddContour(o[ci]);
                 objs.Add(p);
             }
             // The extra contours are removed only after they have been copied, because the copies
@@ -234,13 +233,9 @@ namespace mp.wiz
         {
 
             int i = 0;
-            bool polygon = polygons;
-            bool polyline = polylines;
-            bool xor = xor_polygons;
             this.umh = use_mapedit_holes;
-            bool todelete = delete_others;
 
-            if (polyline)
+            if (polylines)
             {
                 mpw_msgs.msg("split: splitting multi-element polylines... ");
                 FastRemoveList<Polynode> newPolys = new FastRemoveList<Polynode>();
@@ -260,7 +255,7 @@ namespace mp.wiz
                 // Changing the line set marks routing as invalid.
                 rr.routing_destroyed = true;
 
-                if (todelete)
+                if (delete_others)
                 {
                     for (i = 0; i < s.num_polylines; i++)
                     {
@@ -296,9 +291,9 @@ namespace mp.wiz
                 }
                 mpw_msgs.msg("done\n");
             }
-            if (polygon)
+            if (polygons)
             {
-                if (!xor)
+                if (!xor_polygons)
                 {
                     FastRemoveList<Polynode> newPolys = new FastRemoveList<Polynode>();
                     mpw_msgs.msg("split: distributing multi-element polygons... ");
@@ -358,7 +353,7 @@ namespace mp.wiz
                         }
                     }
                 }
-                if (todelete)
+                if (delete_others)
                 {
                     for (i = 0; i < s.num_polygons; i++)
                     {

@@ -78,8 +78,7 @@ namespace mp.wiz
                         if (touch.ContainsKey(v) && touch[v] != k + 1)
                         {
                             int split = (k + touch[v]) /2;
-                            var newvl = vl.Split(split);
-                            newvls.AddLast(newvl);
+                            newvls.AddLast(vl.Split(split));
                             touch = new Dictionary<Vertex, int>();
                             for (int q = split; q >= k; --q)
                             {
