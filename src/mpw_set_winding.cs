@@ -42,10 +42,10 @@ namespace mp.wiz
         public override mpw_function Create(string sw,string arg,out int parsed,byte decs)
         {
             base.Create(sw,arg,out parsed,decs);
-            mpw_set_winding mslev=new mpw_set_winding();
+            mpw_set_winding msw=new mpw_set_winding();
             // Consumes only the switch itself, since this command takes no argument.
             parsed=1;
-            return mslev;
+            return msw;
         }
  
         public override int Parse(string sw,string arg)
