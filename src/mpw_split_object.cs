@@ -92,8 +92,7 @@ namespace mp.wiz
             for (int ci = 1; ci < num_contours; ci++)
             {
                 Polynode p = new Polynode(o, Polynode.clone_deepness.everything_but_geometry);
-                VertexList vl = o[ci];
-                p.AddContour(vl);
+                p.AddContour(o[ci]);
                 objs.Add(p);
             }
             // The extra contours are removed only after they have been copied, because the copies
@@ -109,13 +108,13 @@ namespace mp.wiz
         {
             FastRemoveList<Polynode> newpolys;
             int i, j, hi;
-            int num_holes;
-            // holes[i] lists every contour that contains contour i.
-            List<int>[] holes = new List<int>[p.num_contours];
+            int num_outers;
+            // containers[i] lists every contour that contains contour i.
+            List<int>[] containers = new List<int>[p.num_contours];
             List<int>[] polys;
 
             for (i = 0; i < p.num_contours; i++)
-                holes[i] = new List<int>(); // fill for every contour a hash for the holes
+                containers[i] = new List<int>(); // fill for every contour a hash for the containers
 
             for (i = 0; i < p.num_contours; i++)
             {
@@ -125,26 +124,26 @@ namespace mp.wiz
                     // the number of contours.
                     if (i != j && p.contour[j].DumbContains(p.contour[i]))
                     {
-                        holes[i].Add(j);
+                        containers[i].Add(j);
                     }
                 }
             }
 
-            num_holes = 0;
+            num_outers = 0;
             for (i = 0; i < p.num_contours; i++)
             {
                 // Even-odd nesting: a contour inside an odd number of others is a hole. For
                 // example, a ring inside a hole of an outer ring sits at depth 2, so it is outer
                 // again.
-                p.contour[i].hole = ((holes[i].Count % 2) == 1);
-                // Despite its name, num_holes counts the outer contours, and each one becomes a
-                // separate result polygon.
-                if (!p.contour[i].hole) num_holes++;
+                p.contour[i].hole = ((containers[i].Count % 2) == 1);
+                // num_outers counts the outer contours, and each one becomes a separate result
+                // polygon.
+                if (!p.contour[i].hole) num_outers++;
             }
 
-            polys = new List<int>[num_holes];
+            polys = new List<int>[num_outers];
 
-            for (i = 0; i < num_holes; i++) polys[i] = new List<int>();
+            for (i = 0; i < num_outers; i++) polys[i] = new List<int>();
 
             hi = 0;
             for (i = 0; i < p.num_contours; i++)
@@ -163,18 +162,18 @@ namespace mp.wiz
                 {
                     int nh = 0;
                     List<int> withoutholes = new List<int>();
-                    if (holes[i].Count == 0)
+                    if (containers[i].Count == 0)
                     {
                         throw (new Exception("split: algorithm error: distribute_polygon_1"));
                     }
-                    int bestpoly = holes[i][0];
+                    int bestpoly = containers[i][0];
 
-                    for (j = 0; j < holes[i].Count; j++)
+                    for (j = 0; j < containers[i].Count; j++)
                     {
-                        if (!p.contour[holes[i][j]].hole)
+                        if (!p.contour[containers[i][j]].hole)
                         {
-                            // withoutholes stores contour indices, as holes[i] does.
-                            withoutholes.Add(holes[i][j]);
+                            // withoutholes stores contour indices, as containers[i] does.
+                            withoutholes.Add(containers[i][j]);
                         }
                     }
                     nh = withoutholes.Count;
@@ -198,7 +197,7 @@ namespace mp.wiz
                         bestpoly = withoutholes[0];
                         for (j = 1; j < nh; j++)
                         {
-                            if (holes[bestpoly].Count < holes[withoutholes[j]].Count)
+                            if (containers[bestpoly].Count < containers[withoutholes[j]].Count)
                             {
                                 bestpoly = withoutholes[j];
                             }
@@ -216,7 +215,7 @@ namespace mp.wiz
             }
 
             newpolys = new FastRemoveList<Polynode>();
-            for (i = 0; i < num_holes; i++)
+            for (i = 0; i < num_outers; i++)
             {
                 Polynode newpol = new Polynode(p, Polynode.clone_deepness.everything_but_geometry);
                 foreach (int pi in polys[i])
@@ -234,13 +233,9 @@ namespace mp.wiz
         {
 
             int i = 0;
-            bool polygon = polygons;
-            bool polyline = polylines;
-            bool xor = xor_polygons;
             this.umh = use_mapedit_holes;
-            bool todelete = delete_others;
 
-            if (polyline)
+            if (polylines)
             {
                 mpw_msgs.msg("split: splitting multi-element polylines... ");
                 FastRemoveList<Polynode> newPolys = new FastRemoveList<Polynode>();
@@ -254,13 +249,13 @@ namespace mp.wiz
                     int num = split_mpw_object(s.polylines[0], newPoly);
                     newPolys.Add(s.polylines[0]);
                     if (num > 1) newPolys.AddRange(newPoly);
-                    s.mpw_store_remove(2, 0);
+                    s.mpw_store_remove(MpwObject.POLYLINE_INT, 0);
                 }
                 s.polylines = newPolys;
                 // Changing the line set marks routing as invalid.
                 rr.routing_destroyed = true;
 
-                if (todelete)
+                if (delete_others)
                 {
                     for (i = 0; i < s.num_polylines; i++)
                     {
@@ -296,9 +291,9 @@ namespace mp.wiz
                 }
                 mpw_msgs.msg("done\n");
             }
-            if (polygon)
+            if (polygons)
             {
-                if (!xor)
+                if (!xor_polygons)
                 {
                     FastRemoveList<Polynode> newPolys = new FastRemoveList<Polynode>();
                     mpw_msgs.msg("split: distributing multi-element polygons... ");
@@ -312,14 +307,14 @@ namespace mp.wiz
                                 throw (new Exception("split: algorithm error: distribute_polygon_3"));
                             }
                             newPolys.AddRange(newPoly);
-                            s.mpw_store_remove(4, 0);
+                            s.mpw_store_remove(MpwObject.POLYGON_INT, 0);
                         }
                         else
                         {
                             newPolys.Add(s.polygons[0]);
                             // A single-contour polygon is always treated as outer.
                             s.polygons[0].contour[0].hole = false;
-                            s.mpw_store_remove(4, 0);
+                            s.mpw_store_remove(MpwObject.POLYGON_INT, 0);
                         }
                     }
                     s.polygons = newPolys;
@@ -350,7 +345,7 @@ namespace mp.wiz
                     {
                         if (s.polygons[i].contour.Count == 0)
                         {
-                            s.mpw_store_remove(4, i);
+                            s.mpw_store_remove(MpwObject.POLYGON_INT, i);
                         }
                         else
                         {
@@ -358,7 +353,7 @@ namespace mp.wiz
                         }
                     }
                 }
-                if (todelete)
+                if (delete_others)
                 {
                     for (i = 0; i < s.num_polygons; i++)
                     {
