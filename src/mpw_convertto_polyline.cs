@@ -32,14 +32,14 @@ namespace mp.wiz
 			base.Create(sw,arg,out parsed,decs);
 
 			mpw_convertto_polyline f = new mpw_convertto_polyline();
-			parsed = 1;
+			parsed = PARSE_OK;
 
 			return f;
 		}
 
 		public override int Parse(string sw, string arg)
 		{
-			return 0;
+			return PARSE_NOPE;
 		}
 
 		public override int Exec(mpw_store s, run_result rr)

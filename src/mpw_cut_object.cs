@@ -53,13 +53,13 @@ namespace mp.wiz
 
             mpw_cut_object c = new mpw_cut_object();
             c.polygon_filename = arg;
-            parsed = 3;
+            parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             return c;
         }
 
         override public int Parse(String sw, String arg)
         {
-            int ret = 0;
+            int ret = PARSE_NOPE;
 
             switch (sw)
             {
@@ -69,7 +69,7 @@ namespace mp.wiz
                         throw (new Exception(COMNAME + ": -C requires an .mp extra line"));
 
                     polygon_extra = arg;
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-z":
@@ -77,13 +77,13 @@ namespace mp.wiz
                     if (arg == null || !ParseHelper.test_double(arg, out minlength))
                         throw (new Exception(COMNAME + ": -z requires a length in metres"));
 
-                    ret = 3;
+                    ret = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
 
                 case "-T":
                 case "-detect_holes_as_mapedit_do":
                     use_mapedit_holes = true;
-                    ret = 1;
+                    ret = PARSE_OK;
                     break;
             }
 

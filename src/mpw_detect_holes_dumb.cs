@@ -36,7 +36,7 @@ namespace mp.wiz
 			base.Create(sw,arg,out parsed,decs);
 
 			mpw_detect_holes_dumb f = new mpw_detect_holes_dumb();
-			parsed = 1;
+			parsed = PARSE_OK;
 
 			return f;
 		}
@@ -46,9 +46,9 @@ namespace mp.wiz
 			if (sw.Equals("-R") || sw.Equals("-node_ratio")) {
 				if (!ParseHelper.test_double(arg, out node_ratio) || node_ratio <= 0.0 || node_ratio >= 1.0)
 					throw new Exception(COMNAME + ": " + sw + " needs a ratio greater than 0 and less than 1");
-				return 3;
+				return PARSE_ARG_CONSUMED | PARSE_OK;
 			}
-			return 0;
+			return PARSE_NOPE;
 		}
 
 		public override int Exec(mpw_store s, run_result rr)

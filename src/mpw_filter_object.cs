@@ -191,7 +191,7 @@ namespace mp.wiz
 
 			    // Clears the default of 7 so that only the kinds whose names match the argument
 			    // regex are selected.
-			    mff.kind = 0;
+			    mff.kind = MpwObject.NONE_INT;
 
 			    // The kind name is the input and the argument is the pattern, so "POLY" selects
 			    // both polylines and polygons, and "." selects every kind.

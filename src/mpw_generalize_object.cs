@@ -38,12 +38,12 @@ namespace mp.wiz
             };
             // parsed = 3 marks that both the switch and its argument were used; switches without
             // an argument return 1.
-            parsed = 3;
+            parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             return func;
         }
         public override int Parse(string sw, string arg)
         {
-            int parsed = 0;
+            int parsed = PARSE_NOPE;
             double d;
             long n;
             switch (sw)
@@ -51,12 +51,12 @@ namespace mp.wiz
                 case "-a":
                 case "-adhesive_generalization":
                     this.adhesive = true;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
                 case "-A":
                 case "-extra_adhesive_generalization":
                     this.extra_adhesive = true;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
                 case "-x":
                 case "-max_generalization_value":
@@ -67,7 +67,7 @@ namespace mp.wiz
                         throw new Exception("-x requires a float argument greater than the value given by -g");
                     }
                     this.maxmeter = d;
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 case "-N":
                 case "-number_of_target_nodes":
@@ -78,7 +78,7 @@ namespace mp.wiz
                         throw new Exception("-N requires a positive integer greater than 2");
                     }
                     this.maxnode = (int)n;
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 case "-l":
                 case "-approximation_limit":
@@ -87,7 +87,7 @@ namespace mp.wiz
                         throw new Exception("-l requires a positive float argument");
                     }
                     this.difflimit = d;
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
             }
             return parsed;

@@ -70,13 +70,13 @@ namespace mp.wiz
                 throw new Exception("grid indexer: requires four float value, the latter two must be greater than zero");
             }
 
-            parsed = 3;
+            parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             return cres;
         }
 
         public override int Parse(string sw, string arg)
         {
-            int parsed = 0;
+            int parsed = PARSE_NOPE;
 
             switch (sw)
             {
@@ -88,7 +88,7 @@ namespace mp.wiz
                     }
 
                     cellindex = arg;
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 case "-cellindexfile":
                     if (arg == null)
@@ -96,7 +96,7 @@ namespace mp.wiz
                         throw new Exception("grid indexer: -cellindexfile reuires a file name");
                     }
                     cellindexfile = arg;
-                    parsed = 3;
+                    parsed = PARSE_ARG_CONSUMED | PARSE_OK;
                     break;
                 default:
                     // When a cell index file is requested, cells go to the file instead of

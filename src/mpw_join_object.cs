@@ -36,7 +36,7 @@ namespace mp.wiz
 			base.Create(sw,arg,out parsed,decs);
 
 			mpw_join_object f = new mpw_join_object();
-			parsed = 1;
+			parsed = PARSE_OK;
 
 			return f;
 		}
@@ -46,9 +46,9 @@ namespace mp.wiz
 			if (sw.Equals("-w") || sw.Equals("-use_old-style_onewayness")) {
 				use_old_onewayness = true;
 			} else {
-				return 0;
+				return PARSE_NOPE;
 			}
-			return 1;
+			return PARSE_OK;
 		}
 
 		static bool same_extras(MpwObject a, MpwObject b)

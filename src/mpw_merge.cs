@@ -35,7 +35,7 @@ namespace mp.wiz
 			base.Create(sw,arg,out parsed,decs);
 			
 			mpw_merge f = new mpw_merge();
-			parsed = 1;
+			parsed = PARSE_OK;
 			
 			return f;
 		}
@@ -45,9 +45,9 @@ namespace mp.wiz
 			if (sw.Equals("-w") || sw.Equals("-use_old-style_onewayness")) {
 				use_old_onewayness = true;
 			} else {
-				return 0;
+				return PARSE_NOPE;
 			}
-			return 1;
+			return PARSE_OK;
 		}
 
 		void merge_polyline_elements(Polynode p, bool oneway)

@@ -53,13 +53,13 @@ namespace mp.wiz
             if (arg == null || !ParseHelper.test_double(arg, out r.distance))
                 throw (new Exception("randomize: requires a positive numeric value"));
 
-            parsed = 3;
+            parsed = PARSE_ARG_CONSUMED | PARSE_OK;
             return r;
         }
 
         override public int Parse(String sw, String arg)
         {
-            return 0;
+            return PARSE_NOPE;
         }
 
         /// <summary>

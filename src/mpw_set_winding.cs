@@ -44,13 +44,13 @@ namespace mp.wiz
             base.Create(sw,arg,out parsed,decs);
             mpw_set_winding msw=new mpw_set_winding();
             // Consumes only the switch itself, since this command takes no argument.
-            parsed=1;
+            parsed=PARSE_OK;
             return msw;
         }
  
         public override int Parse(string sw,string arg)
         {
-            return 0;
+            return PARSE_NOPE;
         }
 
         public override int Exec(mpw_store s,run_result rr)

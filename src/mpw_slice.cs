@@ -99,7 +99,7 @@ namespace mp.wiz
             }
             else
                 throw new Exception(errstr);
-            parsed=3;
+            parsed=PARSE_ARG_CONSUMED | PARSE_OK;
             return sli;
         }
  

@@ -46,36 +46,36 @@ namespace mp.wiz
         {
             base.Create(sw, arg, out parsed, decs);
             mpw_split_object f = new mpw_split_object();
-            parsed = 1;
+            parsed = PARSE_OK;
             return f;
         }
         public override int Parse(string sw, string arg)
         {
-            int parsed = 0;
+            int parsed = PARSE_NOPE;
             switch (sw)
             {
                 case "-x":
                 case "-xor_polygons":
                     xor_polygons = true;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
                 case "-T":
                 case "-detect_holes_as_mapedit_do":
                     use_mapedit_holes = true;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
                 case "-set_winding_by_hole":
                     setwinding = true;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
                 case "-D":
                 case "-drop_other_elements":
                     delete_others = true;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
                 case "-split_closed_polylines":
                     split_closed = true;
-                    parsed = 1;
+                    parsed = PARSE_OK;
                     break;
             }
             return parsed;

@@ -45,13 +45,13 @@ namespace mp.wiz
         {
             base.Create(sw, arg, out parsed, decs);
             mpw_split_self_touch ret = new mpw_split_self_touch();
-            parsed = 1;
+            parsed = PARSE_OK;
             return ret;
         }
 
         public override int Parse(string sw, string arg)
         {
-            return 0;
+            return PARSE_NOPE;
         }
 
         public override int Exec(mpw_store s, run_result rr)

@@ -39,14 +39,14 @@ namespace mp.wiz
 				|| !ParseHelper.test_double(a[0], out f.dlat) || !ParseHelper.test_double(a[1], out f.dlon)
 				|| (a.Length == 4 && (!ParseHelper.test_double(a[2], out f.mlat) || !ParseHelper.test_double(a[3], out f.mlon))))
 				throw new Exception(COMNAME + ": give \"dlat,dlon[,mlat,mlon]\" as numbers");
-			parsed = 3;
+			parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 
 			return f;
 		}
 
 		public override int Parse(string sw, string arg)
 		{
-			return 0;
+			return PARSE_NOPE;
 		}
 
 		void transform(Polynode p)

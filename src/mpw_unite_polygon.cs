@@ -34,7 +34,7 @@ namespace mp.wiz
 			base.Create(sw,arg,out parsed,decs);
 
 			mpw_unite_polygon f = new mpw_unite_polygon();
-			parsed = 1;
+			parsed = PARSE_OK;
 
 			return f;
 		}
@@ -43,9 +43,9 @@ namespace mp.wiz
 		{
 			if (sw.Equals("-T") || sw.Equals("-detect_holes_as_mapedit_do")) {
 				use_mapedit_holes = true;
-				return 1;
+				return PARSE_OK;
 			}
-			return 0;
+			return PARSE_NOPE;
 		}
 
 		public override int Exec(mpw_store s, run_result rr)

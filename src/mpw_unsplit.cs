@@ -35,14 +35,14 @@ namespace mp.wiz
 			base.Create(sw,arg,out parsed,decs);
 
 			mpw_unsplit f = new mpw_unsplit();
-			parsed = 1;
+			parsed = PARSE_OK;
 
 			return f;
 		}
 
 		public override int Parse(string sw, string arg)
 		{
-			return 0;
+			return PARSE_NOPE;
 		}
 
 		/// <summary>

@@ -40,7 +40,7 @@ namespace mp.wiz
 				throw new Exception(COMNAME + ": give the file of the cutting polygon");
 			mpw_virtual_cut f = new mpw_virtual_cut();
 			f.polygonfile = arg;
-			parsed = 3;
+			parsed = PARSE_ARG_CONSUMED | PARSE_OK;
 
 			return f;
 		}
@@ -51,9 +51,9 @@ namespace mp.wiz
 				if (arg == null)
 					throw new Exception(COMNAME + ": " + sw + " needs an argument: Name=Value");
 				polygon_name = arg;
-				return 3;
+				return PARSE_ARG_CONSUMED | PARSE_OK;
 			}
-			return 0;
+			return PARSE_NOPE;
 		}
 
 		static double dist2(Vertex a, Vertex b)

@@ -48,7 +48,7 @@ namespace mp
         base.Create(sw, arg, out parsed, decs);
         mpw_reverse_polynodes mrp = new mpw_reverse_polynodes();
         // Only the switch itself is consumed; no argument is read.
-        parsed = 1;
+        parsed = PARSE_OK;
         return mrp;
       }
 		

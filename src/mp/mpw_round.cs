@@ -47,13 +47,13 @@ namespace mp
         base.Create(sw, arg, out parsed, decs);
         mpw_round mr = new mpw_round();
         // Only the switch itself is consumed; no argument is read.
-        parsed = 1;
+        parsed = PARSE_OK;
         return mr;
       }
 
       public override int Parse(string sw, string arg)
       {
-        return 0;
+        return PARSE_NOPE;
       }
 
       public override int Exec(mpw_store s, run_result rr)
