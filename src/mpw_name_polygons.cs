@@ -112,7 +112,7 @@ namespace mp.wiz
 			string type;
 
 			double[] x=null,y=null;
-			bool nameless=only_nameless,removed;
+			bool removed;
 
 			// kinds
 			sbyte smallkind=0,bigkind=0;
@@ -226,7 +226,7 @@ namespace mp.wiz
 										removed = true;
 
 										// if 'only nameless' is set, this is the moment to check it
-										if (nameless) {
+										if (only_nameless) {
 											string tmpname = mpwi.GetExtra(name);
 											if (tmpname != null) 
 												removed = (tmpname.Length == 0);

@@ -339,7 +339,7 @@ namespace mp.wiz
                     }
                 
                     // scan objects in order wpt,pl,pg: check out of bounds, overlaps and clip if overlaps
-                    int num_slized=0;
+                    int num_sliced=0;
                     sbyte i;
                     // Visits points, polylines and polygons by doubling the kind index.
                     for (i=MpwObject.POI_INT;i<=MpwObject.POLYGON_INT;i*=2)
@@ -369,7 +369,7 @@ namespace mp.wiz
                                             mpw_mpio.mpw_write_object(o,w,false,num_format);
                                         else
                                             bw.mpw_store_add(o);
-                                        num_slized++;
+                                        num_sliced++;
                                     }
                                     // delete from this run loop
                                     ws.mpw_object_set_object(i,j,null);
@@ -396,7 +396,7 @@ namespace mp.wiz
                                                     mpw_mpio.mpw_write_object(obj,w,false,num_format);
                                                 else
                                                     bw.mpw_store_add(obj);
-                                                num_slized++;
+                                                num_sliced++;
                                             }
                                         }
                                     }
@@ -419,10 +419,10 @@ namespace mp.wiz
                         else
                             w.Close();
                         // An empty tile file is deleted only when this run created it.
-                        if (num_slized==0 && !filename_exists)
+                        if (num_sliced==0 && !filename_exists)
                             File.Delete(filename); //don't store empty files, but keep ones that existed before even though they were empty
                         else
-                            if (cmd!=null && num_slized>0) // run the command on non-empty files only
+                            if (cmd!=null && num_sliced>0) // run the command on non-empty files only
                             {
                                 string exec=cmd+" \""+filename+"\"";
                                 mpw_msgs.msg("  executing: "+exec+"\n");

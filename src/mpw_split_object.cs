@@ -22,7 +22,6 @@ namespace mp.wiz
         bool setwinding = false;
         bool split_closed = false;
 
-        bool umh;
         NThreads nt;
 
         public mpw_split_object(bool add) : base(add)
@@ -233,7 +232,6 @@ namespace mp.wiz
         {
 
             int i = 0;
-            this.umh = use_mapedit_holes;
 
             if (polylines)
             {
@@ -379,7 +377,7 @@ namespace mp.wiz
                 R = GpcWrapper.Clip(GpcOperation.XOr, R, PG);
             }
             p.SetContour(R.contour);
-            p.BringHolesToBack(this.umh);
+            p.BringHolesToBack(use_mapedit_holes);
             // The worker must signal that it has finished, otherwise WaitForComplete does not
             // return.
             nt.OneFinished();
